@@ -29,11 +29,11 @@ public sealed class VlcPlayer : IDisposable
         if (OperatingSystem.IsMacOS() && File.Exists(Path.Combine(libDir, "libvlc.dylib")))
         {
             setenv("VLC_PLUGIN_PATH", Path.Combine(AppContext.BaseDirectory, "plugins"), 1);
-            Core.Initialize(libDir);
+            LibVLCSharp.Shared.Core.Initialize(libDir);
         }
         else
         {
-            Core.Initialize(null);
+            LibVLCSharp.Shared.Core.Initialize(null);
         }
     }
 

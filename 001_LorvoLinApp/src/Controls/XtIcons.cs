@@ -6,6 +6,7 @@
  */
 using Avalonia.Media;
 using Avalonia.Controls.Shapes;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace LorvoLin.App.Controls;
 
@@ -54,6 +55,7 @@ public static class XtIcons
     public static readonly Geometry Sliders = Parse("M3,6 H21 V8 H3 Z M3,11 H21 V13 H3 Z M3,16 H21 V18 H3 Z M14,4 H17 V10 H14 Z M8,9 H11 V15 H8 Z M16,14 H19 V20 H16 Z");
     public static readonly Geometry Search  = Parse("M15.5,14 H14.71 L14.43,13.73 C15.41,12.59 16,11.11 16,9.5 C16,5.91 13.09,3 9.5,3 C5.91,3 3,5.91 3,9.5 C3,13.09 5.91,16 9.5,16 C11.11,16 12.59,15.41 13.73,14.43 L14,14.71 V15.5 L19,20.49 L20.49,19 Z M9.5,14 C7.01,14 5,11.99 5,9.5 C5,7.01 7.01,5 9.5,5 C11.99,5 14,7.01 14,9.5 C14,11.99 11.99,14 9.5,14 Z");
     public static readonly Geometry Chevron = Parse("M9,5 L16,12 L9,19 Z");
+    public static readonly Geometry Close   = Parse("M6.4,5 L12,10.6 L17.6,5 L19,6.4 L13.4,12 L19,17.6 L17.6,19 L12,13.4 L6.4,19 L5,17.6 L10.6,12 L5,6.4 Z");
     /// <summary>
     /// This shape spans 14 by 7, so Uniform stretch renders it wide and short.
     /// </summary>

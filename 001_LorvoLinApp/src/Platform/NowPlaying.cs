@@ -51,7 +51,9 @@ public sealed class NowPlaying : IDisposable
     /// <summary>Next (+1) / previous (-1) requested from the system controls.</summary>
     public event Action<int>? Skip;
 
+#if WINDOWS
     private WindowsMediaControls? _win;
+#endif
 
     /// <summary>Nothing is published until a title is set.</summary>
     private string _title = "";
@@ -92,6 +94,7 @@ public sealed class NowPlaying : IDisposable
     {
         try
         {
+#if WINDOWS
             if (!OperatingSystem.IsWindows() || _win != null || hwnd == IntPtr.Zero) return;
             var win = new WindowsMediaControls(OnCommand);
             win.Init(hwnd);
@@ -100,6 +103,7 @@ public sealed class NowPlaying : IDisposable
                 _win = win;
                 Refresh();
             }
+#endif
         }
         catch (Exception ex)
         {
@@ -110,7 +114,9 @@ public sealed class NowPlaying : IDisposable
     private void Clear()
     {
         if (_enabled) np_clear();
+#if WINDOWS
         try { _win?.Clear(); } catch { }
+#endif
     }
 
     public void SetItem(string title, string? subtitle = null, byte[]? artwork = null,
@@ -133,7 +139,9 @@ public sealed class NowPlaying : IDisposable
     private void Publish()
     {
         bool winActive = false;
+#if WINDOWS
         winActive = _win != null; // written from the UI thread, read here
+#endif
         if (!_enabled && !winActive) return;
         var title = _title;           // snapshot
         if (string.IsNullOrEmpty(title)) return;
@@ -150,7 +158,9 @@ public sealed class NowPlaying : IDisposable
             if (_enabled)
                 np_update(title, _subtitle, "LorvoLin", duration, elapsed, rate,
                           _vod ? 0 : 1, art, art?.Length ?? 0);
+#if WINDOWS
             _win?.Update(title, _subtitle, "LorvoLin", !_vod, _player.IsPlaying, duration, elapsed, art);
+#endif
         }
         catch (Exception ex)
         {

@@ -341,6 +341,9 @@ public sealed class AppConfig
 /// </summary>
 public sealed record LastEpisode(string SeasonId, int Season, string EpisodeId, int Number);
 
+/// <summary>Tipo de una entrada reciente; se guarda por nombre en el archivo de configuración.</summary>
+public enum RecentKind { Live, Movie, Series, Kids, Anime }
+
 /// <summary>Entrada de "Vistos recientemente".</summary>
 public sealed record RecentEntry(string Id, RecentKind Kind, string Name,
     int Number, string? ImageUrl)

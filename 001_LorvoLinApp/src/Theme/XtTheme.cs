@@ -41,6 +41,9 @@ namespace LorvoLin.App.Theme
         public static readonly IBrush TextSecondaryBrush = new SolidColorBrush(TextSecondary);
         public static readonly IBrush TextMutedBrush = new SolidColorBrush(TextMuted);
 
+        /// <summary>El color de superficie con la opacidad dada.</summary>
+        public static IBrush SurfaceAlpha(double opacity) => new SolidColorBrush(Surface, opacity);
+
         // --- Radios de esquina ---
         public static readonly CornerRadius RadiusS = new(6);
         public static readonly CornerRadius RadiusM = new(8);

@@ -10,6 +10,7 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
+using LibVLCSharp.Avalonia;
 using Avalonia.Platform;
 using Avalonia.Threading;
 using Avalonia.VisualTree;

@@ -19,7 +19,7 @@ public sealed class VodSectionView : UserControl
     private readonly TextBlock _count = new TextBlock
     {
         FontSize = 14,
-        Foreground = Theme.XtTheme.TextSecondaryBrush,
+        Foreground = LorvoLin.App.Theme.XtTheme.TextSecondaryBrush,
         VerticalAlignment = VerticalAlignment.Center,
     };
     private readonly TextBox _search;
@@ -70,7 +70,7 @@ public sealed class VodSectionView : UserControl
             {
                 Text = "No se pudo cargar. Revisa tu conexión.",
                 FontSize = 15,
-                Foreground = Theme.XtTheme.TextSecondaryBrush,
+                Foreground = LorvoLin.App.Theme.XtTheme.TextSecondaryBrush,
                 VerticalAlignment = VerticalAlignment.Center,
             },
         },
@@ -82,8 +82,8 @@ public sealed class VodSectionView : UserControl
         Padding = new Avalonia.Thickness(18, 0),
         Margin = new Avalonia.Thickness(0, 0, Gap, 0),
         VerticalContentAlignment = VerticalAlignment.Center,
-        Background = Theme.XtTheme.Surface3Brush,
-        Foreground = Theme.XtTheme.TextBrush,
+        Background = LorvoLin.App.Theme.XtTheme.Surface3Brush,
+        Foreground = LorvoLin.App.Theme.XtTheme.TextBrush,
         CornerRadius = new CornerRadius(4),
         IsVisible = false,
     };
@@ -106,8 +106,8 @@ public sealed class VodSectionView : UserControl
             Content = "Reintentar",
             Height = 40,
             Padding = new Avalonia.Thickness(16, 0),
-            Background = Theme.XtTheme.Surface3Brush,
-            Foreground = Theme.XtTheme.TextBrush,
+            Background = LorvoLin.App.Theme.XtTheme.Surface3Brush,
+            Foreground = LorvoLin.App.Theme.XtTheme.TextBrush,
             CornerRadius = new CornerRadius(4),
         };
         retry.Click += (_, _) =>
@@ -203,13 +203,13 @@ public sealed class VodSectionView : UserControl
             FontSize = 15,
             Padding = new Avalonia.Thickness(14, 0),
             VerticalContentAlignment = VerticalAlignment.Center,
-            Background = Theme.XtTheme.Surface2Brush,
-            BorderBrush = new SolidColorBrush(Theme.XtTheme.Divider),
+            Background = LorvoLin.App.Theme.XtTheme.Surface2Brush,
+            BorderBrush = new SolidColorBrush(LorvoLin.App.Theme.XtTheme.Divider),
             CornerRadius = new CornerRadius(4),
             InnerLeftContent = new global::Avalonia.Controls.Shapes.Path
             {
                 Data = XtIcons.Search,
-                Fill = Theme.XtTheme.TextSecondaryBrush,
+                Fill = LorvoLin.App.Theme.XtTheme.TextSecondaryBrush,
                 Width = 20,
                 Height = 20,
                 Stretch = Avalonia.Media.Stretch.Uniform,
@@ -242,7 +242,7 @@ public sealed class VodSectionView : UserControl
                     Text = title,
                     FontSize = 36,
                     FontWeight = Avalonia.Media.FontWeight.Bold,
-                    Foreground = Theme.XtTheme.TextBrush,
+                    Foreground = LorvoLin.App.Theme.XtTheme.TextBrush,
                     VerticalAlignment = VerticalAlignment.Center,
                 },
             },
@@ -280,7 +280,7 @@ public sealed class VodSectionView : UserControl
         header.Margin = new Avalonia.Thickness(0, 0, 0, 16);
         _filterBar.Margin = new Avalonia.Thickness(0, 0, 0, 16);
         Content = layout;
-        Background = Theme.XtTheme.BackgroundBrush;
+        Background = LorvoLin.App.Theme.XtTheme.BackgroundBrush;
         return scroll;
     }
 
@@ -379,7 +379,7 @@ public sealed class VodSectionView : UserControl
                 new global::Avalonia.Controls.Shapes.Path
                 {
                     Data = XtIcons.Search,
-                    Fill = Theme.XtTheme.TextSecondaryBrush,
+                    Fill = LorvoLin.App.Theme.XtTheme.TextSecondaryBrush,
                     Width = 42,
                     Height = 42,
                     Stretch = Avalonia.Media.Stretch.Uniform,
@@ -389,7 +389,7 @@ public sealed class VodSectionView : UserControl
                 {
                     Text = prompt,
                     FontSize = 16,
-                    Foreground = Theme.XtTheme.TextSecondaryBrush,
+                    Foreground = LorvoLin.App.Theme.XtTheme.TextSecondaryBrush,
                     TextAlignment = Avalonia.Media.TextAlignment.Center,
                     TextWrapping = Avalonia.Media.TextWrapping.Wrap,
                 },
@@ -487,15 +487,15 @@ public sealed class VodSectionView : UserControl
         var platformBadge = PlatformBadges.Poster(item, HorizontalAlignment.Left);
         if (platformBadge is not null) scrim.Children.Add(platformBadge);
         if (item.Year.Length > 0)
-            scrim.Children.Add(Pill(item.Year, Theme.XtTheme.AccentBrush, Brushes.White,
+            scrim.Children.Add(Pill(item.Year, LorvoLin.App.Theme.XtTheme.AccentBrush, Brushes.White,
                 HorizontalAlignment.Left));
         if (item.Score.Length > 0)
         {
             // Píldora de nota IMDb.
-            var c = Theme.ScoreColors.Background(item.Score);
+            var c = LorvoLin.App.Theme.ScoreColors.Background(item.Score);
             scrim.Children.Add(Pill(item.Score,
-                c is { } col ? new SolidColorBrush(col) : Theme.XtTheme.AccentBrush,
-                c is { } cc ? Theme.ScoreColors.Text(cc) : (IBrush)Brushes.White,
+                c is { } col ? new SolidColorBrush(col) : LorvoLin.App.Theme.XtTheme.AccentBrush,
+                c is { } cc ? LorvoLin.App.Theme.ScoreColors.Text(cc) : (IBrush)Brushes.White,
                 HorizontalAlignment.Right));
         }
         var card = new StackPanel
@@ -508,7 +508,7 @@ public sealed class VodSectionView : UserControl
                 {
                     CornerRadius = new CornerRadius(Gap),
                     ClipToBounds = true,
-                    Background = Theme.XtTheme.Surface2Brush,
+                    Background = LorvoLin.App.Theme.XtTheme.Surface2Brush,
                     Child = scrim,
                 },
                 new TextBlock
@@ -516,7 +516,7 @@ public sealed class VodSectionView : UserControl
                     Text = item.Name,
                     FontSize = 14,
                     FontWeight = Avalonia.Media.FontWeight.SemiBold,
-                    Foreground = Theme.XtTheme.TextBrush,
+                    Foreground = LorvoLin.App.Theme.XtTheme.TextBrush,
                     TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis,
                     Margin = new Avalonia.Thickness(0, 4, 0, 0),
                 },
@@ -524,7 +524,7 @@ public sealed class VodSectionView : UserControl
                 {
                     Text = item.Tags,
                     FontSize = Gap,
-                    Foreground = Theme.XtTheme.TextSecondaryBrush,
+                    Foreground = LorvoLin.App.Theme.XtTheme.TextSecondaryBrush,
                     TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis,
                 },
             },
@@ -600,7 +600,7 @@ public sealed class VodSectionView : UserControl
         _filterBar.Children.Clear();
         var f = _pager.Filters;
         var sortLabel = SortLabel(f.Sort) + (f.Reverse ? " ↓↑" : "");
-        _filterBar.Children.Add(Chip(sortLabel, f.Sort != SectionSort.Recent || f.Reverse, SortMenu));
+        _filterBar.Children.Add(Chip(sortLabel, f.Sort != SectionSort.Recientes || f.Reverse, SortMenu));
         var genres = FilterLabels.GenresSorted(_options?.Genres ?? []);
         _filterBar.Children.Add(Chip(MultiLabel("Género", genres, f.GenreSet), f.GenreSet.Count > 0,
             () => MultiMenu("Género", genres, f.GenreSet,
@@ -623,7 +623,7 @@ public sealed class VodSectionView : UserControl
                 Content = "Limpiar filtros",
                 Background = Brushes.Transparent,
                 BorderThickness = new Avalonia.Thickness(0),
-                Foreground = Theme.XtTheme.AccentBrush,
+                Foreground = LorvoLin.App.Theme.XtTheme.AccentBrush,
                 Padding = new Avalonia.Thickness(10, 8),
                 VerticalAlignment = VerticalAlignment.Center,
             };
@@ -634,9 +634,9 @@ public sealed class VodSectionView : UserControl
 
     private static string SortLabel(SectionSort s) => s switch
     {
-        SectionSort.Popular => "Más populares",
-        SectionSort.TopRated => "Mejor valorados",
-        SectionSort.MostViewed => "Más vistos",
+        SectionSort.Populares => "Más populares",
+        SectionSort.Valorados => "Mejor valorados",
+        SectionSort.Vistos => "Más vistos",
         _ => "Más recientes",
     };
 
@@ -666,7 +666,7 @@ public sealed class VodSectionView : UserControl
         var chip = new Button
         {
             Background = active ? new SolidColorBrush(Color.FromArgb(51, 0xFF, 0x5B, 0x2E))
-                                : Theme.XtTheme.Surface2Brush,
+                                : LorvoLin.App.Theme.XtTheme.Surface2Brush,
             CornerRadius = new CornerRadius(999),
             Padding = new Avalonia.Thickness(16, 9),
             BorderThickness = new Avalonia.Thickness(0),
@@ -677,11 +677,11 @@ public sealed class VodSectionView : UserControl
                 Children =
                 {
                     new TextBlock { Text = label, FontSize = 14, FontWeight = Avalonia.Media.FontWeight.Medium,
-                        Foreground = active ? Theme.XtTheme.AccentBrush : Theme.XtTheme.TextBrush },
+                        Foreground = active ? LorvoLin.App.Theme.XtTheme.AccentBrush : LorvoLin.App.Theme.XtTheme.TextBrush },
                     new global::Avalonia.Controls.Shapes.Path
                     {
                         Data = XtIcons.ChevronDown,
-                        Fill = Theme.XtTheme.TextSecondaryBrush,
+                        Fill = LorvoLin.App.Theme.XtTheme.TextSecondaryBrush,
                         Width = Gap,
                         Height = Gap,
                         Stretch = Avalonia.Media.Stretch.Uniform,
@@ -707,7 +707,7 @@ public sealed class VodSectionView : UserControl
 
     private static Border Menu(Control content) => new()
     {
-        Background = Theme.XtTheme.Surface2Brush,
+        Background = LorvoLin.App.Theme.XtTheme.Surface2Brush,
         CornerRadius = new CornerRadius(Gap),
         Padding = new Avalonia.Thickness(8),
         MinWidth = 220,
@@ -768,7 +768,7 @@ public sealed class VodSectionView : UserControl
                 list.Children.Add(new TextBlock
                 {
                     Text = all.Count == 0 ? "Cargando opciones…" : "Sin coincidencias",
-                    Foreground = Theme.XtTheme.TextSecondaryBrush,
+                    Foreground = LorvoLin.App.Theme.XtTheme.TextSecondaryBrush,
                     Margin = new Avalonia.Thickness(8),
                 });
         }
@@ -777,7 +777,7 @@ public sealed class VodSectionView : UserControl
         var apply = new Button
         {
             Content = "✓  Listo",
-            Background = Theme.XtTheme.AccentBrush,
+            Background = LorvoLin.App.Theme.XtTheme.AccentBrush,
             Foreground = Brushes.White,
             BorderThickness = new Avalonia.Thickness(0),
             CornerRadius = new CornerRadius(8),
@@ -787,7 +787,7 @@ public sealed class VodSectionView : UserControl
         {
             Content = "Quitar selección",
             Background = Brushes.Transparent,
-            Foreground = Theme.XtTheme.TextSecondaryBrush,
+            Foreground = LorvoLin.App.Theme.XtTheme.TextSecondaryBrush,
             BorderThickness = new Avalonia.Thickness(0),
             Padding = new Avalonia.Thickness(10, 6),
         };
@@ -850,7 +850,7 @@ public sealed class VodSectionView : UserControl
         {
             Text = "Nota IMDb 0–10 — filtra títulos cargados",
             FontSize = Gap,
-            Foreground = Theme.XtTheme.TextSecondaryBrush,
+            Foreground = LorvoLin.App.Theme.XtTheme.TextSecondaryBrush,
             Margin = new Avalonia.Thickness(10, 4, 10, 6),
         });
         panel.Children.Add(MenuItem("Todas", _pager.Filters.ScoreMin <= 0,
@@ -877,7 +877,7 @@ public sealed class VodSectionView : UserControl
             Content = new TextBlock
             {
                 Text = (selected ? "✓  " : "    ") + text,
-                Foreground = selected ? Theme.XtTheme.AccentBrush : Theme.XtTheme.TextBrush,
+                Foreground = selected ? LorvoLin.App.Theme.XtTheme.AccentBrush : LorvoLin.App.Theme.XtTheme.TextBrush,
             },
         };
         btn.Click += (_, _) => { onClick(); _openFlyout?.Hide(); };

@@ -12,6 +12,9 @@ public sealed record MatchEvent(string League, string Title, string TimeRaw,
     string TimeZone = "GMT+1", string Country = "", string Date = "",
     string Sport = "", bool Featured = false, string ImageUrl = "");
 
+/// <summary>Canal de un evento: nombre, calidad y stream id que entienden los resolvers.</summary>
+public sealed record MatchChannel(string Name, string Quality, string StreamId);
+
 /// <summary>
 /// Proveedor de streams de <c>futbollibretv.sx</c>: agenda JSON de eventos y resolvers
 /// <c>…?stream=…</c> que entregan el HLS con referer forzado.

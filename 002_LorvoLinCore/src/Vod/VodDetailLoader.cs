@@ -138,21 +138,21 @@ public static class VodDetailLoader
         // the cast is cut to six names.
         var detail = new VodDetailInfo(
             item,
-            Alias: Str(a, "alias"),
-            Year: Str(a, "releaseTime"),
+            OriginalTitle: Str(a, "alias"),
+            ReleaseDate: Str(a, "releaseTime"),
             Duration: Str(a, "duration"),
             Countries: Split(Str(a, "originalCountry")).Select(FilterLabels.Country).ToList(),
-            LanguageRaw: Str(a, "language"),
-            AudioLabels: string.Join(", ", Split(Str(a, "audioInfo")).Select(LangLabel)),
-            SubsLabels: string.Join(", ", Split(Str(a, "subsInfo")).Select(LangLabel)),
-            KeyWords: Str(a, "keyWords").StartsWith("tt", StringComparison.Ordinal) ? Str(a, "keyWords") : "",
-            Subscribers: Str(a, "subscribeNum"),
-            Loves: Str(a, "loveCount"),
+            Language: Str(a, "language"),
+            Audio: string.Join(", ", Split(Str(a, "audioInfo")).Select(LangLabel)),
+            Subtitles: string.Join(", ", Split(Str(a, "subsInfo")).Select(LangLabel)),
+            ImdbId: Str(a, "keyWords").StartsWith("tt", StringComparison.Ordinal) ? Str(a, "keyWords") : "",
+            SubscribeNum: Str(a, "subscribeNum"),
+            LoveCount: Str(a, "loveCount"),
             Director: string.Join(", ", Split(Str(a, "director"))),
             Cast: string.Join(", ", Split(Str(a, "actorDisplay")).Take(6)),
-            Poster: stage.Length > 0 ? stage : (poster.Length > 0 ? poster : item.PosterUrl),
+            BackdropUrl: stage.Length > 0 ? stage : (poster.Length > 0 ? poster : item.PosterUrl),
             Seasons: seasons.OrderBy(s => s.Number).ToList(),
-            SelectedSeason: selfSeason,
+            ActiveSeason: selfSeason,
             Episodes: episodes);
         return detail;
     }
