@@ -15,6 +15,9 @@ public static class StubServer
         if (builder.Configuration["urls"] is null) builder.WebHost.UseUrls("http://127.0.0.1:5080");
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         var app = builder.Build();
+        // Cada parte es una clase estática con Map(WebApplication) que registra las rutas de su host.
+        foreach (var part in typeof(StubServer).Assembly.GetTypes())
+            part.GetMethod("Map", [typeof(WebApplication)])?.Invoke(null, [app]);
         return app;
     }
 

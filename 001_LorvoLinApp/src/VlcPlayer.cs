@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using Avalonia.Threading;
 using LibVLCSharp.Shared;
+using LorvoLin.Core;
 
 namespace LorvoLin.App;
 
@@ -93,14 +94,14 @@ public sealed class VlcPlayer : IDisposable
     private void PlayNow(string url)
     {
         Console.WriteLine($"[play] abrir en vivo");
-        using var media = new Media(LibVlc, url, FromType.FromLocation);
+        using var media = new Media(LibVlc, Hosts.Url(url), FromType.FromLocation);
         media.AddOption(":network-caching=1500");
         Player.Play(media);
     }
 
     private void PlayVodNow(string url, long startMs)
     {
-        using var media = new Media(LibVlc, url, FromType.FromLocation);
+        using var media = new Media(LibVlc, Hosts.Url(url), FromType.FromLocation);
         media.AddOption(":network-caching=3000");
         if (OperatingSystem.IsWindows() || OperatingSystem.IsMacOS())
         {

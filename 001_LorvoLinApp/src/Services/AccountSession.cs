@@ -4,6 +4,7 @@ using System.Net.Http.Headers;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Avalonia.Threading;
+using LorvoLin.Core;
 
 namespace LorvoLin.App.Services
 {
@@ -19,7 +20,7 @@ namespace LorvoLin.App.Services
     /// </summary>
     public static class AccountSession
     {
-        public const string BaseUrl = "https://admin.tvservice.example/app";
+        public static readonly string BaseUrl = Hosts.Url("https://admin.tvservice.example/app");
 
         private const string Client = "LorvoLin";
 

@@ -7,6 +7,7 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using Avalonia.Media.Imaging;
+using LorvoLin.Core;
 
 namespace LorvoLin.App.Services;
 
@@ -88,7 +89,7 @@ public static class ImageLoader
         await Gate.WaitAsync().ConfigureAwait(false);
         try
         {
-            var bytes = await Http.GetByteArrayAsync(url).ConfigureAwait(false);
+            var bytes = await Http.GetByteArrayAsync(Hosts.Url(url)).ConfigureAwait(false);
             using var ms = new MemoryStream(bytes);
             return decodeWidth > 0
                 ? Bitmap.DecodeToWidth(ms, decodeWidth, Avalonia.Media.Imaging.BitmapInterpolationMode.HighQuality)

@@ -9,6 +9,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
+using LorvoLin.Core;
 
 namespace LorvoLin.App.Services;
 
@@ -18,7 +19,7 @@ namespace LorvoLin.App.Services;
 /// </summary>
 public static class LogShipper
 {
-    private const string Endpoint = "https://logs.example/logs";
+    private static readonly string Endpoint = Hosts.Url("https://logs.example/logs");
     private const int MaxLines = 400;
     private const int MaxLineChars = 600;
 

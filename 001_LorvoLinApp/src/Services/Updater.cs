@@ -1,5 +1,6 @@
 using System.Net.Http;
 using System.Text.Json;
+using LorvoLin.Core;
 
 namespace LorvoLin.App.Services;
 
@@ -10,7 +11,7 @@ namespace LorvoLin.App.Services;
 /// </summary>
 public sealed class Updater
 {
-    public const string ManifestUrl = "https://downloads.example/desktop/latest.json";
+    public static readonly string ManifestUrl = Hosts.Url("https://downloads.example/desktop/latest.json");
 
     private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromMinutes(10) };
 

@@ -26,7 +26,7 @@ public sealed class EpgRepository
     /// <summary>Edad de la copia a partir de la cual se vuelve a pedir la guía</summary>
     private static readonly TimeSpan MaxAge = TimeSpan.FromHours(3);
 
-    private const string Endpoint = "https://epg-api.example/epg";
+    private static readonly string Endpoint = Hosts.Url("https://epg-api.example/epg");
 
     private readonly string _file;
     private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(110) };

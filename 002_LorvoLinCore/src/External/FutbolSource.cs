@@ -31,17 +31,17 @@ public sealed class FutbolSource : System.IDisposable
     private static readonly Regex RParam = new(@"\?r=([A-Za-z0-9+/=]+)");
     private static readonly Regex StreamId = new(@"stream=([a-z0-9_]+)");
 
-    private const string Base = "https://futbollibretv.sx";
-    private const string Resolver = "https://streamtp-golden1.click/global1.php?stream=";
+    private static readonly string Base = Hosts.Url("https://futbollibretv.sx");
+    private static readonly string Resolver = Hosts.Url("https://streamtp-golden1.click/global1.php?stream=");
     private const string ResolverOrigin = "https://streamtp-golden1.click/";
     /// <summary>Agenda del portal (diaries.json).</summary>
-    private const string PlayAgenda = "https://api.wqxag.com/diaries.json";
+    private static readonly string PlayAgenda = Hosts.Url("https://api.wqxag.com/diaries.json");
     /// <summary>Agenda de la comunidad (agenda.json) y su CDN de imágenes.</summary>
-    private const string Agenda18 = "https://agenda18.com/agenda.json";
-    private const string Agenda18Images = "https://img.agenda18.com";
+    private static readonly string Agenda18 = Hosts.Url("https://agenda18.com/agenda.json");
+    private static readonly string Agenda18Images = Hosts.Url("https://img.agenda18.com");
 
     // ── LA18HD: primera fuente; canal.php publica la playlist en `playbackURL` ──
-    private const string La18Resolver = "https://la18hd.su/vivo/canal.php?stream=";
+    private static readonly string La18Resolver = Hosts.Url("https://la18hd.su/vivo/canal.php?stream=");
     private const string La18Origin = "https://la18hd.su/";
 
     private const string Ua = "Mozilla/5.0 (Macintosh; Intel Mac OS X 10_15_7) AppleWebKit/537.36 (KHTML, like Gecko) Chrome/130.0.0.0 Safari/537.36 Edg/130.0.2849.80";
@@ -128,7 +128,7 @@ public sealed class FutbolSource : System.IDisposable
     }
 
     /// <summary>Resolvers tvf90 `{N}.php?stream=`, probados en orden.</summary>
-    private static readonly string[] Tvf90Resolvers = { "https://tvf90.com/5.php?stream=", "https://tvf90.com/6.php?stream=" };
+    private static readonly string[] Tvf90Resolvers = { Hosts.Url("https://tvf90.com/5.php?stream="), Hosts.Url("https://tvf90.com/6.php?stream=") };
 
     /// <summary>Resolver tvf90: la primera URL `.m3u8` que aparezca en la página de alguno de los resolvers.</summary>
     private static async Task<Uri?> ResolveTvf90Async(string streamId, HttpClient http, CancellationToken ct)

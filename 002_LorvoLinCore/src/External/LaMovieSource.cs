@@ -35,7 +35,7 @@ public static class LaMovieSource
     public const string UserAgent =
         "Mozilla/5.0 (Linux; Android 13) AppleWebKit/537.36 (KHTML, like Gecko) Chrome/126.0 Mobile Safari/537.36";
 
-    private const string Api = "https://lamovie.org/wp-api/v1";
+    private static readonly string Api = Hosts.Url("https://lamovie.org/wp-api/v1");
 
     /// <summary>
     /// One client is reused by every request, so each call carries the mobile User-Agent and the
@@ -108,7 +108,7 @@ public static class LaMovieSource
             heroes.Add(new HeroRef(
                 id, p["title"]?.ToString() ?? "", p["original_title"]?.ToString() ?? "",
                 p["overview"]?.ToString() ?? "", year, p["rating"]?.ToString() ?? "",
-                backdrop.Length > 0 ? "https://lamovie.org/wp-content/uploads" + backdrop : ""));
+                backdrop.Length > 0 ? Hosts.Url("https://lamovie.org/wp-content/uploads" + backdrop) : ""));
         }
         return heroes;
     }
@@ -324,7 +324,7 @@ public static class LaMovieSource
             episodes.Add(new EpisodeRef(
                 id, ep["title"]?.ToString() ?? "", number,
                 minutes > 0 ? $"{minutes / 60}:{minutes % 60:00}:00" : "",
-                still.StartsWith('/') ? $"https://image.tmdb.org/t/p/w300{still}" : ""));
+                still.StartsWith('/') ? Hosts.Url($"https://image.tmdb.org/t/p/w300{still}") : ""));
         }
         return new SeasonEpisodes(seasons, episodes);
     }

@@ -26,7 +26,7 @@ public sealed class UltraSource : IDisposable
     /// <summary>prefijo de PlayCode; MediaCode es el id del canal en la lista</summary>
     public const string PlayCodePrefix = "ultra~";
 
-    private const string Base = "http://203.0.113.10:8080";
+    private static readonly string Base = Hosts.Url("http://203.0.113.10:8080");
     public const string UserAgent = "okhttp/3.12.12";
 
     private static readonly (string User, string Pass)[] Accounts =

@@ -17,8 +17,8 @@ namespace LorvoLin.Core.Vod;
 /// </summary>
 public static class LaMovieSeedSync
 {
-    public const string Endpoint =
-        "https://seed-cdn.example/catalogo/lamovie_seed.json";
+    public static readonly string Endpoint =
+        Hosts.Url("https://seed-cdn.example/catalogo/lamovie_seed.json");
 
     // Antigüedad máxima de la copia local antes de volver a consultar.
     public static readonly TimeSpan MaxAge = TimeSpan.FromHours(24);

@@ -29,7 +29,7 @@ public sealed record StreamPlatform(string Key, string Name);
 /// índice guardado dejaría de casar.</summary>
 public static class PlatformIndex
 {
-    private const string Endpoint = "https://platforms-api.example/platforms";
+    private static readonly string Endpoint = Hosts.Url("https://platforms-api.example/platforms");
     /// <summary>
     /// The file name includes this number, so a different value reads and writes a separate file
     /// and never a file in another layout.

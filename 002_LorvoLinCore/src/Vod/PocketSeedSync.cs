@@ -14,7 +14,7 @@ namespace LorvoLin.Core.Vod;
 /// revalidación por ETag.</summary>
 public static class PocketSeedSync
 {
-    public const string Endpoint = "https://catalog.example/catalogo/pocket_seed.json";
+    public static readonly string Endpoint = Hosts.Url("https://catalog.example/catalogo/pocket_seed.json");
 
     public static readonly TimeSpan MaxAge = TimeSpan.FromDays(1);
     public static readonly TimeSpan RetryEvery = TimeSpan.FromMinutes(25);
