@@ -32,7 +32,7 @@ public static class FutbolAgenda
         (new(@"libertadores"), "libertadores"),
         (new(@"sudamericana"), "sudamericana"),
         (new(@"premier league"), "premier"),
-        (new(@"\bla ?liga\b"), "laliga"),
+        (new(@"\blaliga\b"), "laliga"),
         (new(@"brasileir"), "brasileirao"),
         (new(@"\bserie a\b"), "seriea"),
         (new(@"bundesliga"), "bundesliga"),
