@@ -22,9 +22,9 @@ public static class ModoCineSource
     {
         try
         {
-            var search = await Http.GetStringAsync(
-                $"{Api}/search?query={Uri.EscapeDataString(item.Name)}").ConfigureAwait(false);
             var title = LaMovieSource.TitlePart(item.Name);
+            var search = await Http.GetStringAsync(
+                $"{Api}/search?query={Uri.EscapeDataString(title)}").ConfigureAwait(false);
             var id = (JsonNode.Parse(search)?["results"] as JsonArray ?? [])
                 .OfType<JsonObject>()
                 .FirstOrDefault(r => (r["type"]?.ToString() == "series") == item.IsSeries
