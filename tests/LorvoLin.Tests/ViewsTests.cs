@@ -57,4 +57,59 @@ public sealed class ViewsTests
         Assert.DoesNotContain("Título favorito", Texts(view));
         Assert.Contains("Canal favorito", Texts(view));
     }
+
+    [AvaloniaFact]
+    public async Task Inicio_pinta_hero_y_filas_al_cambiar_el_catalogo_y_abre_y_quita_recientes()
+    {
+        var catalog = Catalog();
+        var config = Config();
+        config.AddRecent(new RecentEntry("pc7", RecentKind.Live, "Canal siete", 7, null));
+        InicioView view = null!;
+        RecentEntry? opened = null;
+        string? vod = null;
+        view = new InicioView(catalog, () => config.Recents, r => opened = r,
+            r => { config.RemoveRecent(r); view.Refresh(); }, _ => { }, _ => { });
+        view.VodRequested += id => vod = id;
+        Assert.DoesNotContain("Ver ficha", Texts(view));
+
+        await catalog.LoadAsync();
+        await Until(() => Texts(view).Contains("Ver ficha") && Texts(view).Contains("Top 15 películas"));
+        Assert.Contains("Películas", Texts(view));
+        Click(view, "Ver ficha");
+        Assert.Equal(catalog.Hero[0].ContentId, vod);
+
+        Click(view, "Canal siete");
+        Assert.Equal("pc7", opened?.Id);
+        view.GetLogicalDescendants().OfType<Button>().First(b => ToolTip.GetTip(b) is "Quitar de recientes")
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.DoesNotContain("Canal siete", Texts(view));
+    }
+
+    [AvaloniaFact]
+    public async Task Ficha_de_serie_cambia_de_temporada_y_reproduce_el_episodio()
+    {
+        var view = new VodDetailView(Catalog(), Config(), "300101");
+        (VodItem Item, string Id, int? Number)? play = null;
+        view.PlayRequested += (item, id, n) => play = (item, id, n);
+        await Until(() => Texts(view).Contains("Temporada 2"));
+        Assert.Contains("Capítulo 6", Texts(view));
+
+        Click(view, "Temporada 2");
+        await Until(() => view.ActiveSeasonNumber == 2);
+        Assert.Equal("300102", view.ActiveSeasonId);
+        Assert.DoesNotContain("Capítulo 6", Texts(view));
+        Click(view, "Capítulo 3");
+        Assert.Equal(("300101", "30010203", 3), (play?.Item.ContentId, play?.Id, play?.Number));
+    }
+
+    [AvaloniaTheory]
+    [InlineData("e", "27 resultados")]
+    [InlineData("zzz", "Sin resultados para \"zzz\".")]
+    public async Task Busqueda_en_seccion_pagina_con_VodSearchPager(string query, string expected)
+    {
+        var view = new VodSectionView(Catalog(), "Películas");
+        view.GetLogicalDescendants().OfType<TextBox>().First().Text = query;
+        await Until(() => Texts(view).Contains(expected));
+        if (query == "e") await Until(() => view.GetLogicalDescendants().OfType<WrapPanel>().First().Children.Count == 27);
+    }
 }
