@@ -1,0 +1,82 @@
+using System.Net;
+using LorvoLin.Core.Catalog;
+using LorvoLin.Core.External;
+using LorvoLin.Core.Playback;
+using LorvoLin.Core.Portal;
+using LorvoLin.Relay;
+using Xunit;
+
+namespace LorvoLin.Tests;
+
+/// <summary>Canales del portal y VOD por el relay, con sesión y licencias del sustituto, como los arma HomeView.</summary>
+public class PlaybackTests
+{
+    internal static readonly HttpClient Http = new();
+
+    internal static IReadOnlyList<Channel> Shipped(params string[] files) =>
+        ChannelCatalog.LoadAll([.. files.Select(f => Path.Combine(AppContext.BaseDirectory, "Data", f))]);
+
+    internal static RelayServer NewRelay(Func<Session> session, IEnumerable<Channel> channels) =>
+        new(session, new LicenseStore(channels), new ExternalSources(new RusiaSource(), new FutbolSource()), new UltraSource());
+
+    /// <summary>Primer segmento de la playlist (ya reescrita hacia el relay), pedido por el relay.</summary>
+    internal static async Task<byte[]> FirstSegmentAsync(string playlistUrl)
+    {
+        var playlist = await Http.GetStringAsync(playlistUrl);
+        var seg = playlist.Split('\n').First(l => l.Length > 0 && !l.StartsWith('#'));
+        Assert.StartsWith("http://127.0.0.1:", seg);
+        return await Http.GetByteArrayAsync(seg);
+    }
+
+    [Fact]
+    public async Task PortalChannelNeedsFreshSessionAndLicenceAndReportsRejections()
+    {
+        var channels = Shipped("channels.json", "rusia_channels.json");
+        var portal = new PortalClient();
+        var sessions = new SessionManager(portal);
+        var licenses = new LicenseStore(channels);
+        Session? forced = null;
+        var relay = new RelayServer(() => forced ?? sessions.Current, licenses,
+            new ExternalSources(new RusiaSource(), new FutbolSource()), new UltraSource());
+        var rejected = new List<int>();
+        Task<bool>? renewal = null;
+        relay.AuthRejected += s => { rejected.Add(s); renewal = sessions.OnAuthRejectedAsync(s); };
+        var channel = channels.First(c => c.PlayCode == "pe_america");
+        var url = StreamSpec.PlaybackUrl(channel, relay.BaseUrl);
+
+        var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        Assert.True(sessions.Current.IsExpired(now));
+        await sessions.EnsureFreshAsync();
+        Assert.False(sessions.Current.IsExpired(now));
+        // la licencia de la lista está vencida hasta que se renueva
+        Assert.Equal(HttpStatusCode.Forbidden, (await Http.GetAsync(url)).StatusCode);
+        await licenses.RefreshAsync(portal, channels.Select(c => c.GroupId).Where(id => id > 0).Distinct().ToList(), default);
+        var before = relay.BytesServed;
+        var segment = await FirstSegmentAsync(url);
+        Assert.Equal(0x47, segment[0]);
+        Assert.True(relay.BytesServed >= before + segment.Length);
+
+        // una sesión que el CDN no conoce: 401, aviso y sesión nueva
+        var old = sessions.Current;
+        forced = new Session { CdnHost = old.CdnHost, AuthParams = "sid=0" };
+        Assert.Equal(HttpStatusCode.Unauthorized, (await Http.GetAsync(url)).StatusCode);
+        Assert.Equal([403, 401], rejected);
+        Assert.True(await renewal!);
+        Assert.NotSame(old, sessions.Current);
+    }
+
+    [Theory]
+    [InlineData("100128", "_", null)]
+    [InlineData("300102", "30010205", 5)]
+    public async Task PortalVodResolvesAndPlaysThroughRegisterVod(string seasonId, string episodeId, int? episode)
+    {
+        var portal = new PortalClient();
+        var sessions = new SessionManager(portal);
+        var relay = NewRelay(() => sessions.Current, []);
+        var source = await new VodStreamResolver(portal, sessions).ResolveAsync(seasonId, episodeId, episode);
+        Assert.NotNull(source);
+        Assert.Equal("HLS", source.Media);
+        Assert.Equal(0x47, (await FirstSegmentAsync(relay.RegisterVod(source)))[0]);
+        Assert.Null(await new VodStreamResolver(portal, sessions).ResolveAsync(seasonId, episodeId + "9", episode));
+    }
+}
