@@ -29,7 +29,7 @@ public class PlaybackTests
     }
 
     [Fact]
-    public async Task PortalChannelNeedsFreshSessionAndLicenceAndReportsRejections()
+    public async Task PortalChannelRenewsRejectedSessionAndPlaysWithRefreshedLicence()
     {
         var channels = Shipped("channels.json", "rusia_channels.json");
         var portal = new PortalClient();
@@ -44,25 +44,22 @@ public class PlaybackTests
         var channel = channels.First(c => c.PlayCode == "pe_america");
         var url = StreamSpec.PlaybackUrl(channel, relay.BaseUrl);
 
-        var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-        Assert.True(sessions.Current.IsExpired(now));
-        await sessions.EnsureFreshAsync();
-        Assert.False(sessions.Current.IsExpired(now));
-        // la licencia de la lista está vencida hasta que se renueva
+        // una sesión que el CDN no conoce: 401, aviso y sesión nueva (la inicial estaba vencida)
+        forced = new Session { CdnHost = "cdn.tvservice.example", AuthParams = "sid=0" };
+        Assert.Equal(HttpStatusCode.Unauthorized, (await Http.GetAsync(url)).StatusCode);
+        Assert.True(await renewal!);
+        Assert.False(sessions.Current.IsExpired(DateTimeOffset.UtcNow.ToUnixTimeSeconds()));
+        // con la sesión nueva, la licencia de la lista está vencida: 403, que no renueva otra vez la sesión
+        forced = null;
         Assert.Equal(HttpStatusCode.Forbidden, (await Http.GetAsync(url)).StatusCode);
+        Assert.False(await renewal);
+        Assert.Equal([401, 403], rejected);
+
         await licenses.RefreshAsync(portal, channels.Select(c => c.GroupId).Where(id => id > 0).Distinct().ToList(), default);
         var before = relay.BytesServed;
         var segment = await FirstSegmentAsync(url);
         Assert.Equal(0x47, segment[0]);
         Assert.True(relay.BytesServed >= before + segment.Length);
-
-        // una sesión que el CDN no conoce: 401, aviso y sesión nueva
-        var old = sessions.Current;
-        forced = new Session { CdnHost = old.CdnHost, AuthParams = "sid=0" };
-        Assert.Equal(HttpStatusCode.Unauthorized, (await Http.GetAsync(url)).StatusCode);
-        Assert.Equal([403, 401], rejected);
-        Assert.True(await renewal!);
-        Assert.NotSame(old, sessions.Current);
     }
 
     [Theory]
