@@ -13,7 +13,7 @@ public static class CdnStub
             !PortalPlayback.IsLiveChannel(mediaCode) ? Results.NotFound()
             : !PortalPlayback.SessionValid(sid) ? Results.StatusCode(401)
             : !PortalPlayback.LicenseValid(mediaCode, token) ? Results.StatusCode(403)
-            : MediaStub.Clip(file));
+            : MediaStub.Live(file));
         app.MapGet($"/{Host}/vod/{{contentId}}/{{file}}", (string file, string? sid) =>
             PortalPlayback.SessionValid(sid) ? MediaStub.Clip(file) : Results.StatusCode(401));
     }

@@ -21,6 +21,6 @@ public static class FutbolStreams
 
     /// <summary>Página del reproductor que publica la playlist en <c>playbackURL</c> (con "/" escapadas, como en JS).</summary>
     public static IResult PlayerPage(HttpRequest request, bool onAir) => Results.Content(onAir
-        ? $"<html><body><div id=\"player\"></div><script>var playbackURL = \"{MediaStub.ClipUrl(request).Replace("/", "\\/")}\";</script></body></html>"
+        ? $"<html><body><div id=\"player\"></div><script>var playbackURL = \"{MediaStub.LiveUrl(request).Replace("/", "\\/")}\";</script></body></html>"
         : "<html><body><p>Canal fuera de línea</p></body></html>", "text/html");
 }

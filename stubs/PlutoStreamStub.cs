@@ -8,5 +8,5 @@ public static class PlutoStreamStub
 
     public static void Map(WebApplication app) =>
         app.MapGet($"/{Host}/channel/{{id}}/{{file}}", (string id, string file) =>
-            PlutoChannelsStub.Channels().Any(c => c!["id"]!.GetValue<string>() == id) ? MediaStub.Clip(file) : Results.NotFound());
+            PlutoChannelsStub.Channels().Any(c => c!["id"]!.GetValue<string>() == id) ? MediaStub.Live(file) : Results.NotFound());
 }

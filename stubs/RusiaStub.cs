@@ -25,7 +25,7 @@ public static class RusiaStub
         });
         app.MapGet($"/{Host}/stream/{{id}}/{{file}}", (HttpRequest request, string id, string file) =>
             !FromApp(request) ? Results.StatusCode(403)
-            : Channels.Value.ContainsKey(id) ? MediaStub.Clip(file) : Results.NotFound());
+            : Channels.Value.ContainsKey(id) ? MediaStub.Live(file) : Results.NotFound());
     }
 
     /// <summary>Las cabeceras de la app: User-Agent okhttp y X-LHD-Agent con plataforma y paquete.</summary>

@@ -10,7 +10,7 @@ public static class Tvf90Stub
             if (!FutbolStreams.FromPage(request, $"https://tvf90.com/online.php?stream={stream}", "https://tvf90.com"))
                 return Results.StatusCode(403);
             return Results.Content(FutbolStreams.Answers($"tvf90-{page}", stream)
-                ? $"<html><body><video controls><source src=\"{MediaStub.ClipUrl(request)}\" type=\"application/x-mpegURL\"></video></body></html>"
+                ? $"<html><body><video controls><source src=\"{MediaStub.LiveUrl(request)}\" type=\"application/x-mpegURL\"></video></body></html>"
                 : "<html><body><p>Sin señal</p></body></html>", "text/html");
         });
 }

@@ -56,7 +56,7 @@ public class FutbolTests
         using var source = new FutbolSource();
         var stream = await source.ResolveStreamAsync(streamId);
         Assert.Equal(referer, stream!.Headers["Referer"]);
-        Assert.EndsWith("/clip/index.m3u8", stream.Url.AbsolutePath);
+        Assert.EndsWith("/live/index.m3u8", stream.Url.AbsolutePath);
     }
 
     [Fact]
