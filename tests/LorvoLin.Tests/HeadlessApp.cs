@@ -10,7 +10,8 @@ namespace LorvoLin.Tests;
 public sealed class HeadlessApp : Application
 {
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<HeadlessApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        AppBuilder.Configure<HeadlessApp>().UseSkia()
+            .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false }); // Skia: carga las fuentes propias
 
     public override void Initialize() => Styles.Add(new FluentTheme());
 }

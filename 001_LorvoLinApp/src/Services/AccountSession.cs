@@ -44,6 +44,9 @@ namespace LorvoLin.App.Services
         /// <summary>Se cerró la sesión; trae el motivo o <c>null</c>.</summary>
         public static event Action<string>? SignedOut;
 
+        /// <summary>Identidad anónima de esta instalación (vacía antes de <see cref="Init"/>).</summary>
+        public static string DeviceId => _s.DeviceId ?? "";
+
         public static bool HasSession =>
             !string.IsNullOrEmpty(_s.Token) && !string.IsNullOrEmpty(_s.Username);
 

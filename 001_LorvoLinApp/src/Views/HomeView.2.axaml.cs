@@ -6,7 +6,6 @@ using Avalonia.Threading;
 using LorvoLin.App.Services;
 using LorvoLin.App.Theme;
 using LibVLCSharp.Shared;
-using LorvoLin.Core.Stb;
 using LorvoLin.Core.Vod;
 
 namespace LorvoLin.App.Views;
@@ -34,6 +33,9 @@ public sealed partial class HomeView : UserControl
         if (episodeId is "_" or "") return RecentKind.Movie;
         return episodeId == item.ContentId ? RecentKind.Movie : RecentKind.Series;
     }
+
+    // ¿Se abrió el título desde esa sección («Kids», «Series»…)?
+    private bool LoadingScope(string section) => VodTitle(_vodReturnKey ?? "") == section;
 
     // ====================== Panel de reanudar: ¿seguir donde se dejó o empezar desde el inicio?
     private void ShowResumePrompt(long savedMs, Action resume, Action startOver)

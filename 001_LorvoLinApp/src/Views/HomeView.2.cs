@@ -9,11 +9,7 @@ using Avalonia.Media.Imaging;
 using Avalonia.Rendering;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using LorvoLin.App.Db;
-using LorvoLin.App.Chrome;
 using LorvoLin.App.Services;
-using LorvoLin.App.FullScreen;
-using LorvoLin.App.Player;
 using LorvoLin.App.Theme;
 using LorvoLin.Core;
 using LorvoLin.Core.Catalog;
@@ -102,8 +98,8 @@ public sealed partial class HomeView : UserControl
         _prevEpisode = null;
         UpdateEpisodeButtons();
         Console.WriteLine($"[vod] {which} episodio → {ep.ContentId} (T{ep.Season} E{ep.Number})");
-        PlayVodAsync(_vodItem, ep.ContentId, ep.Number, ep.SeasonId, auto: true,
-            season: _vodSeasonNumber > 0 || ep.Season > 1 ? ep.Season : 0);
+        _ = PlayVodContentAsync(_vodItem, ep.ContentId, ep.SeasonId,
+            _vodSeasonNumber > 0 || ep.Season > 1 ? ep.Season : 0, ep.Number, chained: true);
     }
 
     /// <summary>Título para el control nativo: «Serie - Ep. N (T2)».</summary>
@@ -274,8 +270,8 @@ public sealed partial class HomeView : UserControl
     {
         void Pick()
         {
-            var es = AudioTracks().FirstOrDefault(t => t.Name == "Español");
-            if (es.Name != null && _vlc.Player.AudioTrack != es.Index) _vlc.Player.SetAudioTrack(es.Index);
+            var es = AudioTracks().FirstOrDefault(t => t.Label == "Español");
+            if (es.Label != null && _vlc.Player.AudioTrack != es.Id) _vlc.Player.SetAudioTrack(es.Id);
             RefreshTrackButtons();
         }
         DispatcherTimer.RunOnce(Pick, TimeSpan.FromSeconds(3));
@@ -306,7 +302,7 @@ public sealed partial class HomeView : UserControl
                 if (r != null) ShowUpdate(r);
                 return r != null;
             },
-            RefreshCatalogRequested = () => RefreshCatalogAsync(forced: true)
+            RefreshCatalogRequested = () => RefreshCatalogAsync(force: true)
         };
         view.AdultChanged += () =>
         {
@@ -481,7 +477,7 @@ public sealed partial class HomeView : UserControl
             }
         }
         catch (Exception ex) { Console.WriteLine("[nowplaying] póster: " + ex.Message); }
-        _nowPlaying.SetItem(title, subtitle, artwork, isMovie: true);
+        _nowPlaying.SetItem(title, subtitle, artwork, vod: true);
     }
 
     private void PublishNowPlayingChannel(Channel channel)
@@ -503,7 +499,7 @@ public sealed partial class HomeView : UserControl
         string? program = null;
         try { program = _epg.NowTitle(channel.Name); } catch { }
         _nowPlaying.SetItem(channel.Name, string.IsNullOrWhiteSpace(program) ? channel.Group : program,
-            artwork, isMovie: false);
+            artwork, vod: false);
     }
 
     /// <summary>Ultra: reabre la sesión cuando cae (error de VLC o video congelado).

@@ -8,7 +8,6 @@ using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Avalonia.Platform;
 using Avalonia.Threading;
-using LorvoLin.App.Models;
 using LorvoLin.App.Services;
 using System;
 using System.Linq;
@@ -243,9 +242,9 @@ public sealed partial class HomeView : UserControl
                 IntPtr toggleSel = sel_registerName("toggleFullScreen:");
                 MsgSendLong(ns, launchSel, 1 << 14);     // borderless
                 MsgSendLong(ns, styleSel, (1 << 14) | (1 << 0));  // back to titled so the Space keeps its rounded corners
-                MsgSendRectDisplay(ns, frameSel, new CGRect(screen.Bounds.X / scale, screen.Bounds.Y / scale,
-                                                     screen.Bounds.Width / scale, screen.Bounds.Height / scale), true);
-                MsgSend(ns, toggleSel, ns);
+                MsgSendSetRectDisplay(ns, frameSel, new CGRect { X = screen.Bounds.X / scale, Y = screen.Bounds.Y / scale,
+                                                     W = screen.Bounds.Width / scale, H = screen.Bounds.Height / scale }, true);
+                MsgSendUlong(ns, toggleSel, (ulong)ns);
             }
         }
         else
@@ -487,17 +486,55 @@ public sealed partial class HomeView : UserControl
             var zapTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(12) };
             zapTimer.Tick += (_, _) =>
             {
-                string[] live = _liveChannels.Take(20).Select(c => c.StreamId).ToArray();
+                var live = _channels.Take(20).ToArray();
                 if (live.Length == 0 || ++zap > 40)
                 {
                     zapTimer.Stop();
                     return;
                 }
 
-                PlayChannel(live[zap % live.Length]);
+                Play(live[zap % live.Length]);
             };
             zapTimer.Start();
         }
+    }
+
+    /// <summary>Diagnostic: size and native handle of the video surface, and VLC's video outputs.</summary>
+    private void LogSurface(VideoView? view)
+    {
+        if (view == null)
+        {
+            Console.WriteLine("[vid] sin superficie de video");
+            return;
+        }
+
+        var handle = PlatformHandleField?.GetValue(view) as IPlatformHandle;
+        Console.WriteLine($"[vid] superficie {view.Bounds.Width:0}×{view.Bounds.Height:0} " +
+                          $"handle={handle?.HandleDescriptor ?? "-"} vout={_vlc.Player.VoutCount}");
+    }
+
+    [DllImport("kernel32.dll")]
+    private static extern uint SetThreadExecutionState(uint flags);
+
+    /// <summary>Windows: while something plays, the system neither sleeps nor turns the display off; checked every minute.</summary>
+    private void UpdateShield()
+    {
+        if (!OperatingSystem.IsWindows())
+        {
+            return;
+        }
+
+        const uint Continuous = 0x80000000, SystemRequired = 0x1, DisplayRequired = 0x2;
+        SetThreadExecutionState(_vlc.Player.IsPlaying ? Continuous | SystemRequired | DisplayRequired : Continuous);
+        DispatcherTimer.RunOnce(UpdateShield, TimeSpan.FromMinutes(1));
+    }
+
+    /// <summary>LORVOLIN_VID_DEBUG: logs the player state every few seconds while the zap runs.</summary>
+    private void ZapDebug()
+    {
+        MediaPlayer p = _vlc.Player;
+        Console.WriteLine($"[zap] {_current?.PlayCode ?? "-"} estado={p.State} vout={p.VoutCount} t={p.Time} ms video={_videoReady}");
+        DispatcherTimer.RunOnce(ZapDebug, TimeSpan.FromSeconds(3.5));
     }
 
     /// <summary>
@@ -675,6 +712,28 @@ public sealed partial class HomeView : UserControl
         SetFsCursor(Cursor.Default);
         PipLayer.IsVisible = true;
         ShowFsControls();
+    }
+
+    /// <summary>Fits the PiP window (16:9, PipWidth wide) into the bottom right corner, always on top, and resyncs the video.</summary>
+    private void PipSync()
+    {
+        if (!_pip || TopLevel.GetTopLevel(this) is not Window window)
+        {
+            return;
+        }
+
+        window.Width = PipWidth;
+        window.Height = PipWidth * 9.0 / 16.0;
+        if ((window.Screens.ScreenFromWindow(window) ?? window.Screens.Primary) is { } screen)
+        {
+            PixelRect area = screen.WorkingArea;
+            double s = screen.Scaling;
+            window.Position = new PixelPoint(area.Right - (int)((window.Width + PipMargin) * s),
+                                             area.Bottom - (int)((window.Height + PipMargin) * s));
+        }
+
+        SetPipOnTop(window, true);
+        SyncOverlay();
     }
 
     /// <summary>Back to the normal window with the frame, sizes and position it had before.</summary>

@@ -19,10 +19,8 @@ using LorvoLin.App.Theme;
 using LorvoLin.Core;
 using LorvoLin.Core.Catalog;
 using LorvoLin.Core.Epg;
-using LorvoLin.Core.Futbol;
 using LorvoLin.Core.Playback;
 using LibVLCSharp.Shared;
-using LorvoLin.App.Views.Components;
 using AvaloniaWindow = Avalonia.Controls.Window;
 
 namespace LorvoLin.App.Views;
@@ -57,15 +55,15 @@ public sealed partial class HomeView : UserControl
     Session GetCurrentSession() => _sessions.Current;
     void OnAuthRejected(int status) => OnAuthRejectedAsync(status);
     void OnExternalChannelRejected(Channel ch) => OnExternalRejected();
-    void OnFullscreenRequested1() => SetFullscreen(true, fromPip: true);
+    void OnFullscreenRequested1() => SetFullscreen(true, osFullscreen: true);
     void OnVolumeChanged1(int v) { _vlc.Player.Volume = v; _futbolView?.SetVolume(v); }
-    void OnFullscreenRequested2() => SetFullscreen(true, fromPip: true);
+    void OnFullscreenRequested2() => SetFullscreen(true, osFullscreen: true);
     void OnVolumeChanged2(int v) { _vlc.Player.Volume = v; _futbolView?.SetVolume(v); }
-    void OnFullscreenRequested3() => SetFullscreen(true, fromPip: true);
+    void OnFullscreenRequested3() => SetFullscreen(true, osFullscreen: true);
     void OnVolumeChanged3(int v) { _vlc.Player.Volume = v; _futbolView?.SetVolume(v); }
-    void OnFullscreenRequested4() => SetFullscreen(true, fromPip: true);
+    void OnFullscreenRequested4() => SetFullscreen(true, osFullscreen: true);
     void OnVolumeChanged4(int v) { _vlc.Player.Volume = v; _futbolView?.SetVolume(v); }
-    void OnFullscreenRequested5() => SetFullscreen(true, fromPip: true);
+    void OnFullscreenRequested5() => SetFullscreen(true, osFullscreen: true);
     void OnVolumeChanged5(int v) { _vlc.Player.Volume = v; _futbolView?.SetVolume(v); }
     void OnFsHideTimerTick(object? sender, EventArgs e) => HideFsControls();
 
@@ -108,7 +106,7 @@ public sealed partial class HomeView : UserControl
     }
 
     void OnRecentRemoved(RecentEntry r) { _config.RemoveRecent(r); _config.Save(); _inicio.Refresh(); }
-    void OnLiveSectionRequested(string name) => GoToTab(TabLive, focusContent: true);
+    void OnLiveSectionRequested(string name) => GoToTab(TabLive, autoPlay: true);
 
     void OnSectionRequested(string section)
     {
@@ -117,10 +115,10 @@ public sealed partial class HomeView : UserControl
             "Películas" => "peliculas", "Series" => "series", "Kids" => "kids", "Anime" => "anime",
             "Destacados" => "destacados", "Explorar" => "explorar", "Favoritos" => "favoritos", _ => "inicio",
         };
-        GoToTab(key, focusContent: true);
+        GoToTab(key, autoPlay: true);
     }
 
-    void OnLiveFullscreenRequested() => SetFullscreen(true, fromPip: true);
+    void OnLiveFullscreenRequested() => SetFullscreen(true, osFullscreen: true);
     void OnLiveVolumeChanged(int v) { _vlc.Player.Volume = v; _live.SetVolume(v); }
 
     void OnFutbolStopRequested()

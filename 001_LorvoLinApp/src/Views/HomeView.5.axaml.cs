@@ -14,11 +14,10 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using LorvoLin.App.Services;
 using LorvoLin.App.ViewModels;
-using LorvoLin.Core.Host;
 using LorvoLin.Core.Vod;
-using LorvoLin.Core.Xtream;
 using LibVLCSharp.Shared;
 
 namespace LorvoLin.App.Views;
@@ -78,6 +77,10 @@ public sealed partial class HomeView : UserControl
         return panel;
     }
 
+    // La vista que queda debajo del reproductor vuelve arriba.
+    private void ScrollMainToTop() =>
+        (TabContent.Content as Control)?.GetVisualDescendants().OfType<ScrollViewer>().FirstOrDefault()?.ScrollToHome();
+
     private async Task PlayVodContentAsync(VodItem item, string episodeId, string? seasonId,
         int seasonNumber, int? episodeNumber, bool chained)
     {
@@ -86,7 +89,7 @@ public sealed partial class HomeView : UserControl
         _vodSeasonId = seasonId ?? item.ContentId;
         _vodSeasonNumber = seasonNumber;
         _vodEpisodeNumber = episodeNumber ?? 0;
-        CloseEpisodesPanel(restoreLive: false);
+        CloseEpisodesPanel(hideControls: false);
         _vodMeasuredMs = 0;
         HideNextEpisode();
         _nextEpisode = null;
@@ -100,7 +103,7 @@ public sealed partial class HomeView : UserControl
             var prev = TabContent.Content;
             _vodDurationMs = (prev as VodDetailView)?.DurationMsFor(episodeId) ?? 0;
             _vodReturnKey = (TabList.SelectedItem as TabVm)?.Key;
-            GoToTab(TabLive, savePrevious: false);
+            GoToTab(TabLive, autoPlay: false);
             _backStack.Push(prev);
         }
         else
@@ -123,8 +126,11 @@ public sealed partial class HomeView : UserControl
         _returnTab = "__vod__";
         FsChannelName.Text = _vodTitle;
         if (!chained)
+        {
+            SetFullscreen(true, osFullscreen: false);   // el reproductor, dentro de la ventana
             Dispatcher.UIThread.Post(() => ScrollMainToTop(),
                 DispatcherPriority.Background);
+        }
 
         string url;
         VodSource? source = null;
@@ -228,7 +234,12 @@ public sealed partial class HomeView : UserControl
         else ClearExternalSub();
         _vodSpanishAudio = spanishAudio;
         // Recupera el punto guardado y ofrece reanudar.
-        void StartAt(long startMs) => _vodPlayer.Play(url, startMs, subs, spanishAudio);
+        void StartAt(long startMs)
+        {
+            _vlc.PlayVod(url, startMs);
+            if (spanishAudio) SelectSpanishAudio();
+            _positionTimer.Start();
+        }
         var saved = _config.PositionOf(_vodKey);
         if (saved > 5000)
             ShowResumePrompt(saved, () => StartAt(saved), () => StartAt(0));

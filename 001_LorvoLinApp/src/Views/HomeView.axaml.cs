@@ -175,6 +175,173 @@ public sealed partial class HomeView : UserControl
     private bool _pipDragMoved;
     private static Action<object>? _uiAction;
 
+    /// <summary>Crea y conecta todas las piezas: datos, fuentes, relay, reproductor, vistas y
+    /// temporizadores; deja elegida la primera pestaña y lanza el trabajo de fondo.</summary>
+    public HomeView()
+    {
+        InitializeComponent();
+        var dataDir = Program.DataDir();
+        _config = AppConfig.Load(System.IO.Path.Combine(dataDir, Program.SettingsFile));
+
+        _vlc = new VlcPlayer();
+        PlayerView.MediaPlayer = _vlc.Player;
+        PlayerView.PropertyChanged += OnVideoHostPropertyChanged;
+        _vlc.Player.Playing += OnPlayerPlaying;
+        _vlc.Player.EndReached += OnPlayerEndReached;
+        _vlc.Player.EncounteredError += OnPlayerError;
+        _vlc.Player.Vout += OnPlayerVout;
+        _vlc.Player.Buffering += OnPlayerBuffering;
+        _nowPlaying = new NowPlaying(_vlc.Player) { VodDurationMs = GetVodLength };
+        _nowPlaying.SeekRequested += OnRemoteSeek;
+        _nowPlaying.Skip += OnRemoteStep;
+        AttachedToVisualTree += (_, _) =>
+        {
+            if (OperatingSystem.IsWindows() && TopLevel.GetTopLevel(this)?.TryGetPlatformHandle() is { } hwnd)
+                _nowPlaying.AttachWindow(hwnd.Handle);
+        };
+        _updater = new Updater();
+
+        // Listas de canales que trae el programa.
+        static string Data(string name) => System.IO.Path.Combine(AppContext.BaseDirectory, "Data", name);
+        IReadOnlyList<Channel> all = [];
+        IReadOnlyList<PlutoChannel> pluto = [];
+        try
+        {
+            all = ChannelCatalog.LoadAll(Data("channels.json"), Data("mundo_channels.json"),
+                Data("ultra_channels.json"), Data("rusia_channels.json"));
+            pluto = PlutoCatalog.Load(Data("pluto_channels.json"));
+        }
+        catch (Exception ex) { Console.WriteLine("[canales] lista ilegible: " + ex.Message); }
+        _channels = all.Where(c => !MundoGroups.IsMundoChannel(c) && !UltraSource.IsUltraChannel(c)).ToList();
+        _mundoChannels = all.Where(MundoGroups.IsMundoChannel).ToList();
+        _ultraChannels = all.Where(UltraSource.IsUltraChannel).ToList();
+        _plutoChannels = pluto.Select(p => new Channel(p.Name, p.Number, p.StreamUrl, "", 0, p.PlayCode,
+            p.LogoUrl ?? "", p.Category)).ToList();
+
+        // Portal, sesión, licencias, fuentes externas y relay local.
+        _portal = new PortalClient();
+        _sessions = new SessionManager(_portal);
+        _licenses = new LicenseStore(_channels);
+        var futbolSource = new FutbolSource();
+        _external = new ExternalSources(new RusiaSource(), futbolSource);
+        _futbol = new FutbolCatalog(futbolSource);
+        _ultraSource = new UltraSource();
+        _relay = new RelayServer(GetCurrentSession, _licenses, _external, _ultraSource);
+        _relay.AuthRejected += OnAuthRejected;
+        _relay.ExternalRejected += OnExternalChannelRejected;
+        _relay.RegisterChannels(all);
+        _vodResolver = new VodStreamResolver(_portal, _sessions);
+
+        // Catálogo VOD: el seed se copia a la carpeta de datos, donde se bajan los otros dos.
+        var seed = System.IO.Path.Combine(dataDir, "vod_seed.json");
+        if (!File.Exists(seed) && File.Exists(Data("vod_seed.json"))) File.Copy(Data("vod_seed.json"), seed);
+        _vod = new VodCatalog(_portal, seed, IsAdultEnabled);
+        _vod.Log += Console.WriteLine;
+
+        _epg = new EpgRepository(System.IO.Path.Combine(dataDir, "epg_cache.json"));
+        _epg.Log += Console.WriteLine;
+        _plutoEpg = new PlutoEpg(new PlutoSource(), _epg);
+        _plutoEpg.Log += Console.WriteLine;
+
+        // Vistas de canales: cada una con su agrupación.
+        _live = new LiveView(_config, _channels, _epg, TabLive, "En vivo", ChannelGroups.Build);
+        _mundo = new LiveView(_config, _mundoChannels, _epg, "mundo", "MundoTV", MundoGroups.Build);
+        _pluto = new LiveView(_config, _plutoChannels, _epg, "pluto", "PlutoTV");
+        _ultra = new LiveView(_config, _ultraChannels, _epg, "ultra", "UltraTV", UltraGroups.Build);
+        _adultos = new LiveView(_config, _channels.Concat(_ultraChannels).ToList(), _epg, "adultos", "Adultos",
+            BuildAdultGroups);
+        foreach (var view in new[] { _live, _mundo, _pluto, _ultra, _adultos })
+        {
+            view.PlayRequested += Play;
+            view.MuteRequested += ToggleMute;
+        }
+        _live.FullscreenRequested += OnLiveFullscreenRequested;
+        _live.VolumeRequested += OnLiveVolumeChanged;
+        _mundo.FullscreenRequested += OnFullscreenRequested1;
+        _mundo.VolumeRequested += OnVolumeChanged1;
+        _pluto.FullscreenRequested += OnFullscreenRequested2;
+        _pluto.VolumeRequested += OnVolumeChanged2;
+        _ultra.FullscreenRequested += OnFullscreenRequested3;
+        _ultra.VolumeRequested += OnVolumeChanged3;
+        _adultos.FullscreenRequested += OnFullscreenRequested4;
+        _adultos.VolumeRequested += OnVolumeChanged4;
+        _adultsView = new AdultsView(_vod, _adultos);
+        _adultsView.VodRequested += OpenVod;
+
+        _futbolView = new FutbolView(futbolSource);
+        _futbolView.PlayRequested += PlayFutbolChannel;
+        _futbolView.MuteRequested += ToggleMute;
+        _futbolView.CloseRequested += OnFutbolStopRequested;
+        _futbolView.FullscreenRequested += OnFullscreenRequested5;
+        _futbolView.VolumeRequested += OnVolumeChanged5;
+
+        _inicio = new InicioView(_vod, GetRecents, OnRecentOpened, OnRecentRemoved, OnLiveSectionRequested,
+            OnSectionRequested);
+        _inicio.VodRequested += OpenVod;
+
+        _sectionViews = new();
+        _backStack = new();
+        _panelCache = new();
+        _panelSeasons = new();
+        _vodSubs = new();
+        _ultraReconnects = new();
+        _escHooked = new();
+
+        DispatcherTimer Timer(double ms, EventHandler? tick = null)
+        {
+            var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(ms) };
+            if (tick != null) timer.Tick += tick;
+            return timer;
+        }
+        _fsTimer = Timer(3000, OnFsHideTimerTick);
+        _speedTimer = Timer(250, OnSpeedTimerTick);
+        _positionTimer = Timer(10_000, OnVodPositionTimerTick);
+        _ultraStallTimer = Timer(4000, OnStallTimerTick);
+        _futbolTimer = Timer(120_000, OnFutbolRefreshTick);
+        _epgTimer = Timer(1_800_000, (_, _) => RefreshGuides());
+        _macMouseTimer = Timer(150, OnMacMouseTimerTick);
+        _macEscTimer = Timer(100, OnMacEscTimerTick);
+        _subTimer = Timer(200);
+        _transportTimer = Timer(500);
+        _seekDebounce = Timer(350);
+        _freezeTimer = Timer(1000);
+        _updateTimer = Timer(3_600_000);
+
+        BuildTabs();
+        GoToTab("inicio");
+
+        // Trabajo de fondo.
+        _ = _vod.LoadAsync();
+        _ = SyncSeedsAsync(dataDir);
+        _ = PlatformIndex.EnsureAsync(dataDir);
+        RefreshGuides();
+        _ = RefreshLicensesLoopAsync();
+        _ = RefreshFutbolAsync();
+        StartFreezeWatch();
+        _ultraStallTimer.Start();
+        _futbolTimer.Start();
+        _epgTimer.Start();
+        if (OperatingSystem.IsMacOS())
+        {
+            _macMouseTimer.Start();
+            _macEscTimer.Start();
+        }
+    }
+
+    // Guía general y la de Pluto (cada una se salta la red mientras su copia es reciente).
+    private void RefreshGuides()
+    {
+        _ = _epg.RefreshAsync();
+        _ = _plutoEpg.RefreshAsync(_plutoChannels);
+    }
+
+    // Seeds de LaMovie y Pocket junto al del catálogo; si llegó uno nuevo, se recarga.
+    private async Task SyncSeedsAsync(string dir)
+    {
+        if (await LaMovieSeedSync.EnsureAsync(dir)) _vod.ReloadLaMovie();
+        if (await PocketSeedSync.EnsureAsync(dir)) _vod.ReloadPocket();
+    }
+
     [DllImport("/usr/lib/libobjc.dylib", EntryPoint = "objc_msgSend_stret")]
     private static extern void MsgSendRectStret(out CGRect r, nint receiver, nint selector);
 

@@ -31,11 +31,11 @@ public sealed partial class HomeView : UserControl
 
         var adult = ChannelGroups.Build(
             channels.Where(static c => !UltraSource.IsUltraChannel(c)),
-            includeAdult: true
+            adultEnabled: true
         );
         var extra = UltraGroups.Build(
             channels.Where(UltraSource.IsUltraChannel),
-            includeAdult: true);
+            adultEnabled: true);
         return adult.Concat(extra).Where(static g => ChannelGroups.IsAdultGroup(g.Name)).ToList();
     }
 
@@ -292,7 +292,7 @@ public sealed partial class HomeView : UserControl
         detail.BackRequested += CloseVod;
         detail.VodRequested += OpenVod;
         detail.PlayRequested += (item, episodeId, number) =>
-            _ = PlayVodAsync(item, episodeId, number, seasonId: detail.ActiveSeasonId, seasonNumber: detail.ActiveSeasonNumber);
+            _ = PlayVodContentAsync(item, episodeId, detail.ActiveSeasonId, detail.ActiveSeasonNumber, number, chained: false);
         _backStack.Push(TabContent.Content!);
         TabContent.Content = detail;
         detail.Focus();
@@ -301,119 +301,6 @@ public sealed partial class HomeView : UserControl
     private void CloseVod()
     {
         TabContent.Content = _backStack.Count > 0 ? _backStack.Pop() : _inicio;
-    }
-
-    // Reproduce desde la posición guardada, con la pista de audio en español.
-    // `chained` sigue en modo serie sin recrear la clave del capítulo anterior.
-    private async Task PlayVodAsync(
-        VodItem item,
-        string episodeId,
-        int? episodeNumber,
-        string? seasonId = null,
-        bool chained = false,
-        int seasonNumber = 0
-    )
-    {
-        var seriesMode = item.ContentKind == ContentKind.Series;
-        VodSource source;
-        try
-        {
-            source = await _vod.EnsureSourceAsync(item.ContentId, episodeId);
-        }
-        catch (Exception ex)
-        {
-            Console.WriteLine($"[vod] sin fuente {episodeId}: {ex.Message}");
-            return;
-        }
-
-        var key = WatchKey(item.ContentId, episodeId);
-        var start = _config.LoadPosition(key, source.DurationMs);
-        Console.WriteLine(
-            $"[vod] {source.Origin} {source.Url} | {item.Title}"
-            + (episodeNumber is { } n ? $" E{n}" : "")
-            + $" {LangLabel(source.Language)}"
-        );
-
-        // Si un extra estaba en marcha, se guarda su posición antes de relevar el reproductor.
-        if (!chained)
-        {
-            if (_vlc.Player.Media is not null)
-            {
-                _positionTimer.Stop();
-                SaveVodPosition();
-            }
-            _vodKey = key;
-        }
-
-        _vodLength = source.DurationMs;
-        _vodTitle = item.Title;
-        _vodIsSeries = seriesMode;
-        _vodContentId = item.ContentId;
-        _vodEpisodeId = episodeId;
-        _vodSeriesSeasonId = seasonId;
-        _vodSeasonNumber = seasonNumber;
-        _subCues = null;
-        _subTimer.Stop();
-        if (_subText is not null)
-        {
-            _subText.IsVisible = false;
-        }
-        _subLabel = "Desactivados";
-        _vodSubs = source.Subtitles;
-        var options = new List<string> { VlcEngine.SpanishAudioOption };
-        foreach (var sub in source.Subtitles)
-        {
-            options.Add(VlcEngine.MemoryInputOption($"sub:{sub.Url.Replace(":", "\\:")}"));
-        }
-        options.Add(VlcEngine.NetworkCachingOption("file", 10_000));
-        var stream = source.Origin is VodOrigin.Cdn
-            ? ("file", VodStream(source.Url), options.ToArray())
-            : VodStream(source.Url, [.. options]);
-        TuneReadAhead(item);
-        _vodSeekable = source.Seekable;
-        if (source.Origin is VodOrigin.Cdn)
-        {
-            PlayOnEngine2(stream, start);
-            _engine2Active = true;
-            ShowMainVideo();
-        }
-        else if (PrepareSubPlayback(source, episodeId))
-        {
-            _engine2Active = false;
-            ShowSubPlayer();
-        }
-        else
-        {
-            _engine2Active = false;
-            ShowMainVideo();
-            _vlc.Play(stream, start);
-        }
-        SetLoading(true);
-        RunHomeFeedback(() => PlayVod(key, start));
-        FsTitle.Text = item.Title;
-        _showHost = null;
-        AiredText.Text = ChannelShowInfo.AiredAt(source.AiredAt) is { } aired
-            ? $"Emitido · {aired}"
-            : "";
-        EpgButton.IsVisible = false;
-        FsVlcMenu.IsVisible = false;
-        _fsReady = false;
-        FsSeek.Value = start;
-        FsTime.Text = $"{Widgets.HumanDuration(start)} / {Widgets.HumanDuration(source.DurationMs)}";
-
-        _seriesCredits = false;
-        if (seriesMode)
-        {
-            _chapters = await _vod.ChaptersAsync(item.ContentId, episodeId);
-            _seriesCredits = _chapters is { Marks.Count: > 0 };
-            RefreshTrackButtons();
-            _ = ApplyVodMarksAsync();
-        }
-        _prevButton.IsVisible = ChapterNeighbors(episodeId).Prev is not null;
-        _nextButton.IsVisible = ChapterNeighbors(episodeId).Next is not null;
-        ShowFsControls(true);
-        _positionTimer.Start();
-        _overlayTimer.Stop();
     }
 
     private double SubFontSize =>
@@ -509,6 +396,31 @@ public sealed partial class HomeView : UserControl
             menu.Items.Add(item);
         }
         menu.ShowAt(FsAudioButton);
+        _fsTimer.Stop();
+    }
+
+    // Subtítulos: apagados, los externos de la fuente (.srt pintado aquí) o los del propio medio.
+    private void OnFsSubs(object? sender, RoutedEventArgs e)
+    {
+        var menu = new MenuFlyout();
+        void Add(string label, Action pick)
+        {
+            var item = new MenuItem { Header = (label == _subLabel ? "✓  " : "    ") + label };
+            item.Click += (_, _) =>
+            {
+                pick();
+                _subLabel = label;
+                RefreshTrackButtons();
+                ShowFsControls();
+            };
+            menu.Items.Add(item);
+        }
+        Add("Desactivados", () => { ClearExternalSub(); _vlc.Player.SetSpu(-1); });
+        foreach (var (lang, url) in _vodSubs)
+            Add(LangLabel(lang), () => { _vlc.Player.SetSpu(-1); LoadExternalSub(url); });
+        foreach (var spu in _vlc.Player.SpuDescription.Where(static d => d.Id >= 0))
+            Add(spu.Name, () => { ClearExternalSub(); _vlc.Player.SetSpu(spu.Id); });
+        menu.ShowAt(FsSubsButton);
         _fsTimer.Stop();
     }
 

@@ -162,7 +162,7 @@ public sealed partial class HomeView : UserControl
             Background = Solid(0x00FFFFFF),
             BorderThickness = new Thickness(0),
             Padding = new Thickness(10, 4),
-            ItemTemplate = new FuncDataTemplate<object>((item, _) => BuildTabItem(item)),
+            ItemTemplate = TabItemTemplate,
         }, "TabList");
         TabList.SelectionChanged += OnTabChanged;
         railDock.Children.Add(TabList);
