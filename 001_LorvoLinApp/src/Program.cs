@@ -12,10 +12,8 @@ public static class Program
     /// <summary>Ajustes del usuario (AppConfig), dentro de <see cref="DataDir"/>.</summary>
     public const string SettingsFile = "settings.json";
 
-    private static readonly Stopwatch Boot = Stopwatch.StartNew();
-
     /// <summary>Milisegundos desde que arrancó el proceso.</summary>
-    public static long BootMs => Boot.ElapsedMilliseconds;
+    public static long BootMs => (long)(DateTime.Now - Process.GetCurrentProcess().StartTime).TotalMilliseconds;
 
     [STAThread]
     public static void Main(string[] args)

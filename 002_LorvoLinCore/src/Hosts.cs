@@ -11,6 +11,8 @@ public static class Hosts
         var root = Environment.GetEnvironmentVariable("LORVOLIN_HOSTS")?.TrimEnd('/');
         if (string.IsNullOrEmpty(root) || url.StartsWith(root, StringComparison.OrdinalIgnoreCase)) return url;
         var scheme = url.IndexOf("://", StringComparison.Ordinal);
-        return scheme < 0 ? url : root + "/" + url[(scheme + 3)..];
+        // Lo de este equipo (el relay local en 127.0.0.1) no es un servidor externo.
+        if (scheme < 0 || Uri.TryCreate(url, UriKind.Absolute, out var uri) && uri.IsLoopback) return url;
+        return root + "/" + url[(scheme + 3)..];
     }
 }

@@ -30,6 +30,8 @@ public sealed class StartupTests
         if (signedIn) Assert.Null(await AccountSession.LoginAsync("familia", "familia2024"));
         var life = new ClassicDesktopStyleApplicationLifetime();
         new LorvoLinApp { ApplicationLifetime = life }.OnFrameworkInitializationCompleted();
+        // Sin el reinicio al cerrar sesión que App engancha: aquí cerraría el proceso de los tests.
+        typeof(AccountSession).GetField(nameof(AccountSession.SignedOut), BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
         life.MainWindow!.Show();
         return life;
     }

@@ -286,6 +286,7 @@ public sealed partial class HomeView : UserControl
         _vodSubs = new();
         _ultraReconnects = new();
         _escHooked = new();
+        _scale = "Ajustar";
 
         DispatcherTimer Timer(double ms, EventHandler? tick = null)
         {
