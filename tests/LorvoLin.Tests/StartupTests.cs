@@ -5,6 +5,8 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.VisualTree;
 using LibVLCSharp.Avalonia;
+using LibVLCSharp.Shared;
+using LorvoLin.App;
 using AppProgram = LorvoLin.App.Program;
 using LorvoLinApp = LorvoLin.App.App;
 using MainWindow = LorvoLin.App.MainWindow;
@@ -27,6 +29,12 @@ public sealed class StartupTests
         File.WriteAllText(Path.Combine(dir, "account.json"), """{"DeviceId":"pruebas-arranque"}""");
         File.WriteAllText(Path.Combine(dir, AppProgram.SettingsFile), settings);
         AccountSession.Init(dir);
+        // Sin pantalla, VLC caería a su salida de texto, que cierra el proceso: salidas nulas.
+        if (VlcPlayer.Warm is null)
+        {
+            VlcPlayer.InitializeCore();
+            typeof(VlcPlayer).GetProperty(nameof(VlcPlayer.Warm))!.SetValue(null, Task.FromResult(new LibVLC("--vout=dummy", "--aout=dummy")));
+        }
         if (signedIn) Assert.Null(await AccountSession.LoginAsync("familia", "familia2024"));
         var life = new ClassicDesktopStyleApplicationLifetime();
         new LorvoLinApp { ApplicationLifetime = life }.OnFrameworkInitializationCompleted();
