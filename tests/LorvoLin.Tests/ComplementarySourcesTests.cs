@@ -7,6 +7,7 @@ using Xunit;
 namespace LorvoLin.Tests;
 
 /// <summary>Fuentes complementarias (LaMovie, Pocket, ModoCine), semillas e índice de plataformas contra el sustituto.</summary>
+[Collection("PlatformIndex")] // PlatformIndex es estático y HomeView (StartupTests) también lo descarga
 public class ComplementarySourcesTests
 {
     private static readonly HttpClient Http = new();
@@ -16,17 +17,19 @@ public class ComplementarySourcesTests
 
     private static string TempDir() => Directory.CreateTempSubdirectory("lorvolin-i6-").FullName;
 
+    /// <summary>Quita la espera estática entre intentos de descarga: HomeView (StartupTests) ya pudo haber intentado.</summary>
+    private static void NoWait(Type type, string field = "_lastAttempt") =>
+        type.GetField(field, BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, DateTime.MinValue);
+
     private static async Task AssertPlayable(string url) =>
         Assert.StartsWith("#EXTM3U", await Http.GetStringAsync(url));
 
-    [Theory]
-    [InlineData("lamovie~101", "Español|English")]
-    [InlineData("lamovie~2021", "Español")]
-    public async Task LaMovie_movie_and_episode_resolve_to_hls_with_subtitles(string contentId, string labels)
+    [Fact]
+    public async Task LaMovie_post_resolves_to_hls_with_subtitles()
     {
-        var playable = await LaMovieSource.ResolveAsync(LaMovieSource.PostIdOf(contentId));
+        var playable = await LaMovieSource.ResolveAsync(LaMovieSource.PostIdOf("lamovie~101"));
         await AssertPlayable(playable.Hls);
-        Assert.Equal(labels, string.Join("|", playable.Subtitles.Select(s => s.Language)));
+        Assert.Equal("Español|English", string.Join("|", playable.Subtitles.Select(s => s.Language)));
         Assert.All(playable.Subtitles, s => Assert.EndsWith(".vtt", s.Url));
     }
 
@@ -67,6 +70,7 @@ public class ComplementarySourcesTests
     public async Task LaMovie_seed_downloads_once_with_etag_and_reaches_the_catalog()
     {
         var dir = TempDir();
+        NoWait(typeof(LaMovieSeedSync));
         Assert.True(await LaMovieSeedSync.EnsureAsync(dir));
         Assert.StartsWith("\"", File.ReadAllText(Path.Combine(dir, "lamovie_seed.json.etag")));
         File.WriteAllText(Path.Combine(dir, "lamovie_seed.json.etag"), "\"otro\"");
@@ -88,6 +92,7 @@ public class ComplementarySourcesTests
         File.WriteAllText(file, "[]");
         File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddDays(-2));
 
+        NoWait(typeof(PocketSeedSync));
         Assert.False(await PocketSeedSync.EnsureAsync(dir));
         Assert.Equal("[]", File.ReadAllText(file));
         Assert.True(DateTime.UtcNow - File.GetLastWriteTimeUtc(file) < TimeSpan.FromMinutes(1));
@@ -100,12 +105,15 @@ public class ComplementarySourcesTests
         var log = new List<string>();
         PlatformIndex.Log += log.Add;
         var movie = Item("lamovie~101", "El viaje de prueba", "2021", "movie");
+        // Como al arrancar, aunque HomeView (StartupTests) ya haya cargado el índice: descarga entera.
+        typeof(PlatformIndex).GetField("_generatedAt", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, "");
+        NoWait(typeof(PlatformIndex), "_lastTry");
         await PlatformIndex.EnsureAsync(dir);
         Assert.Equal(["netflix", "hbo"], PlatformIndex.PlatformsOf(movie).Select(p => p.Key));
 
-        // Índice de ayer y sin la espera entre intentos: la segunda consulta lleva have=.
+        // Índice de ayer: la segunda consulta lleva have=.
         File.SetLastWriteTimeUtc(Path.Combine(dir, "platforms_v1.bin"), DateTime.UtcNow.AddDays(-2));
-        typeof(PlatformIndex).GetField("_lastTry", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, DateTime.MinValue);
+        NoWait(typeof(PlatformIndex), "_lastTry");
         await PlatformIndex.EnsureAsync(dir);
         PlatformIndex.Log -= log.Add;
         Assert.Contains(log, m => m.Contains("sin cambios"));

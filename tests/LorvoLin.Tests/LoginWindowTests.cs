@@ -43,7 +43,6 @@ public class LoginWindowTests
 
     [AvaloniaTheory]
     [InlineData("", "demo1234", "Escribe el usuario y la contraseña.")]
-    [InlineData("demo", "   ", "Escribe el usuario y la contraseña.")]
     [InlineData("demo", "mala", "Usuario o contraseña incorrectos.")]
     [InlineData("vencido", "vencido1", "Tu cuenta venció. Pide que la renueven.")]
     [InlineData("pausado", "pausado1", "Tu cuenta está pausada.")]

@@ -19,6 +19,7 @@ namespace LorvoLin.Tests;
 
 /// <summary>El arranque del programa como lo hace App: entrada o ventana principal, su barra de
 /// pestañas, el en vivo por el relay, una sección VOD y la reanudación de una película.</summary>
+[Collection("PlatformIndex")]
 public sealed class StartupTests
 {
     // Carpeta de datos nueva (XDG_CONFIG_HOME) con la identidad del equipo de pruebas y los ajustes dados.

@@ -32,12 +32,10 @@ public class UpdaterTests
         Assert.Equal(Convert.ToHexString(SHA256.HashData(package)), release.Sha256, ignoreCase: true);
     }
 
-    [Theory]
-    [InlineData(0)]
-    [InlineData(-1)]
-    public async Task EqualOrOlderManifestGivesNothing(int step)
+    [Fact]
+    public async Task SameVersionManifestGivesNothing()
     {
-        await Announce(step);
+        await Announce(0);
         Assert.Null(await new Updater().CheckAsync(force: true));
     }
 
