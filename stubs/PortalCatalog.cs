@@ -12,7 +12,8 @@ public static class PortalCatalog
     private static readonly Lazy<JsonObject> Db = new(() =>
         (JsonObject)JsonNode.Parse(File.ReadAllText(StubServer.Data("portal_catalog.json")))!);
 
-    private static IEnumerable<JsonObject> Titles => Db.Value["titles"]!.AsArray().OfType<JsonObject>();
+    /// <summary>Los títulos de portal_catalog.json (también los reproduce PortalPlayback).</summary>
+    public static IEnumerable<JsonObject> Titles => Db.Value["titles"]!.AsArray().OfType<JsonObject>();
 
     /// <summary>Datos del método, o null si no es un método del catálogo (o el título no existe).</summary>
     public static JsonObject? Handle(string method, JsonObject body, HttpRequest request) => method switch

@@ -66,12 +66,11 @@ public static class PortalPlayback
     /// <summary>Stream de una película o de un episodio (id de su temporada + número de dos cifras).</summary>
     private static JsonObject PlayInfo(string contentId)
     {
-        var catalog = JsonNode.Parse(File.ReadAllText(StubServer.Data("portal_catalog.json")))!;
         bool Plays(JsonObject t) => t["seasons"] is JsonObject seasons
             ? seasons.Any(s => contentId.Length == s.Key.Length + 2 && contentId.StartsWith(s.Key, StringComparison.Ordinal)
                 && int.TryParse(contentId[s.Key.Length..], out var ep) && ep >= 1 && ep <= (int)s.Value!)
             : (string?)t["contentId"] == contentId;
-        if (catalog["titles"]!.AsArray().OfType<JsonObject>().FirstOrDefault(Plays) is not { } title)
+        if (PortalCatalog.Titles.FirstOrDefault(Plays) is not { } title)
             return new JsonObject { ["playUrl"] = "" };
         return new JsonObject
         {

@@ -66,7 +66,7 @@ public static class VodDetailLoader
                 var map = await PocketSource.SeasonEpisodesAsync(PocketSource.KeyIdOf(id), ct).ConfigureAwait(false);
                 var sn = map.Keys.OrderBy(n => n).ToList();
                 // A requested season missing from the map falls back to the lowest key, e.g. keys
-                // {2,3} with season 1 shows season 2's episodes, while SelectedSeason below still
+                // {2,3} with season 1 shows season 2's episodes, while ActiveSeason below still
                 // reports the requested value.
                 var season2 = sn.Contains(season) ? season : (sn.Count > 0 ? sn[0] : season);
                 foreach (var n in sn.Count > 0 ? sn : new List<int> { season }) { seasons.Add(new VodSeason($"{id}#{n}", n)); }
