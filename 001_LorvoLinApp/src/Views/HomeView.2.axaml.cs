@@ -74,6 +74,7 @@ public sealed partial class HomeView : UserControl
             if (done) return;
             done = true;
             timer.Stop();
+            FsResumeHost.IsVisible = false;
             action();
         }
         timer.Tick += (_, _) =>

@@ -103,7 +103,10 @@ public sealed partial class HomeView : UserControl
             var prev = TabContent.Content;
             _vodDurationMs = (prev as VodDetailView)?.DurationMsFor(episodeId) ?? 0;
             _vodReturnKey = (TabList.SelectedItem as TabVm)?.Key;
+            // Cambiar de pestaña vacía el historial: lo que había bajo la ficha se repone.
+            var below = _backStack.ToArray();
             GoToTab(TabLive, autoPlay: false);
+            foreach (var view in Enumerable.Reverse(below)) _backStack.Push(view);
             _backStack.Push(prev);
         }
         else

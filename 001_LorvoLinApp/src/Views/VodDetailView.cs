@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using LorvoLin.App.Controls;
 using LorvoLin.App.Services;
@@ -195,10 +196,12 @@ public sealed class VodDetailView : UserControl
     private Control Header(VodDetailInfo info)
     {
         var item = info.Item;
-        var backdrop = new Image { Stretch = Stretch.UniformToFill, Opacity = 0.45 };
-        _ = SetImageAsync(backdrop, info.BackdropUrl, 1280);
+        // El fondo va de pincel: una Image en el panel mediría con alto infinito (ScrollViewer)
+        // e impondría su alto a la cabecera, dejando el texto fuera de la vista.
+        var backdrop = new Border { Opacity = 0.45 };
+        _ = SetImageAsync(bmp => backdrop.Background = new ImageBrush(bmp) { Stretch = Stretch.UniformToFill }, info.BackdropUrl, 1280);
         var poster = new Image { Stretch = Stretch.UniformToFill };
-        _ = SetImageAsync(poster, item.PosterUrl, 400);
+        _ = SetImageAsync(bmp => poster.Source = bmp, item.PosterUrl, 400);
         var year = info.ReleaseDate.Length >= 4 ? info.ReleaseDate[..4] : item.Year;
         var duration = ParseMs(info.Duration.Length > 0 ? info.Duration : item.Duration);
         var meta = string.Join("  ·  ", new[]
@@ -344,7 +347,7 @@ public sealed class VodDetailView : UserControl
     private Control Card(VodItem item)
     {
         var image = new Image { Stretch = Stretch.UniformToFill };
-        _ = SetImageAsync(image, item.PosterUrl, 300);
+        _ = SetImageAsync(bmp => image.Source = bmp, item.PosterUrl, 300);
         var card = new Button
         {
             Width = CardWidth,
@@ -401,10 +404,10 @@ public sealed class VodDetailView : UserControl
         return t.TotalHours >= 1 ? $"{(int)t.TotalHours} h {t.Minutes} min" : $"{Math.Max(1, t.Minutes)} min";
     }
 
-    private static async Task SetImageAsync(Image target, string url, int width)
+    private static async Task SetImageAsync(Action<Bitmap> apply, string url, int width)
     {
         var bmp = await ImageLoader.LoadAsync(url, width);
         if (bmp is not null)
-            Dispatcher.UIThread.Post(() => target.Source = bmp);
+            Dispatcher.UIThread.Post(() => apply(bmp));
     }
 }
