@@ -101,7 +101,7 @@ public sealed partial class HomeView : UserControl
         if (!r.IsLive) { OpenVod(r.Id); return; }
         var ch = _live.Resolve(r.Id) ?? _channels.FirstOrDefault(c => c.PlayCode == r.Id) ?? _futbol.OnAir.FirstOrDefault(c => c.PlayCode == r.Id);
         if (ch == null) return;
-        GoToTab(TabLive);
+        GoToTab(TabLive, autoPlay: false);
         Play(ch);
     }
 
