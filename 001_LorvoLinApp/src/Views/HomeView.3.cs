@@ -590,13 +590,13 @@ public sealed partial class HomeView : UserControl
                 if (_vodTitle != null)
                     SeekVod(+10_000);
                 else
-                    _live.StepChannel(-1);
+                    ActiveChannelView.StepChannel(-1);
                 break;
             case Key.Down:
                 if (_vodTitle != null)
                     SeekVod(-10_000);
                 else
-                    _live.StepChannel(1);
+                    ActiveChannelView.StepChannel(1);
                 break;
             case Key.F:
                 if (_vodTitle != null && Fullscreen)
