@@ -7,7 +7,6 @@ using Xunit;
 
 namespace LorvoLin.Tests;
 
-[Collection("AccountSession")]
 public class AccountSessionTests
 {
     /// <summary>Carpeta de datos nueva con ese account.json, ya cargada por AccountSession.Init.</summary>

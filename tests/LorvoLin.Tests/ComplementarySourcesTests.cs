@@ -7,7 +7,6 @@ using Xunit;
 namespace LorvoLin.Tests;
 
 /// <summary>Fuentes complementarias (LaMovie, Pocket, ModoCine), semillas e índice de plataformas contra el sustituto.</summary>
-[Collection("PlatformIndex")] // PlatformIndex es estático y HomeView (StartupTests) también lo descarga
 public class ComplementarySourcesTests
 {
     private static readonly HttpClient Http = new();

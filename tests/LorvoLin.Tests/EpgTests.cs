@@ -9,7 +9,6 @@ using Xunit;
 namespace LorvoLin.Tests;
 
 /// <summary>Guía y Pluto contra el sustituto; los tests que lo hacen fallar van en esta colección.</summary>
-[Collection("Epg")]
 public class EpgTests
 {
     private static readonly HttpClient Http = new();

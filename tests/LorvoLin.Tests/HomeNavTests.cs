@@ -1,10 +1,8 @@
 using System.Reflection;
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Threading;
-using Avalonia.VisualTree;
 using LorvoLin.App.Services;
 using LorvoLin.App.Views;
 using LorvoLin.Core.Catalog;
@@ -15,12 +13,8 @@ namespace LorvoLin.Tests;
 /// <summary>Qué canal acaba sonando al abrir un reciente y al zapear con las flechas.</summary>
 public sealed class HomeNavTests
 {
-    private static async Task<HomeView> StartAsync(string settings)
-    {
-        var start = typeof(StartupTests).GetMethod("StartAsync", BindingFlags.NonPublic | BindingFlags.Static)!;
-        var life = await (Task<ClassicDesktopStyleApplicationLifetime>)start.Invoke(null, [true, settings])!;
-        return life.MainWindow!.GetVisualDescendants().OfType<HomeView>().Single();
-    }
+    private static async Task<HomeView> StartAsync(string settings) =>
+        StartupTests.Home(await StartupTests.StartAsync(signedIn: true, settings));
 
     // Tras lo que el dispatcher tenga encolado (el autoplay de la pestaña va en Background).
     private static async Task<string?> CurrentAsync(HomeView home)

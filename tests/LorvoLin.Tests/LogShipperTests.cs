@@ -5,7 +5,6 @@ using Xunit;
 
 namespace LorvoLin.Tests;
 
-[Collection("LogShipper")]
 public class LogShipperTests
 {
     // Lo último que recibió el sustituto del servidor de logs (null si nada).

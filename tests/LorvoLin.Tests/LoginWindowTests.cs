@@ -8,7 +8,6 @@ using Xunit;
 
 namespace LorvoLin.Tests;
 
-[Collection("AccountSession")]
 public class LoginWindowTests
 {
     // Escribe usuario y contraseña, pulsa Entrar y espera a que termine el intento (sin mostrar la

@@ -19,11 +19,10 @@ namespace LorvoLin.Tests;
 
 /// <summary>El arranque del programa como lo hace App: entrada o ventana principal, su barra de
 /// pestañas, el en vivo por el relay, una sección VOD y la reanudación de una película.</summary>
-[Collection("PlatformIndex")]
 public sealed class StartupTests
 {
     // Carpeta de datos nueva (XDG_CONFIG_HOME) con la identidad del equipo de pruebas y los ajustes dados.
-    private static async Task<ClassicDesktopStyleApplicationLifetime> StartAsync(bool signedIn, string settings = "{}")
+    internal static async Task<ClassicDesktopStyleApplicationLifetime> StartAsync(bool signedIn, string settings = "{}")
     {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory().FullName);
         var dir = AppProgram.DataDir();
@@ -52,7 +51,7 @@ public sealed class StartupTests
         throw new TimeoutException();
     }
 
-    private static HomeView Home(ClassicDesktopStyleApplicationLifetime life) =>
+    internal static HomeView Home(ClassicDesktopStyleApplicationLifetime life) =>
         life.MainWindow!.GetVisualDescendants().OfType<HomeView>().Single();
 
     private static List<TabVm> Tabs(HomeView home) =>

@@ -5,6 +5,10 @@ using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.DependencyInjection;
 
+// AccountSession, LogShipper, PlatformIndex y las semillas son estáticos, y las vistas comparten el hilo de UI:
+// las clases de tests no corren en paralelo.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace LorvoLin.Tests;
 
 /// <summary>
