@@ -15,7 +15,6 @@ namespace LorvoLin.App.Views;
 /// catálogo si no hay) y los canales en vivo marcados, resueltos por su PlayCode.</summary>
 public sealed class FavoritesView : UserControl
 {
-    private const double CardWidth = 150;
     private readonly VodCatalog _vod;
     private readonly AppConfig _config;
     private readonly Func<string, Channel?> _resolveChannel;
@@ -105,7 +104,7 @@ public sealed class FavoritesView : UserControl
     private Control ChannelCard(Channel ch)
     {
         var logo = new Image { Width = 48, Height = 48, Stretch = Stretch.Uniform };
-        _ = SetImageAsync(logo, ch.LogoUrl, 96);
+        _ = InicioView.SetImageAsync(logo, ch.LogoUrl, 96);
         var card = new Button
         {
             Width = 260,
@@ -139,48 +138,8 @@ public sealed class FavoritesView : UserControl
 
     private Control TitleCard(VodItem item)
     {
-        var image = new Image { Stretch = Stretch.UniformToFill };
-        _ = SetImageAsync(image, item.PosterUrl, 300);
-        var poster = new Panel { Children = { image } };
-        if (PlatformBadges.Poster(item, HorizontalAlignment.Left) is { } badge) poster.Children.Add(badge);
-        if (item.Score.Length > 0 && ScoreColors.Background(item.Score) is { } c)
-            poster.Children.Add(new Border
-            {
-                CornerRadius = XtTheme.RadiusS,
-                Background = new SolidColorBrush(c),
-                Padding = new Thickness(7, 2),
-                Margin = new Thickness(8),
-                HorizontalAlignment = HorizontalAlignment.Right,
-                VerticalAlignment = VerticalAlignment.Bottom,
-                Child = new TextBlock { Text = item.Score, FontSize = 12, FontWeight = FontWeight.SemiBold, Foreground = ScoreColors.Text(c) },
-            });
-        var card = new Button
-        {
-            Width = CardWidth,
-            Margin = new Thickness(0, 0, 12, 12),
-            Padding = new Thickness(0),
-            Background = Brushes.Transparent,
-            BorderThickness = new Thickness(0),
-            HorizontalContentAlignment = HorizontalAlignment.Stretch,
-            Content = new StackPanel
-            {
-                Spacing = 4,
-                Children =
-                {
-                    new Border { Height = CardWidth * 1.5, CornerRadius = XtTheme.RadiusL, ClipToBounds = true, Background = XtTheme.Surface2Brush, Child = poster },
-                    new TextBlock { Text = item.Name, FontSize = 14, FontWeight = FontWeight.SemiBold, Foreground = XtTheme.TextBrush, TextTrimming = TextTrimming.CharacterEllipsis },
-                    new TextBlock { Text = item.Year, FontSize = 12, Foreground = XtTheme.TextSecondaryBrush },
-                },
-            },
-        };
-        card.Click += (_, _) => VodRequested?.Invoke(item.ContentId);
+        var card = InicioView.Card(item, id => VodRequested?.Invoke(id));
+        card.Margin = new Thickness(0, 0, 12, 12);
         return card;
-    }
-
-    private static async Task SetImageAsync(Image target, string url, int width)
-    {
-        var bmp = await ImageLoader.LoadAsync(url, width);
-        if (bmp is not null)
-            Dispatcher.UIThread.Post(() => target.Source = bmp);
     }
 }

@@ -16,7 +16,6 @@ namespace LorvoLin.App.Views;
 /// episodios con lo visto (de <see cref="AppConfig"/>) y títulos relacionados por género.</summary>
 public sealed class VodDetailView : UserControl
 {
-    private const double CardWidth = 150;
     private readonly VodCatalog _vod;
     private readonly AppConfig _config;
     private readonly string _contentId;
@@ -175,7 +174,7 @@ public sealed class VodDetailView : UserControl
         if (related.Count > 0)
         {
             var strip = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12 };
-            foreach (var r in related) strip.Children.Add(Card(r));
+            foreach (var r in related) strip.Children.Add(InicioView.Card(r, id => VodRequested?.Invoke(id)));
             _body.Children.Add(new StackPanel
             {
                 Spacing = 10,
@@ -342,32 +341,6 @@ public sealed class VodDetailView : UserControl
             panel.Children.Add(row);
         }
         return panel;
-    }
-
-    private Control Card(VodItem item)
-    {
-        var image = new Image { Stretch = Stretch.UniformToFill };
-        _ = SetImageAsync(bmp => image.Source = bmp, item.PosterUrl, 300);
-        var card = new Button
-        {
-            Width = CardWidth,
-            Padding = new Thickness(0),
-            Background = Brushes.Transparent,
-            BorderThickness = new Thickness(0),
-            HorizontalContentAlignment = HorizontalAlignment.Stretch,
-            Content = new StackPanel
-            {
-                Spacing = 4,
-                Children =
-                {
-                    new Border { Height = CardWidth * 1.5, CornerRadius = XtTheme.RadiusL, ClipToBounds = true, Background = XtTheme.Surface2Brush, Child = image },
-                    new TextBlock { Text = item.Name, FontSize = 14, FontWeight = FontWeight.SemiBold, Foreground = XtTheme.TextBrush, TextTrimming = TextTrimming.CharacterEllipsis },
-                    new TextBlock { Text = item.Year, FontSize = 12, Foreground = XtTheme.TextSecondaryBrush },
-                },
-            },
-        };
-        card.Click += (_, _) => VodRequested?.Invoke(item.ContentId);
-        return card;
     }
 
     private static TextBlock SectionTitle(string text) => new()
