@@ -104,7 +104,7 @@ public sealed class FavoritesView : UserControl
     private Control ChannelCard(Channel ch)
     {
         var logo = new Image { Width = 48, Height = 48, Stretch = Stretch.Uniform };
-        _ = InicioView.SetImageAsync(logo, ch.LogoUrl, 96);
+        _ = VodSectionView.SetImageAsync(logo, ch.LogoUrl, 96);
         var card = new Button
         {
             Width = 260,

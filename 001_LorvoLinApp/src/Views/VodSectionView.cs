@@ -547,7 +547,7 @@ public sealed class VodSectionView : UserControl
         return card;
     }
 
-    private static Border Pill(string text, IBrush bg, IBrush fg, HorizontalAlignment h) => new()
+    internal static Border Pill(string text, IBrush bg, IBrush fg, HorizontalAlignment h) => new()
     {
         CornerRadius = new CornerRadius(6),
         Background = bg,
@@ -559,7 +559,7 @@ public sealed class VodSectionView : UserControl
     };
 
     /// <summary>Baja la portada con ``ImageLoader`` y la pinta cuando acaba.</summary>
-    private static async Task SetImageAsync(Image target, string url, int width)
+    internal static async Task SetImageAsync(Image target, string? url, int width)
     {
         var bmp = await Services.ImageLoader.LoadAsync(url, width);
         if (bmp is not null)
