@@ -10,6 +10,7 @@ public static class MediaStub
     public const string Host = "media.tvservice.example";
     public const long ClipTicks = 8 * 90000; // duración del clip (4 segmentos de 2 s) en el reloj de 90 kHz
     private const long Mask = (1L << 33) - 1;
+    private const int VodLaps = 49; // vueltas del clip en el VOD: 392 s
 
     /// <summary>Hosts de imágenes: cualquier ruta devuelve la imagen de relleno.</summary>
     private static readonly string[] ImageHosts = ["img.tvservice.example", "image.tmdb.org", "img.agenda18.com", "flagcdn.com"];
@@ -29,23 +30,16 @@ public static class MediaStub
     public static string LiveUrl(HttpRequest request) => StubServer.Self(request, $"{Host}/live/index.m3u8");
 
     /// <summary>
-    /// Directo sin fin: index.m3u8 es una ventana de 3 segmentos que avanza con el reloj (sin ENDLIST), y
-    /// el segmento liveN.ts es segN%4.ts del clip con sus relojes corridos 8 s por cada vuelta.
+    /// Directo sin fin: index.m3u8 es una ventana de 3 segmentos que avanza con el reloj (sin ENDLIST); los
+    /// segmentos son los del clip (<see cref="Clip"/>).
     /// </summary>
     public static IResult Live(string file)
     {
-        if (file == "index.m3u8")
-        {
-            var seq = DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 2;
-            var list = new StringBuilder($"#EXTM3U\n#EXT-X-VERSION:3\n#EXT-X-TARGETDURATION:2\n#EXT-X-MEDIA-SEQUENCE:{seq}\n");
-            for (var n = seq; n < seq + 3; n++) list.Append($"#EXTINF:2.000000,\nlive{n}.ts\n");
-            return Results.Text(list.ToString(), "application/vnd.apple.mpegurl");
-        }
-        if (!file.StartsWith("live") || !long.TryParse(Path.GetFileNameWithoutExtension(file)[4..], out var segment))
-            return Clip(file);
-        var ts = File.ReadAllBytes(StubServer.Data($"media/seg{segment % 4}.ts"));
-        ShiftClocks(ts, segment / 4 * ClipTicks);
-        return Results.Bytes(ts, "video/mp2t");
+        if (file != "index.m3u8") return Clip(file);
+        var seq = DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 2;
+        var list = new StringBuilder($"#EXTM3U\n#EXT-X-VERSION:3\n#EXT-X-TARGETDURATION:2\n#EXT-X-MEDIA-SEQUENCE:{seq}\n");
+        for (var n = seq; n < seq + 3; n++) list.Append($"#EXTINF:2.000000,\nseg{n}.ts\n");
+        return Results.Text(list.ToString(), "application/vnd.apple.mpegurl");
     }
 
     /// <summary>Corre los relojes (PCR, PTS y DTS) de cada paquete TS en <paramref name="delta"/> ticks de 90 kHz.</summary>
@@ -55,12 +49,34 @@ public static class MediaStub
             Shift(ts.Slice(off, 188), delta);
     }
 
-    /// <summary>Un archivo del clip (index.m3u8, segN.ts o clip.ts).</summary>
+    /// <summary>
+    /// Un archivo del clip: index.m3u8 (el VOD), clip.ts o el segmento segN.ts, que es segN%4.ts con sus
+    /// relojes corridos 8 s por cada vuelta del clip.
+    /// </summary>
     public static IResult Clip(string file)
     {
+        if (file == "index.m3u8") return Results.Text(VodPlaylist(), "application/vnd.apple.mpegurl");
+        if (file.StartsWith("seg") && long.TryParse(Path.GetFileNameWithoutExtension(file)[3..], out var segment))
+        {
+            var ts = File.ReadAllBytes(StubServer.Data($"media/seg{segment % 4}.ts"));
+            ShiftClocks(ts, segment / 4 * ClipTicks);
+            return Results.Bytes(ts, "video/mp2t");
+        }
         var path = StubServer.Data("media/" + Path.GetFileName(file));
         if (!File.Exists(path)) return Results.NotFound();
-        return Results.File(path, file.EndsWith(".m3u8") ? "application/vnd.apple.mpegurl" : "video/mp2t");
+        return Results.File(path, "video/mp2t");
+    }
+
+    /// <summary>
+    /// VOD de unos 6 min y medio, para poder reanudar y ver la tarjeta de siguiente episodio: el clip
+    /// <see cref="VodLaps"/> veces seguidas, con los relojes siempre en avance (sin discontinuidades, que
+    /// harían volver a 0 el tiempo de VLC en cada vuelta).
+    /// </summary>
+    private static string VodPlaylist()
+    {
+        var list = new StringBuilder("#EXTM3U\n#EXT-X-VERSION:3\n#EXT-X-TARGETDURATION:2\n#EXT-X-MEDIA-SEQUENCE:0\n#EXT-X-PLAYLIST-TYPE:VOD\n");
+        for (var n = 0; n < VodLaps * 4; n++) list.Append($"#EXTINF:2.000000,\nseg{n}.ts\n");
+        return list.Append("#EXT-X-ENDLIST\n").ToString();
     }
 
     private static void Shift(Span<byte> pkt, long delta)

@@ -1,10 +1,13 @@
+using System.Reflection;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
+using Avalonia.Threading;
 using LorvoLin.App.Services;
 using LorvoLin.App.Views;
 using LorvoLin.Core.Catalog;
+using LorvoLin.Core.Epg;
 using LorvoLin.Core.Portal;
 using LorvoLin.Core.Vod;
 using Xunit;
@@ -83,6 +86,40 @@ public sealed class ViewsTests
         view.GetLogicalDescendants().OfType<Button>().First(b => ToolTip.GetTip(b) is "Quitar de recientes")
             .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Assert.DoesNotContain("Canal siete", Texts(view));
+
+        // Lo visto mientras Inicio no se muestra aparece al volver a él.
+        var window = new Window { Content = view };
+        window.Show();
+        window.Content = null;
+        config.AddRecent(new RecentEntry("pc9", RecentKind.Live, "Canal nueve", 9, null));
+        window.Content = view;
+        Assert.Contains("Canal nueve", Texts(view));
+    }
+
+    [AvaloniaFact]
+    public async Task Elegir_en_el_menu_de_un_chip_deja_una_sola_fila_de_chips()
+    {
+        var view = new VodSectionView(Catalog(), "Películas");
+        new Window { Content = view }.Show();
+        await Until(() => Texts(view).Contains("Años luz"));
+        Click(view, "Más recientes");
+        var menu = (Flyout)typeof(VodSectionView).GetField("_openFlyout", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(view)!;
+        Click((Control)menu.Content!, "    Mejor valorados");
+        Assert.Single(Texts(view), "Mejor valorados");
+    }
+
+    [AvaloniaFact]
+    public void Ver_todo_tras_buscar_cierra_todos_los_grupos()
+    {
+        var latina = new Channel("Latina", 2, "m2", "", 0, "pe2", "", "Perú", 1);
+        var view = new LiveView(Config(), [latina, new Channel("Canal N", 8, "m8", "", 0, "pe8", "", "Noticias", 2)],
+            new EpgRepository(Path.GetTempFileName()));
+        view.SetCurrent(latina);
+        view.FindControl<TextBox>("SearchBox")!.Text = "na";
+        Dispatcher.UIThread.RunJobs();
+        Click(view, "Ver todo ›");
+        Dispatcher.UIThread.RunJobs();
+        Assert.DoesNotContain(view.FindControl<ListBox>("ChannelList")!.Items, r => r is ChannelRowVm);
     }
 
     [AvaloniaFact]

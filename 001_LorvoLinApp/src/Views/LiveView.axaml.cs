@@ -222,7 +222,8 @@ public sealed partial class LiveView : UserControl
     private void OnSeeAll(object? sender, RoutedEventArgs e)
     {
         SearchBox.Text = "";
-        RebuildRows(null, _current);
+        // TextChanged llega después (Avalonia 11 lo encola) y OnSearch reabriría el grupo del canal actual.
+        Dispatcher.UIThread.Post(() => RebuildRows(null, _current));
     }
 
     private string GroupOf(Channel c) => Resolve(c.PlayCode)?.Group ?? c.Group;

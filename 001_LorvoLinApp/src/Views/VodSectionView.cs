@@ -654,6 +654,8 @@ public sealed class VodSectionView : UserControl
 
     private void Apply(SectionFilters filters)
     {
+        // El menú se cierra antes: su Closed reconstruye la barra y no debe hacerlo a mitad de esta.
+        _openFlyout?.Hide();
         // Arriba al aplicar un filtro.
         _pager.SetFiltersAsync(filters);
         _scroll.Offset = default;
