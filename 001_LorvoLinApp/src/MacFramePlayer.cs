@@ -58,6 +58,10 @@ public sealed class MacFramePlayer : IDisposable
         var newPin = GCHandle.Alloc(newBuf, GCHandleType.Pinned);
         lock (_bufLock)
         {
+            // Solo el buffer que se reemplaza ahora puede seguir en un DISPLAY en curso; los
+            // retirados en cambios de formato anteriores ya no los usa nadie y se liberan.
+            foreach (var h in _retired) if (h.IsAllocated) h.Free();
+            _retired.Clear();
             if (_bufferPin.IsAllocated) _retired.Add(_bufferPin);
             _buffer = newBuf;
             _bufferPin = newPin;

@@ -63,14 +63,18 @@ public sealed class VlcPlayer : IDisposable
         if (OperatingSystem.IsMacOS()) Frames = new MacFramePlayer(Player);
 
         // STOP CONFIRMADO + PLAY: el siguiente medio se lanza solo cuando Stopped confirma
-        // que la reproducción anterior terminó.
+        // que la reproducción anterior terminó. Lo pendiente se toma al ejecutarse en el hilo de UI,
+        // así un Play o PlayVod que llegue antes lo reemplaza.
         Player.Stopped += (_, _) =>
         {
             Console.WriteLine("[play] Stopped confirmado");
-            var vod = _pendingVod; _pendingVod = null;
-            var next = _pendingUrl; _pendingUrl = null;
-            if (vod is { } v) Dispatcher.UIThread.Post(() => PlayVodNow(v.Url, v.StartMs));
-            else if (next is not null) Dispatcher.UIThread.Post(() => PlayNow(next));
+            Dispatcher.UIThread.Post(() =>
+            {
+                var vod = _pendingVod; _pendingVod = null;
+                var next = _pendingUrl; _pendingUrl = null;
+                if (vod is { } v) PlayVodNow(v.Url, v.StartMs);
+                else if (next is not null) PlayNow(next);
+            });
         };
     }
 
@@ -79,6 +83,8 @@ public sealed class VlcPlayer : IDisposable
 
     public void Play(string url)
     {
+        // lo último pedido gana: lo que quedara pendiente ya no se lanza
+        _pendingVod = null; _pendingUrl = null;
         // cambio de canal en caliente: Stop y, al confirmarse, Play (ver Stopped)
         if (Player.IsPlaying || Player.State is VLCState.Opening or VLCState.Buffering or VLCState.Paused)
         {
@@ -114,6 +120,7 @@ public sealed class VlcPlayer : IDisposable
 
     public void PlayVod(string url, long startMs = 0)
     {
+        _pendingVod = null; _pendingUrl = null;
         if (Player.IsPlaying || Player.State is VLCState.Opening or VLCState.Buffering or VLCState.Paused)
         {
             _pendingVod = (url, startMs); _pendingUrl = null;
@@ -132,6 +139,7 @@ public sealed class VlcPlayer : IDisposable
     {
         Player.Stop();
         Player.Dispose();
-        LibVlc.Dispose();
+        // La instancia pre-creada es del proceso: la siguen usando los players que vengan.
+        if (Warm is not { IsCompletedSuccessfully: true } warm || warm.Result != LibVlc) LibVlc.Dispose();
     }
 }

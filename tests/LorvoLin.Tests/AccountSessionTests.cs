@@ -1,5 +1,6 @@
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
+using System.Reflection;
 using System.Text.Json.Nodes;
 using Avalonia.Headless.XUnit;
 using LorvoLin.App.Services;
@@ -52,9 +53,13 @@ public class AccountSessionTests
         try
         {
             AccountSession.OnPlayback("Canal de prueba", "live");
+            // Otro contenido con el primer latido en camino: el 409 para también el bucle nuevo.
+            AccountSession.OnPlayback("Otro canal", "live");
+            var beats = (CancellationTokenSource)typeof(AccountSession).GetField("_beat", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
             Assert.Equal("Tu cuenta ya está en uso en el máximo de pantallas a la vez. Cierra otra y vuelve a intentar.",
                 await interrupted.Task.WaitAsync(TimeSpan.FromSeconds(10)));
             Assert.True(AccountSession.IsInterrupted);
+            Assert.True(beats.IsCancellationRequested);
         }
         finally
         {

@@ -62,10 +62,10 @@ public class ChannelListsTests
         Channel Ch(string name, string group, long id, string code) => new(name, 1, "m", "", 0, code, "", group, id);
         var ultra = UltraGroups.Build(new[]
         {
-            Ch("ESPN", "ARG·DEPORTES", 1, "ultra~1"), Ch("XX", "XXX·ADULTOS", 2, "ultra~2"),
-            Ch("Latina", "TV·PERÚ", 9, "ultra~3"), Ch("latina ", "TV·PERÚ", 9, "ultra~4"),
+            Ch("ESPN", "ARGENTINA·DEPORTES", 1, "ultra~1"), Ch("XX", "XXX·ADULTOS", 2, "ultra~2"),
+            Ch("Latina", "PERÚ·TV", 9, "ultra~3"), Ch("latina ", "PERÚ·TV", 9, "ultra~4"),
         }, adultEnabled: false);
-        Assert.Equal(new[] { "TV·PERÚ", "ARG·DEPORTES" }, ultra.Select(g => g.Name));
+        Assert.Equal(new[] { "PERÚ·TV", "ARGENTINA·DEPORTES" }, ultra.Select(g => g.Name));
         Assert.Single(ultra[0].Channels);
 
         var mundo = MundoGroups.Build(new[]

@@ -95,6 +95,12 @@ public class ComplementarySourcesTests
         Assert.False(await PocketSeedSync.EnsureAsync(dir));
         Assert.Equal("[]", File.ReadAllText(file));
         Assert.True(DateTime.UtcNow - File.GetLastWriteTimeUtc(file) < TimeSpan.FromMinutes(1));
+
+        // Sin el archivo, el ETag que quedó no vale: se descarga entero.
+        File.Delete(file);
+        NoWait(typeof(PocketSeedSync));
+        Assert.True(await PocketSeedSync.EnsureAsync(dir));
+        Assert.StartsWith("[", File.ReadAllText(file));
     }
 
     [Fact]

@@ -1,4 +1,7 @@
 using System.Net;
+using Avalonia.Headless.XUnit;
+using LorvoLin.App;
+using LorvoLin.Core;
 using LorvoLin.Core.Catalog;
 using LorvoLin.Core.External;
 using LorvoLin.Core.Playback;
@@ -60,6 +63,27 @@ public class PlaybackTests
         var segment = await FirstSegmentAsync(url);
         Assert.Equal(0x47, segment[0]);
         Assert.True(relay.BytesServed >= before + segment.Length);
+    }
+
+    [AvaloniaFact]
+    public async Task SuenaLoUltimoPedidoYCerrarUnPlayerNoSeLlevaElVlcCompartido()
+    {
+        StartupTests.WarmDummyVlc();
+        var live = Hosts.Url("https://media.tvservice.example/live/index.m3u8");
+        var first = new VlcPlayer();
+        first.Play(live);
+        for (var i = 0; i < 50 && !first.Player.IsPlaying; i++) await Task.Delay(100);
+        // Un VOD y enseguida otro canal, antes de que el VOD arranque: suena el canal.
+        first.PlayVod(Hosts.Url("https://media.tvservice.example/clip/index.m3u8"));
+        first.Play(live + "?otro");
+        await Task.Delay(1000);
+        Assert.Equal(live + "?otro", first.Player.Media?.Mrl);
+
+        first.Dispose();
+        var second = new VlcPlayer();
+        second.Play(live);
+        for (var i = 0; i < 50 && !second.Player.IsPlaying; i++) await Task.Delay(100);
+        Assert.True(second.Player.IsPlaying);
     }
 
     [Theory]

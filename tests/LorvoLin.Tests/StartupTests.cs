@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using LibVLCSharp.Avalonia;
 using LibVLCSharp.Shared;
@@ -29,12 +30,7 @@ public sealed class StartupTests
         File.WriteAllText(Path.Combine(dir, "account.json"), """{"DeviceId":"pruebas-arranque"}""");
         File.WriteAllText(Path.Combine(dir, AppProgram.SettingsFile), settings);
         AccountSession.Init(dir);
-        // Sin pantalla, VLC caería a su salida de texto, que cierra el proceso: salidas nulas.
-        if (VlcPlayer.Warm is null)
-        {
-            VlcPlayer.InitializeCore();
-            typeof(VlcPlayer).GetProperty(nameof(VlcPlayer.Warm))!.SetValue(null, Task.FromResult(new LibVLC("--vout=dummy", "--aout=dummy")));
-        }
+        WarmDummyVlc();
         if (signedIn) Assert.Null(await AccountSession.LoginAsync("familia", "familia2024"));
         var life = new ClassicDesktopStyleApplicationLifetime();
         new LorvoLinApp { ApplicationLifetime = life }.OnFrameworkInitializationCompleted();
@@ -42,6 +38,14 @@ public sealed class StartupTests
         typeof(AccountSession).GetField(nameof(AccountSession.SignedOut), BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
         life.MainWindow!.Show();
         return life;
+    }
+
+    // Sin pantalla, VLC caería a su salida de texto, que cierra el proceso: salidas nulas.
+    internal static void WarmDummyVlc()
+    {
+        if (VlcPlayer.Warm is not null) return;
+        VlcPlayer.InitializeCore();
+        typeof(VlcPlayer).GetProperty(nameof(VlcPlayer.Warm))!.SetValue(null, Task.FromResult(new LibVLC("--vout=dummy", "--aout=dummy")));
     }
 
     private static async Task<T> Until<T>(Func<T?> probe) where T : class
@@ -120,5 +124,11 @@ public sealed class StartupTests
         Click(detail, "▶  Reproducir");
         var resume = home.FindControl<Panel>("FsResumeHost")!;
         await Until(() => resume.IsVisible ? resume : null);
+
+        // Salir sin elegir: pasada la cuenta atrás (8 s) la película no vuelve a arrancar sola.
+        home.SetFullscreen(false);
+        await Task.Delay(TimeSpan.FromSeconds(9));
+        var position = (DispatcherTimer)typeof(HomeView).GetField("_positionTimer", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(home)!;
+        Assert.False(position.IsEnabled);
     }
 }

@@ -114,12 +114,30 @@ public sealed class ViewsTests
         var latina = new Channel("Latina", 2, "m2", "", 0, "pe2", "", "Perú", 1);
         var view = new LiveView(Config(), [latina, new Channel("Canal N", 8, "m8", "", 0, "pe8", "", "Noticias", 2)],
             new EpgRepository(Path.GetTempFileName()));
+        var list = view.FindControl<ListBox>("ChannelList")!;
+        // Sin canal sonando, la búsqueda también filtra.
+        view.FindControl<TextBox>("SearchBox")!.Text = "canal";
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(["Canal N"], list.Items.OfType<ChannelRowVm>().Select(r => r.Name));
         view.SetCurrent(latina);
         view.FindControl<TextBox>("SearchBox")!.Text = "na";
         Dispatcher.UIThread.RunJobs();
         Click(view, "Ver todo ›");
         Dispatcher.UIThread.RunJobs();
-        Assert.DoesNotContain(view.FindControl<ListBox>("ChannelList")!.Items, r => r is ChannelRowVm);
+        Assert.DoesNotContain(list.Items, r => r is ChannelRowVm);
+    }
+
+    [AvaloniaFact]
+    public void Explorar_pinta_una_tarjeta_por_id_y_llena_cada_fila()
+    {
+        var items = Enumerable.Range(1, 10).Select(i => new VodItem($"t{i}", $"Título {i}", "7.0", "", "", "Drama", "2020", "movie")).ToList();
+        var view = new VodSectionView(Catalog(), "Explorar", () => [.. items, items[0]], true);
+        new Window { Content = view, Width = 800, Height = 600 }.Show();
+        Dispatcher.UIThread.RunJobs();
+        var cards = view.GetLogicalDescendants().OfType<WrapPanel>().First().Children;
+        Assert.Equal(10, cards.Count);
+        // 744 px de ancho útil: caben 5 columnas de 120 px con su separación, y la fila las lleva todas.
+        Assert.Equal(5, cards.Count(c => c.Bounds.Y == cards[0].Bounds.Y));
     }
 
     [AvaloniaFact]

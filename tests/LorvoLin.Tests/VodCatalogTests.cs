@@ -61,14 +61,22 @@ public class VodCatalogTests(LoadedCatalog f) : IClassFixture<LoadedCatalog>
     public async Task Load_WithPortalDown_KeepsSeedRows()
     {
         var portal = new PortalClient();
-        typeof(PortalClient).GetField("_http", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(portal,
-            new HttpClient(new SocketsHttpHandler { ConnectCallback = (_, _) => throw new HttpRequestException("sin red") }));
+        var http = typeof(PortalClient).GetField("_http", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        http.SetValue(portal, new HttpClient(new SocketsHttpHandler { ConnectCallback = (_, _) => throw new HttpRequestException("sin red") }));
         var c = NewCatalog(adult: false, portal);
         await c.LoadAsync();
         Assert.Equal(["Destacados", "Películas", "Series", "Kids", "Anime"], c.Sections.Select(s => s.Title));
         Assert.Equal(["100127", "100120", "100106"], Ids(c.Section("Películas")));
         Assert.Empty(c.Curated);
         Assert.True(c.HeroReady);
+
+        // Sin red la sección no se da por terminada; con la red de vuelta carga lo que falta.
+        var pager = new VodSectionPager(c, "Películas", c.ColumnIds["Películas"], c.Section("Películas"), -1);
+        await pager.LoadMoreAsync();
+        Assert.True(pager.Failed && !pager.Finished);
+        http.SetValue(portal, new HttpClient());
+        for (var i = 0; i < 5 && !pager.Finished; i++) await pager.LoadMoreAsync();
+        Assert.Equal(28, Ids(pager.Shown).Distinct().Count());
     }
 
     [Theory]
@@ -151,9 +159,10 @@ public class VodCatalogTests(LoadedCatalog f) : IClassFixture<LoadedCatalog>
     [Theory]
     [InlineData("300102", 2, 5, 2)]   // la segunda temporada, su propio asset
     [InlineData("300112", 1, 8, 3)]   // temporada aún sin episodios: se muestran los de la primera hermana
+    [InlineData("300130", 2, 0, 2)]   // ninguna temporada con episodios: la hermana no vuelve a cargar la primera
     public async Task Detail_OfASeriesSeason(string id, int active, int episodes, int seasons)
     {
-        var d = await VodDetailLoader.LoadAsync(f.Catalog, id, null);
+        var d = await VodDetailLoader.LoadAsync(f.Catalog, id, null).WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Equal(id, d!.Item.ContentId);
         Assert.Equal((active, episodes, seasons), (d.ActiveSeason, d.Episodes.Count, d.Seasons.Count));
     }

@@ -312,6 +312,8 @@ namespace LorvoLin.App.Services
                     return true;
                 case 409:
                     _interrupted = true;
+                    // También el bucle de un contenido abierto mientras este latido iba en camino.
+                    _beat?.Cancel();
                     _beat = null;
                     _title = null;
                     var msg = ReasonText(reason, r.Body?["error"]?.GetValue<string>());

@@ -42,6 +42,11 @@ public static class ImageLoader
                 socket.Dispose();
                 last = e;
             }
+            catch
+            {
+                socket.Dispose();
+                throw;
+            }
         }
         throw last ?? new System.Net.Sockets.SocketException((int)System.Net.Sockets.SocketError.HostNotFound);
     }
@@ -66,7 +71,8 @@ public static class ImageLoader
         var key = $"{decodeWidth}|{url}";
         lock (Order)
         {
-            if (!Cache.ContainsKey(key))
+            // Order y no Cache: una descarga fallida sale de Cache pero conserva su sitio en Order.
+            if (!Order.Contains(key))
             {
                 Order.Enqueue(key);
                 while (Order.Count > MaxCached && Order.TryDequeue(out var old))

@@ -92,6 +92,8 @@ public static class LogShipper
     public static void ShipSoon(string reason, TimeSpan? after = null)
     {
         if (DateTime.UtcNow - _lastShip < TimeSpan.FromSeconds(30)) return;
+        // Cuenta desde ahora: las peticiones que lleguen durante la espera ya caen en los 30 s.
+        _lastShip = DateTime.UtcNow;
         _ = Task.Run(async () =>
         {
             await Task.Delay(after ?? TimeSpan.FromSeconds(8));

@@ -264,12 +264,14 @@ public sealed class FutbolView : UserControl
 
         if (matches == null)
         {
+            _matches = [];
             ShowStatus("No se pudo cargar la agenda. Comprueba tu conexión.", retry: true);
             return;
         }
         // Empty = a quiet day, not an error.
         if (matches.Count == 0)
         {
+            _matches = [];
             ShowStatus("No hay partidos programados para hoy.", retry: true);
             return;
         }
@@ -505,6 +507,8 @@ public sealed class FutbolView : UserControl
     {
         if (FutbolAgenda.LeagueLogo(m) is { } league)
         {
+            // El Bitmap lee la imagen entera al crearse: el stream del recurso se cierra después.
+            using var logo = Avalonia.Platform.AssetLoader.Open(new Uri($"avares://LorvoLin/Assets/Leagues/league_{league}.png"));
             return new Border
             {
                 Width = 52, Height = 36,
@@ -515,8 +519,7 @@ public sealed class FutbolView : UserControl
                 Child = new Image
                 {
                     Stretch = Stretch.Uniform,
-                    Source = new Avalonia.Media.Imaging.Bitmap(
-                        Avalonia.Platform.AssetLoader.Open(new Uri($"avares://LorvoLin/Assets/Leagues/league_{league}.png")))
+                    Source = new Avalonia.Media.Imaging.Bitmap(logo)
                 }
             };
         }

@@ -67,7 +67,9 @@ public sealed partial class HomeView : UserControl
             Padding = new Avalonia.Thickness(0, 12),
             Content = "Empezar desde el inicio",
         };
-        var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+        // Un panel anterior sin decidir ya no reanuda nada: su cuenta atrás se para.
+        _resumeTimer?.Stop();
+        var timer = _resumeTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
         var done = false;
         void Decide(Action action)
         {

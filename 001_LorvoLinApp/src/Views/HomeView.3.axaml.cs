@@ -226,6 +226,7 @@ public sealed partial class HomeView : UserControl
             MacPresentation(true);
             window.WindowState = WindowState.Normal;
             window.SystemDecorations = SystemDecorations.None;
+            bool toggled = false;
             Apply();
             DispatcherTimer.RunOnce(Apply, TimeSpan.FromMilliseconds(250));
             window.Activate();
@@ -236,15 +237,15 @@ public sealed partial class HomeView : UserControl
                 // starts while another application is focused ("already completed" error); clicking
                 // the player is what makes the button work.
                 IntPtr ns = NsWindowOf(window);
-                IntPtr launchSel = sel_registerName("objectAtLaunchIndex:");
                 IntPtr styleSel = sel_registerName("setStyleMask:");
                 IntPtr frameSel = sel_registerName("setFrame:display:");
                 IntPtr toggleSel = sel_registerName("toggleFullScreen:");
-                MsgSendLong(ns, launchSel, 1 << 14);     // borderless
+                MsgSendLong(ns, styleSel, 1 << 14);     // borderless
                 MsgSendLong(ns, styleSel, (1 << 14) | (1 << 0));  // back to titled so the Space keeps its rounded corners
                 MsgSendSetRectDisplay(ns, frameSel, new CGRect { X = screen.Bounds.X / scale, Y = screen.Bounds.Y / scale,
                                                      W = screen.Bounds.Width / scale, H = screen.Bounds.Height / scale }, true);
-                MsgSendUlong(ns, toggleSel, (ulong)ns);
+                // toggleFullScreen: alterna; solo la primera pasada lo envía, la segunda no lo deshace.
+                if (!toggled) { toggled = true; MsgSendUlong(ns, toggleSel, (ulong)ns); }
             }
         }
         else
@@ -776,7 +777,7 @@ public sealed partial class HomeView : UserControl
         if (_fullscreen)
         {
             ShowFsControls();
-            DispatcherTimer.RunOnce(FocusPlayerControls, TimeSpan.FromMilliseconds(PipWidth));
+            DispatcherTimer.RunOnce(FocusPlayerControls, TimeSpan.FromMilliseconds(400));
         }
     }
 

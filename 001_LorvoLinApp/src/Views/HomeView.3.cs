@@ -105,7 +105,7 @@ public sealed partial class HomeView : UserControl
 
         if (on)
         {
-            DispatcherTimer.RunOnce(FocusPlayerControls, TimeSpan.FromMilliseconds(PipWidth));
+            DispatcherTimer.RunOnce(FocusPlayerControls, TimeSpan.FromMilliseconds(400));
         }
 
         if (!on && window is MainWindow main)
@@ -126,6 +126,7 @@ public sealed partial class HomeView : UserControl
                 SaveVodPosition();
                 _vodKey = null;
                 FsResumeHost.IsVisible = false;
+                _resumeTimer?.Stop();
                 _vlc.Player.Stop();
                 SetLoading(false);
                 object back = _backStack.Count > 0 ? _backStack.Pop() : _inicio;
@@ -665,6 +666,8 @@ public sealed partial class HomeView : UserControl
             if (e.Property == BoundsProperty)
                 Dispatcher.UIThread.Post(FitMacVideoWindow, DispatcherPriority.Background);
         };
+        // Moverla no cambia sus Bounds: la posición llega por PositionChanged.
+        uiWin.PositionChanged += (_, _) => Dispatcher.UIThread.Post(FitMacVideoWindow, DispatcherPriority.Background);
     }
 
     private static IntPtr NsWindowOf(Window w)

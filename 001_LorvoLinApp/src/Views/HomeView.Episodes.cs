@@ -64,8 +64,8 @@ public partial class HomeView
             Padding = new Avalonia.Thickness(0, 28, 0, 0),
             Background = new LinearGradientBrush
             {
-                StartPoint = new Avalonia.RelativePoint(0, 0, Avalonia.RelativeUnit.Absolute),
-                EndPoint = new Avalonia.RelativePoint(1, 0, Avalonia.RelativeUnit.Absolute),
+                StartPoint = new Avalonia.RelativePoint(0, 0, Avalonia.RelativeUnit.Relative),
+                EndPoint = new Avalonia.RelativePoint(1, 0, Avalonia.RelativeUnit.Relative),
                 GradientStops =
                 {
                     new GradientStop(Color.Parse("#E6101014"), 0),

@@ -91,6 +91,8 @@ public sealed partial class HomeView : UserControl
     private readonly DispatcherTimer _subTimer;
     private string? _vodKey;
     private readonly DispatcherTimer _positionTimer;
+    // Cuenta atrás del panel de reanudar abierto (ShowResumePrompt).
+    private DispatcherTimer? _resumeTimer;
     private readonly DispatcherTimer _transportTimer;
     private bool _seekDragging;
     private bool _transportWired;

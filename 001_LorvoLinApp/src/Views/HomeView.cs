@@ -390,7 +390,7 @@ public sealed partial class HomeView : UserControl
             item.Click += (_, _) =>
             {
                 _vlc.Player.SetAudioTrack(id);
-                DispatcherTimer.RunOnce(RefreshTrackButtons, TimeSpan.FromMilliseconds(PipWidth));
+                DispatcherTimer.RunOnce(RefreshTrackButtons, TimeSpan.FromMilliseconds(400));
                 ShowFsControls();
             };
             menu.Items.Add(item);

@@ -210,13 +210,13 @@ public sealed partial class LiveView : UserControl
     private void OnSearch(object? sender, TextChangedEventArgs e)
     {
         ClearSearchButton.IsVisible = !string.IsNullOrWhiteSpace(SearchBox.Text);
-        _current?.Let(c => RebuildRows(GroupOf(c), c));
+        RebuildRows(_current is null ? null : GroupOf(_current), _current);
     }
 
     private void OnClearSearch(object? sender, RoutedEventArgs e)
     {
         SearchBox.Text = "";
-        _current?.Let(c => RebuildRows(GroupOf(c), c));
+        RebuildRows(_current is null ? null : GroupOf(_current), _current);
     }
 
     private void OnSeeAll(object? sender, RoutedEventArgs e)

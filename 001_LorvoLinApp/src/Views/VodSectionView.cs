@@ -300,7 +300,8 @@ public sealed class VodSectionView : UserControl
 
     private void Refresh()
     {
-        var shown = Shown;
+        // Una tarjeta por id: la misma tarjeta en caché no puede ir dos veces en la grilla.
+        var shown = Shown.DistinctBy(i => i.ContentId).ToList();
         var invariant = System.Globalization.CultureInfo.GetCultureInfo("es");
         _count.Text = _fetchPage is not null
             ? _localQuery.Length > 0
@@ -342,12 +343,12 @@ public sealed class VodSectionView : UserControl
             ? !_finished
             : Searching ? !_searchPager!.Finished : !_pager.Finished;
         // Error tiene prioridad sobre "cargando…" infinito.
-        var showRetry = _fetchPage is not null && _pageFailed;
+        var showRetry = _fetchPage is not null ? _pageFailed : !Searching && _pager.Failed;
         _retryBar.IsVisible = showRetry;
         _footer.IsVisible = !showRetry && (loading || (unfinished && shown.Count > 0));
         _empty.Content = shown.Count > 0 ? null : EmptyState(loading);
 
-        if (_fetchPage is null && !Searching && _pager.NeedsAutoload && !_pager.Loading)
+        if (_fetchPage is null && !Searching && _pager.NeedsAutoload && !_pager.Loading && !_pager.Failed)
             _ = _pager.LoadMoreAsync();
         Avalonia.Threading.Dispatcher.UIThread.Post(
             MaybeLoadMore, Avalonia.Threading.DispatcherPriority.Background);
@@ -417,7 +418,7 @@ public sealed class VodSectionView : UserControl
             if (!_searchPager!.Finished && !_searchPager.Loading)
                 _ = SearchMoreAsync();
         }
-        else if (!_pager.Finished && !_pager.Loading)
+        else if (!_pager.Finished && !_pager.Loading && !_pager.Failed)
             _ = _pager.LoadMoreAsync();
     }
 
@@ -461,7 +462,7 @@ public sealed class VodSectionView : UserControl
     {
         if (width <= 0) return;
         int cols = Math.Max(1, (int)((width + Gap) / (CardMin + Gap)));
-        double w = Math.Floor((width - Gap * (cols - 1) - 1) / cols);
+        double w = Math.Floor((width - Gap * cols - 1) / cols);
         if (Math.Abs(w - _cardWidth) < 0.5) return;
         _cardWidth = w;
         foreach (var card in _grid.Children.OfType<StackPanel>())

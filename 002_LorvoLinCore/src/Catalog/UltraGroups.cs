@@ -31,16 +31,16 @@ public static class UltraGroups
             .Where(g => g.Channels.Count > 0)
             .ToList();
 
-    // "#COUNTRY·TYPE" group names: the country is the part after the '·'.
+    // "#COUNTRY·TYPE" group names: the country is the part before the '·'.
     // Peru leads, the rest share the same priority.
     private static readonly string[] First = ["PERÚ", "FÚTBOL PERÚ"];
 
     private static int Priority(string group)
     {
-        // Takes the text after the first '·', or the whole name when there is none, because
-        // IndexOf returns -1 and -1 + 1 is 0. For example, "X·PERÚ" ranks 0, "FÚTBOL PERÚ" ranks 1
-        // and any other name ranks 2.
-        var country = group[(group.IndexOf('·') + 1)..].Trim().ToUpperInvariant();
+        // Takes the text before the first '·', or the whole name when there is none. For example,
+        // "PERÚ·X" ranks 0, "FÚTBOL PERÚ" ranks 1 and any other name ranks 2.
+        var dot = group.IndexOf('·');
+        var country = (dot < 0 ? group : group[..dot]).Trim().ToUpperInvariant();
         var i = Array.IndexOf(First, country);
         if (i >= 0) return i;
         return First.Length;

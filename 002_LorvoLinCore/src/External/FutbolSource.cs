@@ -239,7 +239,8 @@ public sealed class FutbolSource : System.IDisposable
         var list = new List<MatchEvent>();
         JsonArray? data;
         try { data = JsonNode.Parse(body)?["data"] as JsonArray; }
-        catch (Exception) { return list; }
+        // Un cuerpo ilegible (página de error, recortado) es un fallo, no un día sin eventos.
+        catch (Exception e) { throw new InvalidDataException("agenda ilegible: " + e.Message, e); }
         foreach (var service in data ?? new JsonArray())
         {
             if (service?["attributes"] is not { } attr)

@@ -115,7 +115,12 @@ public static class PlatformIndex
         // once data arrives.
         if (_hashes.Length == 0) return 0;
         string key = $"{item.ContentId}|{item.Alias}|{item.Year}|{item.ProgramType}";
-        return Cache.GetOrAdd(key, _ => Compute(item));
+        if (Cache.TryGetValue(key, out int cached)) return cached;
+        // A mask computed on an index that Apply has replaced meanwhile is returned but not cached.
+        long[] before = _hashes;
+        int mask = Compute(item);
+        lock (Cache) if (before == _hashes) Cache[key] = mask;
+        return mask;
     }
 
     public static IReadOnlyList<StreamPlatform> PlatformsOf(VodItem item)
@@ -158,7 +163,9 @@ public static class PlatformIndex
                 if (!series) keys.Add(Norm(title, series: false));
             }
 
-        long[] h = _hashes; int[] packed = _packed;
+        long[] h; int[] packed;
+        // Read together under the lock Apply writes them with, so both come from the same index.
+        lock (Cache) { h = _hashes; packed = _packed; }
         int mask = 0;
         foreach (string k in keys)
         {
@@ -228,7 +235,8 @@ public static class PlatformIndex
 
             try
             {
-                string url = _generatedAt.Length == 0
+                // have= goes only while the file exists, because "unchanged" just renews its date.
+                string url = _generatedAt.Length == 0 || !File.Exists(file)
                     ? Endpoint
                     : Endpoint + "?have=" + Uri.EscapeDataString(_generatedAt);
                 using var resp = await Http.GetAsync(url, ct).ConfigureAwait(false);
@@ -299,12 +307,15 @@ public static class PlatformIndex
 
     private static void Apply(Parsed p)
     {
-        Platforms = p.Platforms;
-        _hashes = p.Hashes;
-        _packed = p.Packed;
-        _generatedAt = p.GeneratedAt;
-        // Cached masks come from the old index and its platform order, so they must go.
-        Cache.Clear();
+        lock (Cache)
+        {
+            Platforms = p.Platforms;
+            _hashes = p.Hashes;
+            _packed = p.Packed;
+            _generatedAt = p.GeneratedAt;
+            // Cached masks come from the old index and its platform order, so they must go.
+            Cache.Clear();
+        }
         Changed?.Invoke();
     }
 

@@ -39,7 +39,9 @@ public static class PocketSeedSync
 
             string etagFile = file + ".etag";
             using var req = new HttpRequestMessage(HttpMethod.Get, Endpoint);
-            if (File.Exists(etagFile) && EntityTagHeaderValue.TryParse(File.ReadAllText(etagFile).Trim(), out var prev))
+            // The ETag is sent only when the seed file itself exists, so a leftover .etag file
+            // without data still leads to a full download.
+            if (existe && File.Exists(etagFile) && EntityTagHeaderValue.TryParse(File.ReadAllText(etagFile).Trim(), out var prev))
                 req.Headers.IfNoneMatch.Add(prev);
             using var resp = await Http.SendAsync(req, ct).ConfigureAwait(false);
             if (resp.StatusCode == HttpStatusCode.NotModified)

@@ -66,12 +66,12 @@ public static class VodDetailLoader
                 var map = await PocketSource.SeasonEpisodesAsync(PocketSource.KeyIdOf(id), ct).ConfigureAwait(false);
                 var sn = map.Keys.OrderBy(n => n).ToList();
                 // A requested season missing from the map falls back to the lowest key, e.g. keys
-                // {2,3} with season 1 shows season 2's episodes, while ActiveSeason below still
-                // reports the requested value.
-                var season2 = sn.Contains(season) ? season : (sn.Count > 0 ? sn[0] : season);
+                // {2,3} with season 1 shows season 2's episodes, and ActiveSeason below reports
+                // season 2.
+                season = sn.Contains(season) ? season : (sn.Count > 0 ? sn[0] : season);
                 foreach (var n in sn.Count > 0 ? sn : new List<int> { season }) { seasons.Add(new VodSeason($"{id}#{n}", n)); }
                 // These episodes carry no duration, so it is left empty.
-                if (map.GetValueOrDefault(season2) is { } eps) { foreach (var ep in eps) { episodes.Add(new VodEpisode("pocket~" + ep.Id, ep.Name, ep.Number, "")); } }
+                if (map.GetValueOrDefault(season) is { } eps) { foreach (var ep in eps) { episodes.Add(new VodEpisode("pocket~" + ep.Id, ep.Name, ep.Number, "")); } }
             }
             return new VodDetailInfo(item, item.Alias, item.Year, item.Duration, Array.Empty<string>(), "", "", "", "",
                 "0", "0",
@@ -130,9 +130,9 @@ public static class VodDetailLoader
         var episodes = (a["simpleProgramList"] as JsonArray ?? new JsonArray())
             .OfType<JsonObject>().Select((e, i) => { int.TryParse(e["seriesNumber"]?.ToString(), out var n); return new VodEpisode(Str(e, "contentId"), Str(e, "name"), n > 0 ? n : i + 1, Str(e, "duration")); })
             .Where(e => e.ContentId.Length > 0).OrderBy(e => e.Number).ToList();
-        // With no episodes, the first other season's detail is loaded instead, and its item is
-        // replaced with this one.
-        if (episodes.Count == 0) { var other = seasons.FirstOrDefault(s => s.ContentId != assetId); if (other is not null) { var alt = await LoadAsync(catalog, other.ContentId, item, rootId, ct).ConfigureAwait(false); if (alt is not null) { return alt with { Item = item }; } } }
+        // With no episodes, the root call loads the first other season's detail instead, and its
+        // item is replaced with this one; that sibling does not reload another in turn.
+        if (episodes.Count == 0 && assetId == rootId) { var other = seasons.FirstOrDefault(s => s.ContentId != assetId); if (other is not null) { var alt = await LoadAsync(catalog, other.ContentId, item, rootId, ct).ConfigureAwait(false); if (alt is not null) { return alt with { Item = item }; } } }
 
         // Year here is the raw release time, keywords are kept only when they start with "tt", and
         // the cast is cut to six names.

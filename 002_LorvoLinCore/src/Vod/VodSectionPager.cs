@@ -69,6 +69,11 @@ public sealed class VodSectionPager
     public int Total { get; private set; }
     public bool Finished { get; private set; }
     public bool Loading { get; private set; }
+    /// <summary>
+    /// The last load failed (network or portal error) and left the paging where it was; the view
+    /// does not page on its own again until the filters change or the section is refreshed.
+    /// </summary>
+    public bool Failed { get; private set; }
 	    /// <summary>El filtro sigue quedándose corto (grilla por debajo del mínimo) y aún
 	    /// queda catálogo que paginar: la vista debe llamar a <see cref="LoadMoreAsync"/> sola.</summary>
 	    public bool NeedsAutoload => Filters.Active && Shown.Count < AutoloadMin && !Finished && _items.Count < AutoloadCap;
@@ -151,6 +156,7 @@ public sealed class VodSectionPager
 	        try
 	        {
 	            Loading = true;
+	            Failed = false;
 	            Changed?.Invoke();
 	            // Sin año y con columna única (Series/Documentales/Infantiles): cascada por año
 	            // sobre las opciones reales del portal — el filtro (género/país) trabaja
@@ -186,7 +192,8 @@ public sealed class VodSectionPager
 	            // total.
 	            Finished = items.Count == 0 || (total > 0 && _items.Count >= total);
 	        }
-	        catch (Exception) { }
+	        // The old filter's items do not stay under the new one.
+	        catch (Exception) { Failed = true; if (gen == _generation) { _items = []; Total = -1; } }
 	        finally
 	        {
 	            // Runs on the early generation-mismatch returns too, so Loading is cleared and the
@@ -264,7 +271,9 @@ public sealed class VodSectionPager
 	                return (map.Values.ToList(), idx, page, yearTotal);
 	            if (yearFinished) { idx++; page = 1; } else page++;
 	        }
-	        return (map.Values.ToList(), idx, page, -1);
+	        // On the step cap, page is the next one not yet fetched; the last fetched one is returned,
+	        // because the next load resumes after it.
+	        return (map.Values.ToList(), idx, page - 1, -1);
 	    }
 
 	    public async Task LoadMoreAsync()
@@ -278,6 +287,7 @@ public sealed class VodSectionPager
 	        try
 	        {
 	            Loading = true;
+	            Failed = false;
 	            Changed?.Invoke();
 	            if (_yearIdx >= 0)
 	            {
@@ -305,7 +315,7 @@ public sealed class VodSectionPager
 	            Total = annotations > 1 ? -1 : total;
 	            Finished = items.Count == 0 || (total > 0 && _items.Count >= total);
 	        }
-	        catch (Exception) { }
+	        catch (Exception) { Failed = true; }
 	        finally
 	        {
 	            Loading = false;
@@ -317,7 +327,7 @@ public sealed class VodSectionPager
 	    /// <summary>Página del portal para el año dado con los géneros/países de los Filters
 	    /// actuales: una petición por combinación (género × país), lanzadas a la vez; la
 	    /// respuesta es su UNIÓN, dedupeada por id, y un error en una descarta sólo esa
-	    /// combinación. annotations > 1 = totalSize sumado (no exacto).</summary>
+	    /// combinación (si es la única, el error sube). annotations > 1 = totalSize sumado (no exacto).</summary>
 	    private async Task<(IReadOnlyList<VodItem> items, int total, int annotations)> FetchAsync(int page, string year)
 	    {
 	        // An empty set becomes one empty string, so at least one unrestricted request is
@@ -335,7 +345,7 @@ public sealed class VodSectionPager
 	                int.TryParse(data["totalSize"]?.ToString(), out int total);
 	                return (items: (IReadOnlyList<VodItem>)_catalog.ParseAssets(data["assetList"] as JsonArray), total);
 	            }
-	            catch (Exception) { return (items: (IReadOnlyList<VodItem>)Array.Empty<VodItem>(), total: 0); }
+	            catch (Exception) when (combos.Count > 1) { return (items: (IReadOnlyList<VodItem>)Array.Empty<VodItem>(), total: 0); }
 	        }));
 	        var map = new Dictionary<string, VodItem>();
 	        int total2 = 0;
