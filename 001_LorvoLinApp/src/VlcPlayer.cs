@@ -123,7 +123,7 @@ public sealed class VlcPlayer : IDisposable
         _pendingVod = null; _pendingUrl = null;
         if (Player.IsPlaying || Player.State is VLCState.Opening or VLCState.Buffering or VLCState.Paused)
         {
-            _pendingVod = (url, startMs); _pendingUrl = null;
+            _pendingVod = (url, startMs);
             Player.Stop();
         }
         else PlayVodNow(url, startMs);
