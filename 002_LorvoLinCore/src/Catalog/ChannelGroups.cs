@@ -148,7 +148,7 @@ public static class ChannelGroups
         // With no catch-all category, FirstOrDefault yields a default tuple whose Channels is
         // null, hence the empty fallback. The channels that remain are relabelled with the
         // uncategorized id and name.
-        var cats = noCat
+        var uncategorized = noCat
             .Where(ch => !assigned.Contains(ChannelKey(ch)))
             .OrderBy(ch => ch.Name, comparer)
             .Select(ch => ch with { Group = UncategorizedName, GroupId = UncategorizedId })
@@ -157,7 +157,7 @@ public static class ChannelGroups
         var result = groups.ToList();
         // The uncategorized tab is added only when it holds channels, and always after all the
         // ranked tabs.
-        if (cats.Count > 0) result.Add(new ChannelGroup(UncategorizedId, UncategorizedName, cats));
+        if (uncategorized.Count > 0) result.Add(new ChannelGroup(UncategorizedId, UncategorizedName, uncategorized));
         // Hidden adult tabs have already claimed their names. So when adult content is off, those
         // channels are not moved to another tab or to the uncategorized tab.
         return result.Where(g => adultEnabled || !IsAdultGroup(g.Name)).ToList();

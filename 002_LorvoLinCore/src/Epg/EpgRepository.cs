@@ -57,14 +57,14 @@ public sealed class EpgRepository
     public IReadOnlyList<EpgProgram> ProgramsFor(string channelName, long? nowMs = null)
     {
         var now = nowMs ?? DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-        var lists = new List<EpgProgram>();
+        var programs = new List<EpgProgram>();
         if (_keys.TryGetValue(Key(channelName), out var i) && i < _channels.Count)
-            lists.AddRange(_channels[i]);
+            programs.AddRange(_channels[i]);
         if (_pluto.TryGetValue(Key(channelName), out var pm))
-            lists.AddRange(pm);
+            programs.AddRange(pm);
         // Both guides are joined without removing overlaps, and a programme ending exactly at now
         // is dropped.
-        return lists.Where(p => p.EndMs > now).OrderBy(p => p.StartMs).ToList();
+        return programs.Where(p => p.EndMs > now).OrderBy(p => p.StartMs).ToList();
     }
 
     /// <summary>

@@ -92,7 +92,7 @@ public sealed class PlutoEpg
         string startIso = start.ToString("yyyy-MM-dd'T'HH:mm:ss.000'Z'");
 
         // El timeline rellena toda la ventana (duration máx. 720 min), sin la paginación de clips.
-        var nowByChannel = new Dictionary<string, List<EpgProgram>>();
+        var programsByName = new Dictionary<string, List<EpgProgram>>();
         foreach (var chunk in byChannelId.Keys.Chunk(Batch))
         {
             string url = $"{session.Channels}/v2/guide/timelines" +
@@ -115,8 +115,8 @@ public sealed class PlutoEpg
                 if (!item.TryGetProperty("timelines", out var timelines)) continue;
                 // Programmes are grouped by catalogue name, so two ids mapped to the same name
                 // share one list.
-                if (!nowByChannel.TryGetValue(name, out var progs))
-                    nowByChannel[name] = progs = [];
+                if (!programsByName.TryGetValue(name, out var progs))
+                    programsByName[name] = progs = [];
 
                 foreach (var t in timelines.EnumerateArray())
                 {
@@ -132,8 +132,8 @@ public sealed class PlutoEpg
 
         // This is reached only if every batch succeeded. An exception in any batch leaves the
         // repository untouched.
-        _epg.SetPlutoGuide(nowByChannel);
-        Emit($"PlutoEPG: guía de {nowByChannel.Count} canales Pluto");
+        _epg.SetPlutoGuide(programsByName);
+        Emit($"PlutoEPG: guía de {programsByName.Count} canales Pluto");
     }
 
     private static string DisplayTitle(JsonElement t)

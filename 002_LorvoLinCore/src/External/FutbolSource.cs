@@ -225,9 +225,9 @@ public sealed class FutbolSource : System.IDisposable
         Event.Matches(body).Select(ev => new MatchEvent(
             ev.Groups[1].Value, ev.Groups[2].Value, ev.Groups[3].Value,
             Canal.Matches(ev.Groups[4].Value)
-                .Select(c => (Name: c.Groups[1].Value, Quality: c.Groups[2].Value, Url: StreamIdOf(c.Groups[3].Value)))
-                .Where(c => c.Url is not null)
-                .Select(c => new MatchChannel(c.Name, c.Quality, c.Url!))
+                .Select(c => (Name: c.Groups[1].Value, Quality: c.Groups[2].Value, StreamId: StreamIdOf(c.Groups[3].Value)))
+                .Where(c => c.StreamId is not null)
+                .Select(c => new MatchChannel(c.Name, c.Quality, c.StreamId!))
                 .ToList())).ToList();
 
     /// <summary>

@@ -27,8 +27,8 @@ public sealed record NextEpisode(
             // Example: with Number 2, the names "Show_02" and "Ep 2" match, so only the heading is
             // shown. "Show_12" and "Pilot" do not match, so the untrimmed name is added on a
             // second line.
-            var base1 = clean.Length == 0 || Regex.IsMatch(clean, @"[_\s-]0*" + Number + "$");
-            return base1 ? head : head + "\n" + Name;
+            var headingOnly = clean.Length == 0 || Regex.IsMatch(clean, @"[_\s-]0*" + Number + "$");
+            return headingOnly ? head : head + "\n" + Name;
         }
     }
 }

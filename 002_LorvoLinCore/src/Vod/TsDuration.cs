@@ -105,23 +105,23 @@ public static class TsDuration
         {
             if (data[i] != 0x47)
             {
-                int re = FindSync(data, i);
-                if (re < 0)
+                int resync = FindSync(data, i);
+                if (resync < 0)
                 {
                     break;
                 }
 
                 // Subtracting Packet cancels the loop's increment, so scanning resumes exactly at
                 // the next aligned run of 0x47 bytes.
-                i = re - Packet;
+                i = resync - Packet;
                 continue;
             }
 
-            bool start1 = (data[i + 1] & 0x40) != 0;
+            bool unitStart = (data[i + 1] & 0x40) != 0;
             // Bit 0x40 marks the start of a payload unit, where a PES header can begin; the packet
             // id is the low 13 bits of bytes 1 and 2.
             int p = ((data[i + 1] & 0x1F) << 8) | data[i + 2];
-            if (!start1 || (wantPid >= 0 && p != wantPid))
+            if (!unitStart || (wantPid >= 0 && p != wantPid))
             {
                 continue;
             }

@@ -5,7 +5,7 @@
  * what is loaded. With no year chosen and a column other than 0, pages come from a year cascade:
  * FetchCascadeAsync walks the years newest first, and LoadMoreAsync resumes from the stored year
  * index, page and year total. Items matching the external play-code checks are kept apart in
- * _lamovie and merged into Shown through LaMovieReached.
+ * _external and merged into Shown through ExternalReached.
  */
 using System.Globalization;
 using System.Text.Json.Nodes;
@@ -19,7 +19,7 @@ public sealed class VodSectionPager
 {
     /// <summary>Páginas bajo los Filters actuales. Con todo por defecto muestra el catálogo
     /// completo; genero/país/año/puntuación filtran.</summary>
-    public IReadOnlyList<VodItem> Shown => ApplyLocal(_items.Concat(LaMovieReached()), Filters, _yearIdx >= 0);
+    public IReadOnlyList<VodItem> Shown => ApplyLocal(_items.Concat(ExternalReached()), Filters, _yearIdx >= 0);
 
     public SectionFilters Filters { get; private set; } = new(SectionSort.Recientes, false, null, null, "", 0, null);
 	
@@ -29,21 +29,21 @@ public sealed class VodSectionPager
 	    /// or above the current year. Example: the cascade at index 1 of [2024, 2023, ""] gives
 	    /// current 2023, so an external 2022 item stays hidden until the cascade moves past 2023.
 	    /// </summary>
-	    private IEnumerable<VodItem> LaMovieReached()
+	    private IEnumerable<VodItem> ExternalReached()
 	    {
 	        if (Filters.GenreSet.Count > 0 || Filters.CountrySet.Count > 0) return Array.Empty<VodItem>();
 	        // The comparison uses YearOf's digits, so an item whose Year is "2021-05" matches the
 	        // filter "2021".
-	        if (Filters.Year.Length > 0) return _lamovie.Where(i => YearOf(i).ToString() == Filters.Year);
+	        if (Filters.Year.Length > 0) return _external.Where(i => YearOf(i).ToString() == Filters.Year);
 	        // A finished cascade or flat paging (index -1) shows every external item.
-	        if (Finished || _yearIdx < 0) return _lamovie;
+	        if (Finished || _yearIdx < 0) return _external;
 	        // With no year list yet, the newest year among loaded items is used as the current
 	        // year; an index past the list or the "" entry yields 0, which shows all external
 	        // items.
 	        int current = _years.Count == 0
 	            ? (_items.Count > 0 ? _items.Max(i => YearOf(i)) : 0)
 	            : (_yearIdx < _years.Count && int.TryParse(_years[_yearIdx], out var y) ? y : 0);
-	        return current == 0 ? _lamovie : _lamovie.Where(i => YearOf(i) >= current);
+	        return current == 0 ? _external : _external.Where(i => YearOf(i) >= current);
 	    }
     public int LoadedCount => _items.Count;
     public event Action? Changed;
@@ -82,9 +82,9 @@ public sealed class VodSectionPager
 	    private int _page = 1;
 	    /// <summary>
 	    /// Filled once in the constructor and never refetched; filter changes only alter which of
-	    /// these LaMovieReached returns.
+	    /// these ExternalReached returns.
 	    /// </summary>
-	    private readonly List<VodItem> _lamovie;
+	    private readonly List<VodItem> _external;
 	    /// <summary>
 	    /// A load that sees a different value after its awaits drops its result, so an older
 	    /// request cannot overwrite newer filters.
@@ -115,7 +115,7 @@ public sealed class VodSectionPager
 	        // LaMovie y Pocket (tubi/pluto) son árboles aparte de vodstream: fuera del
 	        // pool por página y con paginadores propios (LaMovieCollPager/PocketCollPager),
 	        // que sí aplican los filtros como upstream en el resultado filtrado.
-	        _lamovie = firstPage.Where(i => External.LaMovieSource.IsLaMoviePlayCode(i.ContentId) || External.PocketSource.IsPocketPlayCode(i.ContentId)).ToList();
+	        _external = firstPage.Where(i => External.LaMovieSource.IsLaMoviePlayCode(i.ContentId) || External.PocketSource.IsPocketPlayCode(i.ContentId)).ToList();
 	        // Own items exclude both external kinds, so LoadedCount and the Finished check count
 	        // only portal items.
 	        _items = firstPage.Where(i => !External.LaMovieSource.IsLaMoviePlayCode(i.ContentId) && !External.PocketSource.IsPocketPlayCode(i.ContentId)).ToList();
@@ -180,14 +180,14 @@ public sealed class VodSectionPager
 	                return;
 	            }
 	            // Flat path: a year is chosen, or column 0.
-	            var (items, total, annotations) = await FetchAsync(1, filters.Year);
+	            var (items, total, requests) = await FetchAsync(1, filters.Year);
 	            if (gen != _generation) return;
 	            _items = items.ToList();
 	            _page = 1;
 	            _yearIdx = -1;
-	            // Two genres and one country make two requests, so annotations is 2 and Total
+	            // Two genres and one country make two requests, so requests is 2 and Total
 	            // becomes -1.
-	            Total = annotations > 1 ? -1 : total;
+	            Total = requests > 1 ? -1 : total;
 	            // An empty first page finishes paging even when the portal reported a positive
 	            // total.
 	            Finished = items.Count == 0 || (total > 0 && _items.Count >= total);
@@ -256,12 +256,12 @@ public sealed class VodSectionPager
 	        while (idx < years.Count && steps < 40 && map.Count < PageSize)
 	        {
 	            steps++;
-	            var (list, total, annotations) = await FetchAsync(page, years[idx]);
+	            var (list, total, requests) = await FetchAsync(page, years[idx]);
 	            // Newest UpdateTime first within each response; known.Add skips ids already loaded
 	            // or seen earlier, and also grows the caller's set.
 	            foreach (var it in list.OrderByDescending(i => i.UpdateTime, StringComparer.Ordinal))
 	                if (known.Add(it.ContentId)) map[it.ContentId] = it;
-	            int yearTotal = annotations > 1 ? -1 : total;
+	            int yearTotal = requests > 1 ? -1 : total;
 	            // Example: total 50 on page 3 gives 72 ≥ 50, so that year is done.
 	            bool yearFinished = list.Count == 0 || (yearTotal > 0 && yearTotal <= page * PageSize);
 	            // Returns as soon as something new came from a year with pages left, so the index
@@ -306,13 +306,13 @@ public sealed class VodSectionPager
 	                Finished = r.yearIdx >= _years.Count;
 	                return;
 	            }
-	            var (items, total, annotations) = await FetchAsync(_page + 1, Filters.Year);
+	            var (items, total, requests) = await FetchAsync(_page + 1, Filters.Year);
 	            if (gen != _generation) return;
 	            // Already loaded ids are skipped; the page counter advances regardless.
 	            var known2 = _items.Select(i => i.ContentId).ToHashSet();
 	            _items.AddRange(items.Where(i => known2.Add(i.ContentId)));
 	            _page++;
-	            Total = annotations > 1 ? -1 : total;
+	            Total = requests > 1 ? -1 : total;
 	            Finished = items.Count == 0 || (total > 0 && _items.Count >= total);
 	        }
 	        catch (Exception) { Failed = true; }
@@ -327,8 +327,8 @@ public sealed class VodSectionPager
 	    /// <summary>Página del portal para el año dado con los géneros/países de los Filters
 	    /// actuales: una petición por combinación (género × país), lanzadas a la vez; la
 	    /// respuesta es su UNIÓN, dedupeada por id, y un error en una descarta sólo esa
-	    /// combinación (si es la única, el error sube). annotations > 1 = totalSize sumado (no exacto).</summary>
-	    private async Task<(IReadOnlyList<VodItem> items, int total, int annotations)> FetchAsync(int page, string year)
+	    /// combinación (si es la única, el error sube). requests > 1 = totalSize sumado (no exacto).</summary>
+	    private async Task<(IReadOnlyList<VodItem> items, int total, int requests)> FetchAsync(int page, string year)
 	    {
 	        // An empty set becomes one empty string, so at least one unrestricted request is
 	        // always made.
@@ -348,18 +348,18 @@ public sealed class VodSectionPager
 	            catch (Exception) when (combos.Count > 1) { return (items: (IReadOnlyList<VodItem>)Array.Empty<VodItem>(), total: 0); }
 	        }));
 	        var map = new Dictionary<string, VodItem>();
-	        int total2 = 0;
+	        int summedTotal = 0;
 	        // Varias combinaciones (género × país a la vez) son UNIÓN en el portal: sumar sus
 	        // totales sobreestima la unión real si hay solapamiento.
 	        foreach (var (list, total) in results)
 	        {
-	            if (total > 0) total2 += total;
+	            if (total > 0) summedTotal += total;
 	            // Same ContentId from several requests overwrites, so the union holds each id
 	            // once.
 	            foreach (var it in list) map[it.ContentId] = it;
 	        }
 	        // The request count lets callers tell a single exact total from a summed one.
-	        return (map.Values.ToList(), total2, combos.Count);
+	        return (map.Values.ToList(), summedTotal, combos.Count);
 	    }
 
     /// <summary>Conteos reales (subscribe_num/love_count) de los primeros items de la
@@ -372,12 +372,12 @@ public sealed class VodSectionPager
         var batch = _items.Where(i => i.SubscribeNum == 0 && i.LoveCount == 0).Take(36).ToList();
         if (batch.Count == 0) return;
         var results = await Task.WhenAll(batch.Select(async i =>
-            (i.ContentId, (await _catalog.CountsAsync(i)))));
+            (i.ContentId, Counts: await _catalog.CountsAsync(i))));
         // Items whose lookup returned null keep their zeros.
-        var map = results.Where(x => x.Item2 != null).ToDictionary(x => x.ContentId, x => x.Item2!.Value);
+        var map = results.Where(x => x.Counts != null).ToDictionary(x => x.ContentId, x => x.Counts!.Value);
         if (map.Count == 0) return;
         // _items is replaced by a new list holding updated copies made with with.
-        _items = _items.Select(i => map.TryGetValue(i.ContentId, out var c) ? i with { SubscribeNum = c.Item1, LoveCount = c.Item2 } : i).ToList();
+        _items = _items.Select(i => map.TryGetValue(i.ContentId, out var c) ? i with { SubscribeNum = c.Favorites, LoveCount = c.Likes } : i).ToList();
         Changed?.Invoke();
     }
 
