@@ -8,7 +8,6 @@ public static partial class PocketSource
     private static async Task<string?> ResolveMorenciusAsync(string embedServerUrl, CancellationToken ct)
     {
         var body = await Http.GetStringAsync(new Uri(embedServerUrl), ct).ConfigureAwait(false);
-        var link = HlsLink.Matches(body).Select(m => m.Groups[2].Value.Replace("\\/", "/")).FirstOrDefault(u => u.Length > 0);
-        return link;
+        return HlsLink.Matches(body).Select(m => m.Groups[2].Value.Replace("\\/", "/")).FirstOrDefault(u => u.Length > 0);
     }
 }

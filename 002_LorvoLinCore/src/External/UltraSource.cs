@@ -103,7 +103,7 @@ public sealed class UltraSource : IDisposable
         var conns = 0;
         // The buffer holds 512 packets of 188 bytes. Bytes carried over after a read are always
         // fewer than one packet, so the next read never gets an empty slice.
-        var inBuf = new byte[188 * 512];
+        var inBuf = new byte[TsStitcher.PacketSize * 512];
         var outBuf = new byte[inBuf.Length];
         using var http = new HttpClient(new SocketsHttpHandler
         {
@@ -148,7 +148,7 @@ public sealed class UltraSource : IDisposable
                     // all, everything is dropped.
                     while (start < have && inBuf[start] != 0x47)
                         start++;
-                    var whole = (have - start) / 188 * 188;
+                    var whole = (have - start) / TsStitcher.PacketSize * TsStitcher.PacketSize;
                     var written = stitcher.Filter(inBuf.AsSpan(start, whole), outBuf);
                     if (written > 0)
                     {

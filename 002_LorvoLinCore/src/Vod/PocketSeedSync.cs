@@ -57,7 +57,7 @@ public static class PocketSeedSync
             byte[] body = await resp.Content.ReadAsByteArrayAsync(ct).ConfigureAwait(false);
             // Only a body starting with '[' is accepted, and anything else leaves the existing
             // file as it was.
-            if (body.Length < 2 || body[0] != (byte)'[') return false; // Truncado o error HTML.
+            if (body.Length < 2 || body[0] != '[') return false; // Truncado o error HTML.
 
             string tmp = file + ".tmp";
             await File.WriteAllBytesAsync(tmp, body, ct).ConfigureAwait(false);

@@ -70,8 +70,8 @@ public sealed class VodCatalog
     private readonly Dictionary<string, int> _columnIds = new()
     {
         ["Destacados"] = 76176,
-        ["Películas"] = 76177,
-        ["Series"] = 76178,
+        ["Películas"] = MoviesColumn,
+        ["Series"] = SeriesColumn,
         ["Kids"] = 76783,
         ["Anime"] = 76180,
     };
@@ -498,15 +498,15 @@ public sealed class VodCatalog
         }, ct).ConfigureAwait(false);
         // The root column lists the top-level columns. With none, the seed rows are kept
         // untouched.
-        var kids = tree["childColumnList"] as JsonArray;
-        if (kids == null || kids.Count == 0) { Emit("getColumnContents(0) sin columnas"); return; }
+        var columns = tree["childColumnList"] as JsonArray;
+        if (columns == null || columns.Count == 0) { Emit("getColumnContents(0) sin columnas"); return; }
 
         // Rows are keyed by lowercase title so they can be compared with the lowercase keys that
         // MatchSection returns.
         var byKey = Sections.ToDictionary(s => s.Title.ToLowerInvariant(), s => s);
         // Keeps the existing row order. Live rows with no existing key are appended at the end.
         var order = Sections.Select(s => s.Title.ToLowerInvariant()).ToList();
-        foreach (var o in kids.OfType<JsonObject>())
+        foreach (var o in columns.OfType<JsonObject>())
         {
             // A missing or non-numeric id leaves 0, and such a column is skipped below.
             _ = int.TryParse(o["id"]?.ToString(), out int id);
@@ -575,11 +575,11 @@ public sealed class VodCatalog
             // return nothing, 2024 is skipped and only the empty entry is fetched.
             if (acc.Count == 0 && empty >= 2 && year.Length > 0) continue; // tras dos años vacíos, solo el sin filtro
             var data = await FilterByContentAsync(columnId, 1, 24, "", year, "", ct).ConfigureAwait(false);
-            var items2 = ParseAssets(data["assetList"] as JsonArray);
-            if (items2.Count == 0) empty++;
+            var items = ParseAssets(data["assetList"] as JsonArray);
+            if (items.Count == 0) empty++;
             // Each year's batch is sorted newest-first by update time. known.Add lets only the
             // first copy of an id through, and AddRange evaluates it once.
-            acc.AddRange(items2.OrderByDescending(i => i.UpdateTime, StringComparer.Ordinal)
+            acc.AddRange(items.OrderByDescending(i => i.UpdateTime, StringComparer.Ordinal)
                 .Where(i => known.Add(i.ContentId)));
             // The check runs after a whole batch is added, so the page can exceed 24. For example,
             // 20 titles plus a full year of 24 gives 44.

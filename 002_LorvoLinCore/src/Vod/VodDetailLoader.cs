@@ -79,7 +79,7 @@ public static class VodDetailLoader
         }
         // Delays are 1500 ms after the first try and 3000 ms after the second, with none after the
         // last; cancelling the token ends the wait by throwing.
-        for (var tri = 0; tri < 3; tri++)
+        for (var attempt = 0; attempt < 3; attempt++)
         {
             var data = await catalog.GetItemDataAsync(contentId, "2", ct).ConfigureAwait(false);
             // The asset object may sit at the top level or nested under "data".
@@ -87,7 +87,7 @@ public static class VodDetailLoader
             // rootId defaults to the first requested id, so it stays fixed through the
             // sibling-season reload in FromAssetAsync.
             if (ad is JsonObject a) { return await FromAssetAsync(catalog, a, contentId, known, rootId ?? contentId, ct).ConfigureAwait(false); }
-            if (tri < 2) { await Task.Delay(TimeSpan.FromMilliseconds(1500 * (tri + 1)), ct).ConfigureAwait(false); }
+            if (attempt < 2) { await Task.Delay(TimeSpan.FromMilliseconds(1500 * (attempt + 1)), ct).ConfigureAwait(false); }
         }
         return null;
     }
@@ -110,7 +110,7 @@ public static class VodDetailLoader
         // Each field is overridden only when the asset value is non-empty, so the earlier item
         // data survives blanks.
         item = item with { Year = year.Length > 0 ? year : item.Year, Description = Str(a, "description").Length > 0 ? Str(a, "description") : item.Description,
-                                      Score = merged?.Score is { Length: > 0 } ms ? ms : item.Score, Alias = Str(a, "alias").Length > 0 ? Str(a, "alias") : item.Alias, ProgramType = Str(a, "programType").Length > 0 ? Str(a, "programType") : item.ProgramType, };
+                                      Score = merged?.Score is { Length: > 0 } mergedScore ? mergedScore : item.Score, Alias = Str(a, "alias").Length > 0 ? Str(a, "alias") : item.Alias, ProgramType = Str(a, "programType").Length > 0 ? Str(a, "programType") : item.ProgramType, };
         var poster = ""; var stage = "";
         // The first "stage" image and the first "poster" image are recorded; the stage image is
         // preferred later, then the poster, then the item's own URL.
@@ -136,7 +136,7 @@ public static class VodDetailLoader
 
         // Year here is the raw release time, keywords are kept only when they start with "tt", and
         // the cast is cut to six names.
-        var detail = new VodDetailInfo(
+        return new VodDetailInfo(
             item,
             OriginalTitle: Str(a, "alias"),
             ReleaseDate: Str(a, "releaseTime"),
@@ -154,7 +154,6 @@ public static class VodDetailLoader
             Seasons: seasons.OrderBy(s => s.Number).ToList(),
             ActiveSeason: selfSeason,
             Episodes: episodes);
-        return detail;
     }
 
     // Rank every other title by how many Tags it shares with the opened one (highest overlap first). Same
