@@ -22,10 +22,10 @@ public sealed partial class HomeView : UserControl
         var adultTag = new[] { "horror", "crime", "thriller", "war" }.Any(tags.Contains);
         if (kidsTag || (anime && !adultTag)) return RecentKind.Kids;
         // Sin géneros (el catálogo no siempre los trae): cuenta la página de origen.
-        if (tags.Length == 0 && LoadingScope("Kids")) return RecentKind.Kids;
-        if (tags.Length == 0 && LoadingScope("Anime")) return RecentKind.Anime;
-        if (LoadingScope("Series")) return RecentKind.Series;
-        if (LoadingScope("Películas")) return RecentKind.Movie;
+        if (tags.Length == 0 && OpenedFromSection("Kids")) return RecentKind.Kids;
+        if (tags.Length == 0 && OpenedFromSection("Anime")) return RecentKind.Anime;
+        if (OpenedFromSection("Series")) return RecentKind.Series;
+        if (OpenedFromSection("Películas")) return RecentKind.Movie;
         if (item.ContentType.ToLowerInvariant() is "movie" or "1") return RecentKind.Movie;
         if (item.ContentType.ToLowerInvariant() is "teleplay" or "0") return RecentKind.Series;
         // Sin tipo de origen en la entrada (p. ej. las recientes hidratadas del settings, que no lo guardan):
@@ -35,7 +35,7 @@ public sealed partial class HomeView : UserControl
     }
 
     // ¿Se abrió el título desde esa sección («Kids», «Series»…)?
-    private bool LoadingScope(string section) => VodTitle(_vodReturnKey ?? "") == section;
+    private bool OpenedFromSection(string section) => VodSectionTitle(_vodReturnKey ?? "") == section;
 
     // ====================== Panel de reanudar: ¿seguir donde se dejó o empezar desde el inicio?
     private void ShowResumePrompt(long savedMs, Action resume, Action startOver)

@@ -46,7 +46,7 @@ public sealed partial class HomeView : UserControl
             cancel.Click += (_, _) => { _nextCancelled = true; HideNextEpisode(); };
             _nextCard = new Border
             {
-                Width = PipWidth, Margin = new Thickness(0, 0, 32, 130), Padding = new Thickness(22),
+                Width = 400, Margin = new Thickness(0, 0, 32, 130), Padding = new Thickness(22),
                 CornerRadius = new CornerRadius(16), Background = XtTheme.SurfaceBrush,
                 HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom,
                 Child = new StackPanel
@@ -354,7 +354,7 @@ public sealed partial class HomeView : UserControl
         // en la cartelera, se arma uno mínimo con el stream id.
         var channel = _futbol.OnAir.FirstOrDefault(c => c.PlayCode == code)
             ?? new Channel(canal.Name.Length > 0 ? canal.Name : canal.StreamId, 0, canal.StreamId, "",
-                0, code, null, "Fútbol", 990001, 0);
+                0, code, null, "Fútbol", ChannelGroups.FutbolId, 0);
         // el canal debe estar en el catálogo del relay
         _relay.RegisterChannels(new[] { channel });
         Play(channel);

@@ -55,16 +55,16 @@ public sealed partial class HomeView : UserControl
     Session GetCurrentSession() => _sessions.Current;
     void OnAuthRejected(int status) => OnAuthRejectedAsync(status);
     void OnExternalChannelRejected(Channel ch) => OnExternalRejected();
-    void OnFullscreenRequested1() => SetFullscreen(true, osFullscreen: true);
-    void OnVolumeChanged1(int v) { _vlc.Player.Volume = v; _futbolView?.SetVolume(v); }
-    void OnFullscreenRequested2() => SetFullscreen(true, osFullscreen: true);
-    void OnVolumeChanged2(int v) { _vlc.Player.Volume = v; _futbolView?.SetVolume(v); }
-    void OnFullscreenRequested3() => SetFullscreen(true, osFullscreen: true);
-    void OnVolumeChanged3(int v) { _vlc.Player.Volume = v; _futbolView?.SetVolume(v); }
-    void OnFullscreenRequested4() => SetFullscreen(true, osFullscreen: true);
-    void OnVolumeChanged4(int v) { _vlc.Player.Volume = v; _futbolView?.SetVolume(v); }
-    void OnFullscreenRequested5() => SetFullscreen(true, osFullscreen: true);
-    void OnVolumeChanged5(int v) { _vlc.Player.Volume = v; _futbolView?.SetVolume(v); }
+    void OnMundoFullscreenRequested() => SetFullscreen(true, osFullscreen: true);
+    void OnMundoVolumeChanged(int v) { _vlc.Player.Volume = v; _futbolView?.SetVolume(v); }
+    void OnPlutoFullscreenRequested() => SetFullscreen(true, osFullscreen: true);
+    void OnPlutoVolumeChanged(int v) { _vlc.Player.Volume = v; _futbolView?.SetVolume(v); }
+    void OnUltraFullscreenRequested() => SetFullscreen(true, osFullscreen: true);
+    void OnUltraVolumeChanged(int v) { _vlc.Player.Volume = v; _futbolView?.SetVolume(v); }
+    void OnAdultosFullscreenRequested() => SetFullscreen(true, osFullscreen: true);
+    void OnAdultosVolumeChanged(int v) { _vlc.Player.Volume = v; _futbolView?.SetVolume(v); }
+    void OnFutbolFullscreenRequested() => SetFullscreen(true, osFullscreen: true);
+    void OnFutbolVolumeChanged(int v) { _vlc.Player.Volume = v; _futbolView?.SetVolume(v); }
     void OnFsHideTimerTick(object? sender, EventArgs e) => HideFsControls();
 
     void OnMacMouseTimerTick(object? sender, EventArgs e)

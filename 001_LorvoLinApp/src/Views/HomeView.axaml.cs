@@ -259,14 +259,14 @@ public sealed partial class HomeView : UserControl
         }
         _live.FullscreenRequested += OnLiveFullscreenRequested;
         _live.VolumeRequested += OnLiveVolumeChanged;
-        _mundo.FullscreenRequested += OnFullscreenRequested1;
-        _mundo.VolumeRequested += OnVolumeChanged1;
-        _pluto.FullscreenRequested += OnFullscreenRequested2;
-        _pluto.VolumeRequested += OnVolumeChanged2;
-        _ultra.FullscreenRequested += OnFullscreenRequested3;
-        _ultra.VolumeRequested += OnVolumeChanged3;
-        _adultos.FullscreenRequested += OnFullscreenRequested4;
-        _adultos.VolumeRequested += OnVolumeChanged4;
+        _mundo.FullscreenRequested += OnMundoFullscreenRequested;
+        _mundo.VolumeRequested += OnMundoVolumeChanged;
+        _pluto.FullscreenRequested += OnPlutoFullscreenRequested;
+        _pluto.VolumeRequested += OnPlutoVolumeChanged;
+        _ultra.FullscreenRequested += OnUltraFullscreenRequested;
+        _ultra.VolumeRequested += OnUltraVolumeChanged;
+        _adultos.FullscreenRequested += OnAdultosFullscreenRequested;
+        _adultos.VolumeRequested += OnAdultosVolumeChanged;
         _adultsView = new AdultsView(_vod, _adultos);
         _adultsView.VodRequested += OpenVod;
 
@@ -274,8 +274,8 @@ public sealed partial class HomeView : UserControl
         _futbolView.PlayRequested += PlayFutbolChannel;
         _futbolView.MuteRequested += ToggleMute;
         _futbolView.CloseRequested += OnFutbolStopRequested;
-        _futbolView.FullscreenRequested += OnFullscreenRequested5;
-        _futbolView.VolumeRequested += OnVolumeChanged5;
+        _futbolView.FullscreenRequested += OnFutbolFullscreenRequested;
+        _futbolView.VolumeRequested += OnFutbolVolumeChanged;
 
         _inicio = new InicioView(_vod, GetRecents, OnRecentOpened, OnRecentRemoved, OnLiveSectionRequested,
             OnSectionRequested);

@@ -126,7 +126,7 @@ public sealed partial class HomeView : UserControl
             : isAdultos ? _adultsView
             : key == "inicio" ? _inicio
             : key == "futbol" ? _futbolView
-            : VodTitle(key) is { } title ? SectionView(title)
+            : VodSectionTitle(key) is { } title ? SectionView(title)
             : key == "explorar" ? ExploreView()
             : key == "favoritos" ? Favorites()
             : key == "config" ? BuildConfig()
@@ -188,7 +188,7 @@ public sealed partial class HomeView : UserControl
     }
 
     // Sección de VOD a la que apunta cada pestaña de la barra, o null si no lo es.
-    private static string? VodTitle(string key) => key switch
+    private static string? VodSectionTitle(string key) => key switch
     {
         "destacados" => "Destacados",
         "peliculas" => "Películas",
@@ -227,7 +227,7 @@ public sealed partial class HomeView : UserControl
             // Las secciones se construyen de nuevo al entrar; la visible se rehace ya.
             _sectionViews.Clear();
             if ((TabList.SelectedItem as TabVm)?.Key is { } key
-                && VodTitle(key) is { } title && TabContent.Content is VodSectionView)
+                && VodSectionTitle(key) is { } title && TabContent.Content is VodSectionView)
             {
                 TabContent.Content = SectionView(title);
             }

@@ -145,7 +145,7 @@ public sealed partial class HomeView : UserControl
 
         brand.Children.Add(new TextBlock
         {
-            FontSize = PipMargin,
+            FontSize = 24,
             FontWeight = FontWeight.ExtraBold,
             LetterSpacing = -0.5,
             FontFamily = new FontFamily("avares://LorvoLin/Assets/Fonts/sora_extrabold.ttf#Sora"),
@@ -628,7 +628,7 @@ public sealed partial class HomeView : UserControl
         {
             IsVisible = false,
             Width = 360,
-            Margin = new Thickness(PipMargin),
+            Margin = new Thickness(24),
             HorizontalAlignment = HorizontalAlignment.Right,
             VerticalAlignment = VerticalAlignment.Bottom,
             Background = Solid(0xFF1C1C24),
