@@ -111,7 +111,7 @@ public sealed class FutbolView : UserControl
             Width = 420, HorizontalAlignment = HorizontalAlignment.Right,
             VerticalAlignment = VerticalAlignment.Stretch,
             Background = new SolidColorBrush(Color.Parse("#D914141A")),
-            CornerRadius = new CornerRadius(14)
+            CornerRadius = XtTheme.RadiusPanel
         };
 
         _nowTitle = new TextBlock { FontSize = 20, FontWeight = FontWeight.SemiBold,
@@ -166,12 +166,11 @@ public sealed class FutbolView : UserControl
             Margin = new Thickness(0, 0, 436, 0)
         };
         doubleTap.DoubleTapped += (_, _) => FullscreenRequested?.Invoke();
-        var watchingContent = new Panel
+        _watching = new Panel
         {
             Margin = new Thickness(20),
             Children = { doubleTap, panelContent, _agendaFloat }
         };
-        _watching = watchingContent;
 
         SetMuted(false);
         ShowAgenda();
@@ -433,8 +432,7 @@ public sealed class FutbolView : UserControl
             stack.Children.Add(list);
         }
 
-        var card = new Border { CornerRadius = new CornerRadius(12), Background = XtTheme.Surface2Brush, Child = stack };
-        return card;
+        return new Border { CornerRadius = new CornerRadius(12), Background = XtTheme.Surface2Brush, Child = stack };
     }
 
     /// <summary>
