@@ -37,12 +37,12 @@ public sealed class MacFramePlayer : IDisposable
         _format = OnFormat;
         _cleanup = _ => { };
 
-        libvlc_video_set_callbacks(((Internal)player).NativeReference,
+        libvlc_video_set_callbacks(player.NativeReference,
             Marshal.GetFunctionPointerForDelegate(_lock),
             Marshal.GetFunctionPointerForDelegate(_unlock),
             Marshal.GetFunctionPointerForDelegate(_display),
             GCHandle.ToIntPtr(_self));
-        libvlc_video_set_format_callbacks(((Internal)player).NativeReference,
+        libvlc_video_set_format_callbacks(player.NativeReference,
             Marshal.GetFunctionPointerForDelegate(_format),
             Marshal.GetFunctionPointerForDelegate(_cleanup));
     }

@@ -103,8 +103,7 @@ public sealed class AdultsView : UserControl
         _chips.Children.Add(Chip("En vivo", _selected < 0, () => Select(-1)));
         foreach (var c in _cats)
         {
-            var cid = c;
-            _chips.Children.Add(Chip(cid.Name, _selected == cid.Id, () => Select(cid.Id)));
+            _chips.Children.Add(Chip(c.Name, _selected == c.Id, () => Select(c.Id)));
         }
 
         if (_loadingCats)
@@ -126,7 +125,7 @@ public sealed class AdultsView : UserControl
     {
         var chip = new Border
         {
-            CornerRadius = new CornerRadius(999),
+            CornerRadius = XtTheme.RadiusPill,
             Background = selected ? new SolidColorBrush(XtTheme.Text) : Brushes.Transparent,
             Padding = new(18, 10),
             Cursor = new Cursor(StandardCursorType.Hand),

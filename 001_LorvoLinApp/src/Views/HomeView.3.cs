@@ -112,7 +112,7 @@ public sealed partial class HomeView : UserControl
             main.NudgeSize();
         MainUi.IsVisible = !on;
         FullscreenOverlay.IsVisible = on;
-        Preloader.Margin = on ? new Thickness(0) : new Thickness(190, 0, 0, 0);
+        Preloader.Margin = on ? new Thickness(0) : new Thickness(XtTheme.RailWidth, 0, 0, 0);
 
         if (!on)
         {

@@ -96,7 +96,7 @@ public partial class HomeView
                     Content = $"Temporada {s.Number}", FontSize = 14, FontWeight = FontWeight.SemiBold,
                     Background = active ? Brushes.White : new SolidColorBrush(Color.Parse("#24FFFFFF")),
                     Foreground = active ? new SolidColorBrush(Color.Parse("#0A0A0D")) : Brushes.White,
-                    CornerRadius = new Avalonia.CornerRadius(999),
+                    CornerRadius = XtTheme.RadiusPill,
                     Padding = new Avalonia.Thickness(16, 8), BorderThickness = new Avalonia.Thickness(0),
                 };
                 int number = s.Number;
@@ -201,7 +201,7 @@ public partial class HomeView
                     },
                     new Border
                     {
-                        Width = 36, Height = 36, CornerRadius = new Avalonia.CornerRadius(999),
+                        Width = 36, Height = 36, CornerRadius = XtTheme.RadiusPill,
                         Background = new SolidColorBrush(Color.Parse("#8C000000")),
                         HorizontalAlignment = HorizontalAlignment.Center,
                         VerticalAlignment = VerticalAlignment.Center,

@@ -434,7 +434,7 @@ private void StartAccountWatch()
             Foreground = new SolidColorBrush(Color.Parse("#1A0802"), 1),
             FontWeight = FontWeight.ExtraBold,
             FontSize = 16,
-            CornerRadius = new CornerRadius(999),
+            CornerRadius = XtTheme.RadiusPill,
         };
         var dlg = new Window
         {

@@ -12,6 +12,7 @@ using Avalonia.Media.Immutable;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using LibVLCSharp.Avalonia;
+using LorvoLin.App.Theme;
 
 namespace LorvoLin.App.Views;
 
@@ -112,7 +113,7 @@ public sealed partial class HomeView : UserControl
         MainUi = Named(new Grid { ColumnDefinitions = new ColumnDefinitions("190,*") }, "MainUi");
         root.Children.Add(MainUi);
 
-        Rail = Named(new Border { Width = 190, Background = Solid(0xFF14141A) }, "Rail");
+        Rail = Named(new Border { Width = XtTheme.RailWidth, Background = Solid(0xFF14141A) }, "Rail");
         MainUi.Children.Add(Rail);
 
         var railDock = new DockPanel();
@@ -592,7 +593,7 @@ public sealed partial class HomeView : UserControl
             IsVisible = false,
             IsHitTestVisible = false,
             Spacing = 12,
-            Margin = new Thickness(190, 0, 0, 0),
+            Margin = new Thickness(XtTheme.RailWidth, 0, 0, 0),
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
         }, "Preloader");

@@ -300,7 +300,7 @@ public sealed class LoginWindow : Window
         if (string.IsNullOrWhiteSpace(u) || string.IsNullOrWhiteSpace(p))
         {
             ShowError("Escribe el usuario y la contraseña.");
-            (string.IsNullOrWhiteSpace(u) ? (Control)_user : _pass).Focus();
+            (string.IsNullOrWhiteSpace(u) ? _user : _pass).Focus();
             return;
         }
 

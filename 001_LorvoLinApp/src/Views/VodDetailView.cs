@@ -291,8 +291,7 @@ public sealed class VodDetailView : UserControl
             };
             if (!active)
             {
-                var season = s;
-                chip.Click += (_, _) => _ = SwitchSeasonAsync(season);
+                chip.Click += (_, _) => _ = SwitchSeasonAsync(s);
             }
             seasons.Children.Add(chip);
         }
@@ -336,8 +335,7 @@ public sealed class VodDetailView : UserControl
                 Padding = new Thickness(14, 10),
                 Content = new StackPanel { Spacing = 8, Children = { grid, bar } },
             };
-            var episode = ep;
-            row.Click += (_, _) => PlayRequested?.Invoke(info.Item, episode.ContentId, episode.Number);
+            row.Click += (_, _) => PlayRequested?.Invoke(info.Item, ep.ContentId, ep.Number);
             panel.Children.Add(row);
         }
         return panel;

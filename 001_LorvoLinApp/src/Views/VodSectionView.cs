@@ -302,19 +302,19 @@ public sealed class VodSectionView : UserControl
     {
         // Una tarjeta por id: la misma tarjeta en caché no puede ir dos veces en la grilla.
         var shown = Shown.DistinctBy(i => i.ContentId).ToList();
-        var invariant = System.Globalization.CultureInfo.GetCultureInfo("es");
+        var spanish = System.Globalization.CultureInfo.GetCultureInfo("es");
         _count.Text = _fetchPage is not null
             ? _localQuery.Length > 0
-                ? shown.Count.ToString("N0", invariant) + " resultados"
-                : ((_total > 0 ? _total : shown.Count).ToString("N0", invariant) + " títulos")
+                ? shown.Count.ToString("N0", spanish) + " resultados"
+                : ((_total > 0 ? _total : shown.Count).ToString("N0", spanish) + " títulos")
             : _fixed is not null
-              ? shown.Count.ToString("N0", invariant) + " " + (_localQuery.Length > 0 ? "resultados" : "títulos")
+              ? shown.Count.ToString("N0", spanish) + " " + (_localQuery.Length > 0 ? "resultados" : "títulos")
               : Searching
-                  ? (_searchPager!.Total > 0 ? _searchPager.Total : shown.Count).ToString("N0", invariant) + " resultados"
+                  ? (_searchPager!.Total > 0 ? _searchPager.Total : shown.Count).ToString("N0", spanish) + " resultados"
                   : _pager.Filters.ScoreMin > 0 || _pager.Filters.PlatformSet.Count > 0
                       ? $"{shown.Count} resultados (de lo cargado)"
                       : _pager.Total > 0
-                          ? _pager.Total.ToString("N0", invariant) + " títulos"
+                          ? _pager.Total.ToString("N0", spanish) + " títulos"
                           : $"{shown.Count} títulos";
 
         // Si lo mostrado sigue siendo la continuación de lo ya pintado solo se
@@ -496,7 +496,7 @@ public sealed class VodSectionView : UserControl
             var c = LorvoLin.App.Theme.ScoreColors.Background(item.Score);
             scrim.Children.Add(Pill(item.Score,
                 c is { } col ? new SolidColorBrush(col) : LorvoLin.App.Theme.XtTheme.AccentBrush,
-                c is { } cc ? LorvoLin.App.Theme.ScoreColors.Text(cc) : (IBrush)Brushes.White,
+                c is { } cc ? LorvoLin.App.Theme.ScoreColors.Text(cc) : Brushes.White,
                 HorizontalAlignment.Right));
         }
         var card = new StackPanel
@@ -507,7 +507,7 @@ public sealed class VodSectionView : UserControl
             {
                 new Border
                 {
-                    CornerRadius = new CornerRadius(Gap),
+                    CornerRadius = new CornerRadius(12),
                     ClipToBounds = true,
                     Background = LorvoLin.App.Theme.XtTheme.Surface2Brush,
                     Child = scrim,
@@ -524,7 +524,7 @@ public sealed class VodSectionView : UserControl
                 new TextBlock
                 {
                     Text = item.Tags,
-                    FontSize = Gap,
+                    FontSize = 12,
                     Foreground = LorvoLin.App.Theme.XtTheme.TextSecondaryBrush,
                     TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis,
                 },
@@ -556,7 +556,7 @@ public sealed class VodSectionView : UserControl
         Margin = new Avalonia.Thickness(8),
         HorizontalAlignment = h,
         VerticalAlignment = VerticalAlignment.Bottom,
-        Child = new TextBlock { Text = text, FontSize = Gap, FontWeight = Avalonia.Media.FontWeight.SemiBold, Foreground = fg },
+        Child = new TextBlock { Text = text, FontSize = 12, FontWeight = Avalonia.Media.FontWeight.SemiBold, Foreground = fg },
     };
 
     /// <summary>Baja la portada con ``ImageLoader`` y la pinta cuando acaba.</summary>
@@ -670,7 +670,7 @@ public sealed class VodSectionView : UserControl
         {
             Background = active ? new SolidColorBrush(Color.FromArgb(51, 0xFF, 0x5B, 0x2E))
                                 : LorvoLin.App.Theme.XtTheme.Surface2Brush,
-            CornerRadius = new CornerRadius(999),
+            CornerRadius = LorvoLin.App.Theme.XtTheme.RadiusPill,
             Padding = new Avalonia.Thickness(16, 9),
             BorderThickness = new Avalonia.Thickness(0),
             Content = new StackPanel
@@ -685,8 +685,8 @@ public sealed class VodSectionView : UserControl
                     {
                         Data = XtIcons.ChevronDown,
                         Fill = LorvoLin.App.Theme.XtTheme.TextSecondaryBrush,
-                        Width = Gap,
-                        Height = Gap,
+                        Width = 12,
+                        Height = 12,
                         Stretch = Avalonia.Media.Stretch.Uniform,
                         VerticalAlignment = VerticalAlignment.Center,
                     },
@@ -711,7 +711,7 @@ public sealed class VodSectionView : UserControl
     private static Border Menu(Control content) => new()
     {
         Background = LorvoLin.App.Theme.XtTheme.Surface2Brush,
-        CornerRadius = new CornerRadius(Gap),
+        CornerRadius = new CornerRadius(12),
         Padding = new Avalonia.Thickness(8),
         MinWidth = 220,
         Child = content,
@@ -852,7 +852,7 @@ public sealed class VodSectionView : UserControl
         panel.Children.Add(new TextBlock
         {
             Text = "Nota IMDb 0–10 — filtra títulos cargados",
-            FontSize = Gap,
+            FontSize = 12,
             Foreground = LorvoLin.App.Theme.XtTheme.TextSecondaryBrush,
             Margin = new Avalonia.Thickness(10, 4, 10, 6),
         });
