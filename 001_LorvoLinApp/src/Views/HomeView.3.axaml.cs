@@ -6,7 +6,6 @@ using Avalonia.Platform;
 using Avalonia.Controls.Primitives;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
-using Avalonia.Platform;
 using Avalonia.Threading;
 using LorvoLin.App.Services;
 using System;
@@ -14,17 +13,11 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
-using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
-using Avalonia.Controls.Primitives;
-using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.VisualTree;
 using LibVLCSharp.Avalonia;
 using LibVLCSharp.Shared;
-using System.Runtime.InteropServices;
-using System;
-using LorvoLin.App.Services;
 using Avalonia;
 
 namespace LorvoLin.App.Views;
@@ -270,7 +263,7 @@ public sealed partial class HomeView : UserControl
     /// In-app fullscreen only: NEVER touches the window. On macOS leaving the native OS fullscreen
     /// restores the window AFTER this event, so the customary "fix" (WindowState=FullScreen) was
     /// toggling the native fullscreen again and leaving a newly opened window in the 0,0 corner,
-    /// black and frozen (issue 1.0.37).
+    /// black and frozen.
     /// </summary>
     public void OnWindowStateChanged(WindowState state)
     {
@@ -279,7 +272,7 @@ public sealed partial class HomeView : UserControl
         {
             // On Windows the frame was already removed and nothing restores the window: leave the
             // in-app fullscreen from the MAIN window so the two layers can never end up temporarily
-            // inverted (issue 1.0.48).
+            // inverted.
             if (_vodTitle != null)
             {
                 _osFullscreen = false;
@@ -303,7 +296,7 @@ public sealed partial class HomeView : UserControl
         }
 
         // Two hooks with different strategies: the Esc one in the tunnel and bubble phases and the space/arrows one
-        // in the tunnel phase, always HandledEventsToo. The main window never hosts the VideoView, so shortcuts were lost (issue 1.0.32).
+        // in the tunnel phase, always HandledEventsToo. The main window never hosts the VideoView, so shortcuts were lost.
         top.AddHandler(InputElement.KeyDownEvent, (_, e) =>
         {
             if (e.Key != Key.Escape || !_fullscreen)
@@ -330,7 +323,7 @@ public sealed partial class HomeView : UserControl
 
             // Space and the arrows: swallow them, and ignore auto repeat of the space (a held key fired playpause
             // repeatedly and after releasing the free running channel the channel remembered as paused,
-            // with VLC still playing; issue triage 2026-06-20).
+            // with VLC still playing).
             e.Handled = true;
             if (e.Key == Key.Space && _spaceDown)
             {
@@ -479,7 +472,7 @@ public sealed partial class HomeView : UserControl
         }
 
         // DEBUG (LORVOLIN_VID_DEBUG): zaps through live channels every 12 s and logs what playback
-        // does, to catch the hidden video while the app looks fine. Via env code, not a CLI arg (CLI breaks the bundle, issue 1.0.57).
+        // does, to catch the hidden video while the app looks fine. Via env code, not a CLI arg (CLI breaks the bundle).
         if (Environment.GetEnvironmentVariable("LORVOLIN_VID_DEBUG") is { Length: > 0 })
         {
             DispatcherTimer.RunOnce(ZapDebug, TimeSpan.FromSeconds(3.5));
@@ -783,7 +776,7 @@ public sealed partial class HomeView : UserControl
 
     /// <summary>
     /// Sets the window and the fullscreen layer to be always on top. On macOS this uses the native NSWindow level, which works
-    /// after a native fullscreen exit, where AlwaysOnTop and PiP were failing (issue 1.0.42).
+    /// after a native fullscreen exit, where AlwaysOnTop and PiP were failing.
     /// </summary>
     private void SetPipOnTop(Window window, bool on)
     {

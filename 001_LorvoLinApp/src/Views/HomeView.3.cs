@@ -193,8 +193,7 @@ public sealed partial class HomeView : UserControl
         FsChannelName.Text = _current.Name;
         string? now = _epg.NowTitle(_current.Name);
         FsLiveText.Text = $"En vivo · {_current.Number}" + (now == null ? "" : "  ·  Ahora: " + now);
-        bool hasSchedule = _epg.HasGuide(_current.Name);
-        FsEpgButton.IsVisible = hasSchedule;
+        FsEpgButton.IsVisible = _epg.HasGuide(_current.Name);
         FsEpgHost.IsVisible = false;
     }
 
@@ -491,8 +490,8 @@ public sealed partial class HomeView : UserControl
             return 0;
         double pixelAspect = 1;
         var track = player.Media?.Tracks.FirstOrDefault(t => t.TrackType == TrackType.Video);
-        if (track is { } ok && ok.Data.Video.SarNum > 0 && ok.Data.Video.SarDen > 0)
-            pixelAspect = (double)ok.Data.Video.SarNum / ok.Data.Video.SarDen;
+        if (track is { } videoTrack && videoTrack.Data.Video.SarNum > 0 && videoTrack.Data.Video.SarDen > 0)
+            pixelAspect = (double)videoTrack.Data.Video.SarNum / videoTrack.Data.Video.SarDen;
         return width * pixelAspect / height;
     }
 
@@ -672,7 +671,7 @@ public sealed partial class HomeView : UserControl
 
     private static IntPtr NsWindowOf(Window w)
     {
-        var handle = ((TopLevel)w).TryGetPlatformHandle();
+        var handle = w.TryGetPlatformHandle();
         if (handle == null || handle.Handle == IntPtr.Zero)
             return IntPtr.Zero;
         // The handle may be the view rather than the NSWindow: then its window is asked for.

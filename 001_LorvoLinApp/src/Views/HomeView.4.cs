@@ -24,7 +24,7 @@ public sealed partial class HomeView : UserControl
         [DllImport(ObjC, EntryPoint = "objc_msgSend")] private static extern sbyte MsgSendBool(nint receiver, nint selector);
         [DllImport(ObjC, EntryPoint = "objc_msgSend")] private static extern CGPoint MsgSendPoint(nint receiver, nint selector);
 
-        private const int KbdStateHID          = 0;
+        private const int CombinedSessionState = 0;
         private const ushort KeyCodeEscape     = 53;
 
         private static readonly nint SelOnActiveSpace = sel_registerName("isOnActiveSpace");
@@ -33,7 +33,7 @@ public sealed partial class HomeView : UserControl
         private struct CGPoint { public double X; public double Y; }
 
         /// <summary>Global Esc key state.</summary>
-        public static bool EscDown() => CGEventSourceKeyState(KbdStateHID, KeyCodeEscape);
+        public static bool EscDown() => CGEventSourceKeyState(CombinedSessionState, KeyCodeEscape);
 
         /// <summary>True when this window is on the active Space AND the mouse is over it
         /// (with 40 px of slack at the bottom).</summary>

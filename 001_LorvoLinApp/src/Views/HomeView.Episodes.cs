@@ -34,7 +34,7 @@ public partial class HomeView
         ToolTip.SetTip(close, "Cerrar");
         close.Click += (_, _) => CloseEpisodesPanel(true);
         var head = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"),
-            Margin = new Avalonia.Thickness(PipMargin, 0, 12, 0) };
+            Margin = new Avalonia.Thickness(24, 0, 12, 0) };
         head.Children.Add(new TextBlock
         {
             Text = "Episodios", FontSize = 24, FontWeight = FontWeight.Bold,
@@ -45,13 +45,13 @@ public partial class HomeView
         DockPanel.SetDock(head, Dock.Top);
 
         _panelChips = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8,
-            Margin = new Avalonia.Thickness(PipMargin, 0) };
+            Margin = new Avalonia.Thickness(24, 0) };
         var chips = new ScrollViewer { HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto,
             VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled,
             Margin = new Avalonia.Thickness(0, 12, 0, 0), Content = _panelChips };
         DockPanel.SetDock(chips, Dock.Top);
 
-        _panelList = new StackPanel { Spacing = 4, Margin = new Avalonia.Thickness(12, 12, 12, PipMargin) };
+        _panelList = new StackPanel { Spacing = 4, Margin = new Avalonia.Thickness(12, 12, 12, 24) };
         var scroll = new ScrollViewer
         {
             HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled,
