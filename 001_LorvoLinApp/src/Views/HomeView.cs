@@ -1,521 +1,468 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.Concurrent;
+using LorvoLin.App.Views;
+using System.Linq;
 using System.Net.Http;
-using System.Text.RegularExpressions;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Runtime.InteropServices;
+using System.Runtime.Versioning;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using Avalonia.Controls.Primitives;
+using Avalonia.Interactivity;
+using Avalonia.Media;
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Input;
-using Avalonia.Interactivity;
 using Avalonia.Layout;
-using Avalonia.Media;
 using Avalonia.Threading;
-using LorvoLin.App.Controls;
-using LorvoLin.App.Theme;
-using LorvoLin.Core.Catalog;
-using LorvoLin.Core.External;
-using LorvoLin.Core.Vod;
+using Avalonia.Input;
+using Avalonia.Media.Imaging;
+using Avalonia.Platform;
+using Avalonia.Media.Transformation;
+using LibVLCSharp.Avalonia;
 using LibVLCSharp.Shared;
+using LorvoLin;
+using LorvoLin.Core;
+using LorvoLin.Core.Catalog;
+using LorvoLin.Core.Epg;
+using LorvoLin.Core.Playback;
+using LorvoLin.Core.Portal;
+using LorvoLin.Core.Vod;
+using LorvoLin.App.Services;
+using LorvoLin.App.Platform;
+using LorvoLin.App.Theme;
+using LorvoLin.Core.External;
+using LorvoLin.Relay;
 
 namespace LorvoLin.App.Views;
 
 public sealed partial class HomeView : UserControl
 {
-    // Aparta los canales de UltraTV (tienen su propia agrupación) y se queda
-    // sólo con los grupos adultos.
-    private static IReadOnlyList<ChannelGroup> BuildAdultGroups(
-        IReadOnlyList<Channel> channels, bool adultEnabled
-    )
-    {
-        if (!adultEnabled)
-        {
-            return [];
-        }
+    private DispatcherTimer? _accountTimer;
+    private int _accountIdle;
+    private const string TabLive = "live";
+    private readonly SessionManager _sessions;
+    private readonly PortalClient _portal;
+    private readonly VodStreamResolver _vodResolver;
+    private readonly VodCatalog _vod;
+    private readonly InicioView _inicio;
+    private readonly FutbolView _futbolView;
+    private string? _returnTab;
+    private readonly EpgRepository _epg;
+    private readonly DispatcherTimer _epgTimer;
+    private readonly ExternalSources _external;
+    private readonly FutbolCatalog _futbol;
+    private readonly DispatcherTimer _futbolTimer;
+    private readonly IReadOnlyList<Channel> _channels;
+    private readonly RelayServer _relay;
+    private readonly LicenseStore _licenses;
+    private readonly VlcPlayer _vlc;
+    private readonly NowPlaying _nowPlaying;
+    private readonly AppConfig _config;
+    private readonly LiveView _live;
+    private readonly LiveView _mundo;
+    private readonly IReadOnlyList<Channel> _mundoChannels;
+    private readonly LiveView _pluto;
+    private readonly IReadOnlyList<Channel> _plutoChannels;
+    private readonly PlutoEpg _plutoEpg;
+    private readonly LiveView _ultra;
+    private readonly IReadOnlyList<Channel> _ultraChannels;
+    private readonly UltraSource _ultraSource;
+    private readonly LiveView _adultos;
+    private readonly AdultsView _adultsView;
+    private readonly DispatcherTimer _fsTimer;
+    private Channel? _current;
+    private readonly DispatcherTimer _speedTimer;
+    private bool _videoReady;
+    private long _lastBytes;
+    private double _bps;
+    private readonly Dictionary<string, VodSectionView> _sectionViews;
+    private VodSectionView? _exploreView;
+    private FavoritesView? _favoritesView;
+    private readonly Stack<object> _backStack;
+    private string? _vodTitle;
+    private string? _vodReturnKey;
+    private List<(string, string)>? _vodSubs;
+    private string? _subLabel;
+    private IReadOnlyList<SubCue>? _subCues;
+    private TextBlock? _subText;
+    private readonly DispatcherTimer _subTimer;
+    private string? _vodKey;
+    private readonly DispatcherTimer _positionTimer;
+    // Cuenta atrás del panel de reanudar abierto (ShowResumePrompt).
+    private DispatcherTimer? _resumeTimer;
+    private readonly DispatcherTimer _transportTimer;
+    private bool _seekDragging;
+    private bool _transportWired;
+    private long _pausedAt;
+    private long _vodDurationMs;
+    private long _vodMeasuredMs;
+    private VodItem? _vodItem;
+    private string? _vodEpisodeId;
+    private string? _vodSeasonId;
+    private int _vodSeasonNumber;
+    private int _vodEpisodeNumber;
+    private NextEpisode? _nextEpisode;
+    private NextEpisode? _prevEpisode;
+    private bool _nextCancelled;
+    private Border? _nextCard;
+    private TextBlock? _nextTitle;
+    private const double EpisodeThumbWidth = 176d;
+    private bool _episodesOpen;
+    private string? _panelSeriesKey;
+    private List<SeasonRef>? _panelSeasons;
+    private int _panelSeason;
+    private readonly Dictionary<int, List<EpisodeItem>> _panelCache;
+    private StackPanel? _panelChips;
+    private StackPanel? _panelList;
+    private Border? _panelLiveBar;
+    private long _resumeTarget;
+    private int _seekGen;
+    private readonly DispatcherTimer _seekDebounce;
+    private long _pendingSeek;
+    private string? _vodUrl;
+    private bool _vodSpanishAudio;
+    private readonly DispatcherTimer _freezeTimer;
+    private int _freezeChecks;
+    private int _lastPictures;
+    private long _lastFreezeTime;
+    private int _freezeReloads;
+    private long _seekTarget;
+    private long _lastSeekAt;
+    private bool _syncingTabs;
+    private DateTimeOffset _lastExternalRecovery;
+    private int _playEpoch;
+    private readonly DispatcherTimer _ultraStallTimer;
+    private readonly Queue<DateTime> _ultraReconnects;
+    private long _ultraLastTime;
+    private int _ultraStallTicks;
+    private bool _fullscreen;
+    private WindowState _stateBeforeFullscreen;
+    private string? _scale;
+    private readonly DispatcherTimer _macMouseTimer;
+    private (double, double) _lastMacMouse;
+    private readonly DispatcherTimer _macEscTimer;
+    private bool _macEscWasDown;
+    private bool _spaceDown;
+    private bool _nudging;
+    private bool _macChildAttached;
+    private bool _videoWinHooked;
+    private bool _osFullscreen;
+    private long _lastEscAt;
+    private PixelPoint _macPos;
+    private Size _macSize;
+    private WindowState _macState;
+    private readonly HashSet<TopLevel> _escHooked;
+    private readonly Updater _updater;
+    private readonly DispatcherTimer _updateTimer;
+    private Updater.Release? _pendingRelease;
+    private Image? _frameImage;
+    private bool _pip;
+    private PixelPoint _pipPos;
+    private Size _pipSize;
+    private WindowState _pipState;
+    private double _pipMinW;
+    private double _pipMinH;
+    private long _pipLevel;
+    private ulong _pipBehavior;
+    private const double PipWidth = 400d;
+    private const double PipMinWidth = 260d;
+    private const double PipMargin = 24d;
+    private PipDrag _pipDrag;
+    private PixelPoint _pipDragStart;
+    private PixelPoint _pipDragWindowPos;
+    private double _pipDragWidth;
+    private bool _pipDragMoved;
+    private static Action<object>? _uiAction;
 
-        var adult = ChannelGroups.Build(
-            channels.Where(static c => !UltraSource.IsUltraChannel(c)),
-            adultEnabled: true
-        );
-        var extra = UltraGroups.Build(
-            channels.Where(UltraSource.IsUltraChannel),
-            adultEnabled: true);
-        return adult.Concat(extra).Where(static g => ChannelGroups.IsAdultGroup(g.Name)).ToList();
-    }
-
-    private void BuildTabs()
+    /// <summary>Crea y conecta todas las piezas: datos, fuentes, relay, reproductor, vistas y
+    /// temporizadores; deja elegida la primera pestaña y lanza el trabajo de fondo.</summary>
+    public HomeView()
     {
-        var tabs = new List<TabVm>
+        InitializeComponent();
+        var dataDir = Program.DataDir();
+        _config = AppConfig.Load(System.IO.Path.Combine(dataDir, Program.SettingsFile));
+
+        _vlc = new VlcPlayer();
+        PlayerView.MediaPlayer = _vlc.Player;
+        PlayerView.PropertyChanged += OnVideoHostPropertyChanged;
+        _vlc.Player.Playing += OnPlayerPlaying;
+        _vlc.Player.EndReached += OnPlayerEndReached;
+        _vlc.Player.EncounteredError += OnPlayerError;
+        _vlc.Player.Vout += OnPlayerVout;
+        _vlc.Player.Buffering += OnPlayerBuffering;
+        _nowPlaying = new NowPlaying(_vlc.Player) { VodDurationMs = GetVodLength };
+        _nowPlaying.SeekRequested += OnRemoteSeek;
+        _nowPlaying.Skip += OnRemoteStep;
+        AttachedToVisualTree += (_, _) =>
         {
-            new("inicio", "Inicio", XtIcons.Home),
-            new(TabLive, "En vivo", XtIcons.Live),
-            new("mundo", "MundoTV", XtIcons.Compass),
-            new("pluto", "PlutoTV", XtIcons.Live),
-            new("ultra", "UltraTV", XtIcons.Bolt),
-            new("futbol", "Fútbol", XtIcons.Ball),
-            new("destacados", "Destacados", XtIcons.Star),
-            new("peliculas", "Películas", XtIcons.Movie),
-            new("series", "Series", XtIcons.Series),
-            new("kids", "Kids", XtIcons.Kids),
-            new("anime", "Anime", XtIcons.Anime),
-            new("explorar", "Explorar", XtIcons.Compass),
-            new("favoritos", "Favoritos", XtIcons.Heart),
-            new("adultos", "Adultos", XtIcons.Lock),
-            new("config", "Configuración", XtIcons.Sliders),
+            if (OperatingSystem.IsWindows() && TopLevel.GetTopLevel(this)?.TryGetPlatformHandle() is { } hwnd)
+                _nowPlaying.AttachWindow(hwnd.Handle);
         };
-        if (!_config.AdultEnabled)
-        {
-            tabs.RemoveAll(t => t.Key == "adultos");
-        }
-        TabList.ItemsSource = tabs;
-    }
+        _updater = new Updater();
 
-    private void OnTabChanged(object? sender, SelectionChangedEventArgs e)
-    {
-        // Sólo lo elegido con las flechas / clic; los cambios programáticos
-        // llegan con _syncingTabs activo y se ignoran.
-        if (_syncingTabs || TabList.SelectedItem is not TabVm tab)
-        {
-            return;
-        }
-
-        // Sólo la pestaña elegida queda marcada.
-        foreach (var t in (List<TabVm>)TabList.ItemsSource!)
-        {
-            t.Selected = t == tab;
-        }
-
-        SelectTab(tab.Key);
-    }
-
-    private void SelectTab(string key, bool autoPlay = true)
-    {
-        _backStack.Clear(); // cambio de sección = volver a la portada de la casa
-
-        Console.WriteLine($"[nav] tab {key} (autoPlay={autoPlay}, fs={_fullscreen})");
-        // Salir de un VOD guarda su posición y apaga el reproductor compartido.
-        if (_vodTitle is not null && key != TabLive)
-        {
-            _positionTimer.Stop();
-            SaveVodPosition();
-            _vodKey = null;
-            _vodTitle = null;
-            _vlc.Player.Stop();
-        }
-        var isLive = key == TabLive;
-        var isMundo = key == "mundo";
-        var isPluto = key == "pluto";
-        var isUltra = key == "ultra";
-        var isAdultos = key == "adultos";
-        var isStream = isLive || isMundo || isPluto || isUltra || isAdultos;
-        // En Fútbol sólo con partido en marcha.
-        var footballWatching = key == "futbol" && _futbolView.Watching;
-        _live.IsVisible = isLive;
-        _mundo.IsVisible = isMundo;
-        _pluto.IsVisible = isPluto;
-        _ultra.IsVisible = isUltra;
-        _adultos.IsVisible = isAdultos;
-        _adultsView.IsVisible = isAdultos;
-        if (isAdultos)
-        {
-            _adultsView.EnsureLoaded();
-        }
-
-        Rail.Background = isStream || footballWatching ? XtTheme.SurfaceAlpha(0.85) : XtTheme.SurfaceBrush;
-
-        TabContent.Content = isLive ? _live
-            : isMundo ? _mundo
-            : isPluto ? _pluto
-            : isUltra ? _ultra
-            : isAdultos ? _adultsView
-            : key == "inicio" ? _inicio
-            : key == "futbol" ? _futbolView
-            : VodSectionTitle(key) is { } title ? SectionView(title)
-            : key == "explorar" ? ExploreView()
-            : key == "favoritos" ? Favorites()
-            : key == "config" ? BuildConfig()
-            : Placeholder(key);
-
-        // Salvo partido en marcha (Fútbol), el reproductor sólo es visible en los
-        // tabs de streaming: fuera de ellos se apaga, si no seguía sonando sin verse.
-        if (!isStream && !footballWatching && _vodTitle is null && _vlc.Player.Media is not null)
-        {
-            _vlc.Player.Stop();
-            SetLoading(false);
-            if (_futbolView.Watching)
-            {
-                _futbolView.ClearNowPlaying();
-                if (_current?.PlayCode.StartsWith("futbol~") == true)
-                {
-                    _current = null;
-                }
-            }
-        }
-
-        // Si no hay nada sonando, retoma el canal actual de esa fuente, el último
-        // visto o el primero visible.
-        if (isStream && autoPlay && !_vlc.Player.IsPlaying)
-        {
-            var target = isMundo
-                ? (MundoGroups.IsMundoChannel(_current) ? _current : null)
-                    ?? _mundo.Resolve(_config.LastMundoPlayCode)
-                    ?? _mundo.VisibleChannels.FirstOrDefault()
-                    ?? _mundoChannels.FirstOrDefault()
-                : isPluto
-                ? (PlutoSource.IsPlutoPlayCode(_current?.PlayCode ?? "") ? _current : null)
-                    ?? _pluto.Resolve(_config.LastPlutoPlayCode)
-                    ?? _pluto.VisibleChannels.FirstOrDefault()
-                    ?? _plutoChannels.FirstOrDefault()
-                : isAdultos
-                ? _adultos.Resolve(_current?.PlayCode)
-                    ?? _adultos.Resolve(_config.LastAdultPlayCode)
-                    ?? _adultos.VisibleChannels.FirstOrDefault()
-                : isUltra
-                ? (UltraSource.IsUltraChannel(_current) ? _current : null)
-                    ?? _ultra.Resolve(_config.LastUltraPlayCode)
-                    ?? _ultra.VisibleChannels.FirstOrDefault()
-                    ?? _ultraChannels.FirstOrDefault()
-                : ((MundoGroups.IsMundoChannel(_current)
-                    || PlutoSource.IsPlutoPlayCode(_current?.PlayCode ?? "")
-                    || UltraSource.IsUltraChannel(_current)
-                    || _adultos.Resolve(_current?.PlayCode) is not null)
-                    ? null
-                    : _current)                  // vuelve lo que se estaba viendo
-                ?? _live.Resolve(_config.LastPlayCode)
-                ?? _live.VisibleChannels.FirstOrDefault()
-                ?? _channels.First();
-            if (target is not null)
-            {
-                Dispatcher.UIThread.Post(() => Play(target), DispatcherPriority.Background);
-            }
-        }
-    }
-
-    // Sección de VOD a la que apunta cada pestaña de la barra, o null si no lo es.
-    private static string? VodSectionTitle(string key) => key switch
-    {
-        "destacados" => "Destacados",
-        "peliculas" => "Películas",
-        "series" => "Series",
-        "kids" => "Kids",
-        "anime" => "Anime",
-        _ => null,
-    };
-
-    private VodSectionView SectionView(string title)
-    {
-        if (!_sectionViews.TryGetValue(title, out var view))
-        {
-            view = new VodSectionView(_vod, title);
-            view.VodRequested += OpenVod;
-            view.RefreshRequested += () => _ = RefreshCatalogAsync(force: true);
-            _sectionViews[title] = view;
-        }
-        return view;
-    }
-
-    // Re-lee el catálogo si envejeció (o siempre, si se pide a mano) y rehace la
-    // sección que se está viendo.
-    private async Task RefreshCatalogAsync(bool force)
-    {
-        var updated = force
-            ? await _vod.RefreshNowAsync()
-            : await _vod.RefreshIfStaleAsync();
-        if (!updated)
-        {
-            return;
-        }
-
-        Dispatcher.UIThread.Post(() =>
-        {
-            // Las secciones se construyen de nuevo al entrar; la visible se rehace ya.
-            _sectionViews.Clear();
-            if ((TabList.SelectedItem as TabVm)?.Key is { } key
-                && VodSectionTitle(key) is { } title && TabContent.Content is VodSectionView)
-            {
-                TabContent.Content = SectionView(title);
-            }
-        });
-    }
-
-    private VodSectionView ExploreView()
-    {
-        if (_exploreView is null)
-        {
-            _exploreView = new VodSectionView(
-                _vod, "Explorar",
-                () => _vod.Sections
-                    .Where(sec => _config.AdultEnabled || sec.Title != "Adultos")
-                    .SelectMany(sec => sec.Items)
-                    .DistinctBy(i => i.ContentId)
-                    .ToList(),
-                true
-            );
-            _exploreView.VodRequested += OpenVod;
-        }
-        else
-        {
-            // Se rehace al volver al explorador.
-            _exploreView.Reload();
-        }
-        return _exploreView;
-    }
-
-    private FavoritesView Favorites()
-    {
-        if (_favoritesView is null)
-        {
-            _favoritesView = new FavoritesView(
-                _vod, _config,
-                code => _live.Resolve(code)
-                    ?? _mundo.Resolve(code)
-                    ?? _ultra.Resolve(code)
-                    ?? _channels.FirstOrDefault(c => c.PlayCode == code)
-                    ?? _mundoChannels.FirstOrDefault(c => c.PlayCode == code)
-                    ?? _ultraChannels.FirstOrDefault(c => c.PlayCode == code));
-            _favoritesView.VodRequested += OpenVod;
-            _favoritesView.ChannelRequested += ch =>
-            {
-                GoToTab(MundoGroups.IsMundoChannel(ch) ? "mundo" : UltraSource.IsUltraChannel(ch) ? "ultra" : TabLive, autoPlay: false);
-                Play(ch);
-            };
-        }
-        else
-        {
-            _favoritesView.Reload();
-        }
-        return _favoritesView;
-    }
-
-    // Detalle del título superpuesto al contenido sin tocar la barra de secciones. El
-    // historial guarda la vista anterior para reanudarla tal cual (misma instancia).
-    private void OpenVod(string contentId)
-    {
-        Console.WriteLine($"[vod] ficha {contentId}");
-        var detail = new VodDetailView(_vod, _config, contentId);
-        detail.BackRequested += CloseVod;
-        detail.VodRequested += OpenVod;
-        detail.PlayRequested += (item, episodeId, number) =>
-            _ = PlayVodContentAsync(item, episodeId, detail.ActiveSeasonId, detail.ActiveSeasonNumber, number, chained: false);
-        _backStack.Push(TabContent.Content!);
-        TabContent.Content = detail;
-        detail.Focus();
-    }
-
-    private void CloseVod()
-    {
-        TabContent.Content = _backStack.Count > 0 ? _backStack.Pop() : _inicio;
-    }
-
-    private double SubFontSize =>
-        30 * (Math.Clamp(_config.SubtitleSize, 0, SubSizes.Length - 1) + 1) / 2d;
-
-    // Nombre legible de un código de idioma (ISO 639 o etiqueta con región).
-    private static string LangLabel(string code) =>
-        (code.Length >= 3 ? code[..3] : code).ToLowerInvariant() switch
-        {
-            "spa" or "es-" or "lat" or "es" => "Español",
-            "eng" or "en" => "Inglés",
-            "por" or "pt-" or "pt" => "Portugués",
-            "kor" or "ko" => "Coreano",
-            "jpn" or "ja" => "Japonés",
-            "fre" or "fra" or "fr" => "Francés",
-            "ger" or "deu" or "de" => "Alemán",
-            "ita" or "it" => "Italiano",
-            "rus" or "ru" => "Ruso",
-            "chi" or "zho" or "zh" => "Chino",
-            "" => "",
-            _ => code.ToUpperInvariant(),
-        };
-
-    // Pistas de audio con su nombre: el idioma del medio, el que trae la
-    // descripción entre corchetes o, si no hay, su número.
-    private List<(int Id, string Label)> AudioTracks()
-    {
-        var languages = (_vlc.Player.Media?.Tracks ?? Array.Empty<MediaTrack>())
-            .Where(static t => t.TrackType == TrackType.Audio)
-            .Select(t => LangLabel(t.Language ?? ""))
-            .ToList();
-        var tracks = new List<(int Id, string Label)>();
-        var index = 0;
-        foreach (var description in _vlc.Player.AudioTrackDescription.Where(static d => d.Id >= 0))
-        {
-            string label;
-            if (index >= languages.Count || languages[index].Length <= 0)
-            {
-                var fromName = LangFromName(description.Name);
-                label = fromName is { Length: > 0 } ? fromName : $"Pista {index + 1}";
-            }
-            else
-            {
-                label = languages[index];
-            }
-            tracks.Add((description.Id, label));
-            index++;
-        }
-        return tracks;
-    }
-
-    private static string LangFromName(string? name)
-    {
-        var match = Regex.Match(name ?? "", @"\[([^\]]+)\]");
-        if (!match.Success)
-        {
-            return "";
-        }
-        var raw = match.Groups[1].Value.Trim();
-        var label = LangLabel(raw);
-        if (label.Length <= 0 || label == raw.ToUpperInvariant())
-        {
-            return raw;
-        }
-        return label;
-    }
-
-    private void RefreshTrackButtons()
-    {
-        var tracks = AudioTracks();
-        var current = _vlc.Player.AudioTrack;
-        var label = tracks.FirstOrDefault(t => t.Id == current).Label ?? "Audio";
-        FsAudioText.Text = "Audio · " + label;
-        FsAudioButton.IsVisible = tracks.Count > 1 || _vodTitle is not null && tracks.Count > 0;
-        var hasSpu = _vlc.Player.SpuDescription.Any(static d => d.Id >= 0);
-        FsSubsText.Text = "Subtítulos · " + _subLabel;
-        FsSubsButton.IsVisible = _vodTitle is not null && (_vodSubs.Count > 0 || hasSpu);
-    }
-
-    private void OnFsAudio(object? sender, RoutedEventArgs e)
-    {
-        var menu = new MenuFlyout();
-        var current = _vlc.Player.AudioTrack;
-        foreach (var (id, label) in AudioTracks())
-        {
-            var item = new MenuItem { Header = (id == current ? "✓  " : "    ") + label };
-            item.Click += (_, _) =>
-            {
-                _vlc.Player.SetAudioTrack(id);
-                DispatcherTimer.RunOnce(RefreshTrackButtons, TimeSpan.FromMilliseconds(400));
-                ShowFsControls();
-            };
-            menu.Items.Add(item);
-        }
-        menu.ShowAt(FsAudioButton);
-        _fsTimer.Stop();
-    }
-
-    // Subtítulos: apagados, los externos de la fuente (.srt pintado aquí) o los del propio medio.
-    private void OnFsSubs(object? sender, RoutedEventArgs e)
-    {
-        var menu = new MenuFlyout();
-        void Add(string label, Action pick)
-        {
-            var item = new MenuItem { Header = (label == _subLabel ? "✓  " : "    ") + label };
-            item.Click += (_, _) =>
-            {
-                pick();
-                _subLabel = label;
-                RefreshTrackButtons();
-                ShowFsControls();
-            };
-            menu.Items.Add(item);
-        }
-        Add("Desactivados", () => { ClearExternalSub(); _vlc.Player.SetSpu(-1); });
-        foreach (var (lang, url) in _vodSubs)
-            Add(LangLabel(lang), () => { _vlc.Player.SetSpu(-1); LoadExternalSub(url); });
-        foreach (var spu in _vlc.Player.SpuDescription.Where(static d => d.Id >= 0))
-            Add(spu.Name, () => { ClearExternalSub(); _vlc.Player.SetSpu(spu.Id); });
-        menu.ShowAt(FsSubsButton);
-        _fsTimer.Stop();
-    }
-
-    // Subtítulo externo (.srt en disco) pintado sobre la capa de pantalla completa.
-    private void LoadExternalSub(string url)
-    {
+        // Listas de canales que trae el programa.
+        static string Data(string name) => System.IO.Path.Combine(AppContext.BaseDirectory, "Data", name);
+        IReadOnlyList<Channel> all = [];
+        IReadOnlyList<PlutoChannel> pluto = [];
         try
         {
-            _subCues = Srt.Parse(File.ReadAllText(new Uri(url).LocalPath));
+            all = ChannelCatalog.LoadAll(Data("channels.json"), Data("mundo_channels.json"),
+                Data("ultra_channels.json"), Data("rusia_channels.json"));
+            pluto = PlutoCatalog.Load(Data("pluto_channels.json"));
         }
-        catch (Exception ex)
+        catch (Exception ex) { Console.WriteLine("[canales] lista ilegible: " + ex.Message); }
+        _channels = all.Where(c => !MundoGroups.IsMundoChannel(c) && !UltraSource.IsUltraChannel(c)).ToList();
+        _mundoChannels = all.Where(MundoGroups.IsMundoChannel).ToList();
+        _ultraChannels = all.Where(UltraSource.IsUltraChannel).ToList();
+        _plutoChannels = pluto.Select(p => new Channel(p.Name, p.Number, p.StreamUrl, "", 0, p.PlayCode,
+            p.LogoUrl ?? "", p.Category)).ToList();
+
+        // Portal, sesión, licencias, fuentes externas y relay local.
+        _portal = new PortalClient();
+        _sessions = new SessionManager(_portal);
+        _licenses = new LicenseStore(_channels);
+        var futbolSource = new FutbolSource();
+        _external = new ExternalSources(new RusiaSource(), futbolSource);
+        _futbol = new FutbolCatalog(futbolSource);
+        _ultraSource = new UltraSource();
+        _relay = new RelayServer(GetCurrentSession, _licenses, _external, _ultraSource);
+        _relay.AuthRejected += OnAuthRejected;
+        _relay.ExternalRejected += OnExternalChannelRejected;
+        _relay.RegisterChannels(all);
+        _vodResolver = new VodStreamResolver(_portal, _sessions);
+
+        // Catálogo VOD: el seed se copia a la carpeta de datos, donde se bajan los otros dos.
+        var seed = System.IO.Path.Combine(dataDir, "vod_seed.json");
+        if (!File.Exists(seed) && File.Exists(Data("vod_seed.json"))) File.Copy(Data("vod_seed.json"), seed);
+        _vod = new VodCatalog(_portal, seed, IsAdultEnabled);
+        _vod.Log += Console.WriteLine;
+
+        _epg = new EpgRepository(System.IO.Path.Combine(dataDir, "epg_cache.json"));
+        _epg.Log += Console.WriteLine;
+        _plutoEpg = new PlutoEpg(new PlutoSource(), _epg);
+        _plutoEpg.Log += Console.WriteLine;
+
+        // Vistas de canales: cada una con su agrupación.
+        _live = new LiveView(_config, _channels, _epg, TabLive, "En vivo", ChannelGroups.Build);
+        _mundo = new LiveView(_config, _mundoChannels, _epg, "mundo", "MundoTV", MundoGroups.Build);
+        _pluto = new LiveView(_config, _plutoChannels, _epg, "pluto", "PlutoTV");
+        _ultra = new LiveView(_config, _ultraChannels, _epg, "ultra", "UltraTV", UltraGroups.Build);
+        _adultos = new LiveView(_config, _channels.Concat(_ultraChannels).ToList(), _epg, "adultos", "Adultos",
+            BuildAdultGroups);
+        foreach (var view in new[] { _live, _mundo, _pluto, _ultra, _adultos })
         {
-            Console.WriteLine("[vod] subtítulo ilegible: " + ex.Message);
-            _subCues = null;
+            view.PlayRequested += Play;
+            view.MuteRequested += ToggleMute;
+        }
+        _live.FullscreenRequested += OnLiveFullscreenRequested;
+        _live.VolumeRequested += OnLiveVolumeChanged;
+        _mundo.FullscreenRequested += OnMundoFullscreenRequested;
+        _mundo.VolumeRequested += OnMundoVolumeChanged;
+        _pluto.FullscreenRequested += OnPlutoFullscreenRequested;
+        _pluto.VolumeRequested += OnPlutoVolumeChanged;
+        _ultra.FullscreenRequested += OnUltraFullscreenRequested;
+        _ultra.VolumeRequested += OnUltraVolumeChanged;
+        _adultos.FullscreenRequested += OnAdultosFullscreenRequested;
+        _adultos.VolumeRequested += OnAdultosVolumeChanged;
+        _adultsView = new AdultsView(_vod, _adultos);
+        _adultsView.VodRequested += OpenVod;
+
+        _futbolView = new FutbolView(futbolSource);
+        _futbolView.PlayRequested += PlayFutbolChannel;
+        _futbolView.MuteRequested += ToggleMute;
+        _futbolView.CloseRequested += OnFutbolStopRequested;
+        _futbolView.FullscreenRequested += OnFutbolFullscreenRequested;
+        _futbolView.VolumeRequested += OnFutbolVolumeChanged;
+
+        _inicio = new InicioView(_vod, GetRecents, OnRecentOpened, OnRecentRemoved, OnLiveSectionRequested,
+            OnSectionRequested);
+        _inicio.VodRequested += OpenVod;
+
+        _sectionViews = new();
+        _backStack = new();
+        _panelCache = new();
+        _panelSeasons = new();
+        _vodSubs = new();
+        _ultraReconnects = new();
+        _escHooked = new();
+        _scale = "Ajustar";
+
+        DispatcherTimer Timer(double ms, EventHandler? tick = null)
+        {
+            var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(ms) };
+            if (tick != null) timer.Tick += tick;
+            return timer;
+        }
+        _fsTimer = Timer(3000, OnFsHideTimerTick);
+        _speedTimer = Timer(250, OnSpeedTimerTick);
+        _positionTimer = Timer(10_000, OnVodPositionTimerTick);
+        _ultraStallTimer = Timer(4000, OnStallTimerTick);
+        _futbolTimer = Timer(120_000, OnFutbolRefreshTick);
+        _epgTimer = Timer(1_800_000, (_, _) => RefreshGuides());
+        _macMouseTimer = Timer(150, OnMacMouseTimerTick);
+        _macEscTimer = Timer(100, OnMacEscTimerTick);
+        _subTimer = Timer(200);
+        _transportTimer = Timer(500);
+        _seekDebounce = Timer(350);
+        _freezeTimer = Timer(1000);
+        _updateTimer = Timer(3_600_000);
+
+        BuildTabs();
+        GoToTab("inicio");
+
+        // Trabajo de fondo.
+        _ = _vod.LoadAsync();
+        _ = SyncSeedsAsync(dataDir);
+        _ = PlatformIndex.EnsureAsync(dataDir);
+        RefreshGuides();
+        _ = RefreshLicensesLoopAsync();
+        _ = RefreshFutbolAsync();
+        StartFreezeWatch();
+        _ultraStallTimer.Start();
+        _futbolTimer.Start();
+        _epgTimer.Start();
+        if (OperatingSystem.IsMacOS())
+        {
+            _macMouseTimer.Start();
+            _macEscTimer.Start();
+        }
+    }
+
+    // Guía general y la de Pluto (cada una se salta la red mientras su copia es reciente).
+    private void RefreshGuides()
+    {
+        _ = _epg.RefreshAsync();
+        _ = _plutoEpg.RefreshAsync(_plutoChannels);
+    }
+
+    // Seeds de LaMovie y Pocket junto al del catálogo; si llegó uno nuevo, se recarga.
+    private async Task SyncSeedsAsync(string dir)
+    {
+        if (await LaMovieSeedSync.EnsureAsync(dir)) _vod.ReloadLaMovie();
+        if (await PocketSeedSync.EnsureAsync(dir)) _vod.ReloadPocket();
+    }
+
+    [DllImport("/usr/lib/libobjc.dylib", EntryPoint = "objc_msgSend_stret")]
+    private static extern void MsgSendRectStret(out CGRect r, nint receiver, nint selector);
+
+    [DllImport("/usr/lib/libobjc.dylib", EntryPoint = "objc_msgSend")]
+    private static extern CGRect MsgSendRect(nint receiver, nint selector);
+
+    [DllImport("/usr/lib/libobjc.dylib", EntryPoint = "objc_msgSend")]
+    private static extern void MsgSendSetRect(nint receiver, nint selector, CGRect rect);
+
+    [DllImport("/usr/lib/libobjc.dylib", EntryPoint = "objc_msgSend")]
+    private static extern void MsgSendSetRectDisplay(nint receiver, nint selector, CGRect rect, bool display);
+
+    [DllImport("/usr/lib/libobjc.dylib", EntryPoint = "objc_msgSend")]
+    private static extern long MsgSendLong(nint receiver, nint selector);
+
+    [DllImport("/usr/lib/libobjc.dylib", EntryPoint = "objc_msgSend")]
+    private static extern nint MsgSendIndex(nint receiver, nint selector, ulong index);
+
+    [DllImport("/usr/lib/libobjc.dylib", EntryPoint = "objc_getClass")]
+    private static extern nint objc_getClass(string name);
+
+    [DllImport("/usr/lib/libobjc.dylib", EntryPoint = "sel_registerName")]
+    private static extern nint sel_registerName(string name);
+
+    [DllImport("/usr/lib/libobjc.dylib", EntryPoint = "objc_msgSend")]
+    private static extern nint MsgSend(nint receiver, nint selector);
+
+    [DllImport("/usr/lib/libobjc.dylib", EntryPoint = "objc_msgSend")]
+    private static extern void MsgSendUlong(nint receiver, nint selector, ulong arg);
+
+    [DllImport("/usr/lib/libobjc.dylib", EntryPoint = "objc_msgSend")]
+    private static extern void MsgSendPtrLong(nint receiver, nint selector, nint arg, long arg2);
+
+    [DllImport("/usr/lib/libobjc.dylib", EntryPoint = "objc_msgSend")]
+    private static extern void MsgSendLong(nint receiver, nint selector, long arg);
+
+private void StartAccountWatch()
+    {
+        AccountSession.Interrupted += OnAccountInterrupted;
+        _accountTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(15) };
+        _accountTimer.Tick += (_, _) => AccountTick();
+        _accountTimer.Start();
+        DispatcherTimer.RunOnce(AccountTick, TimeSpan.FromSeconds(5));
+    }
+
+    /// <summary>Si está sonando reportamos lo último abierto y su tipo; si lleva
+    /// dos ticks seguidos detenido, reportamos En vivo sin título.</summary>
+    private void AccountTick()
+    {
+        bool playing;
+        try { playing = _vlc.Player.IsPlaying; } catch { return; }
+        if (playing && AccountSession.IsInterrupted)
+        {
+            _vlc.Player.Stop();
             return;
         }
-
-        if (_subText is null)
+        if (playing)
         {
-            _subText = new TextBlock
+            _accountIdle = 0;
+            var current = _config.Recents.FirstOrDefault();
+            var name = current?.Name ?? "En vivo";
+            var kind = current?.Kind switch
             {
-                FontSize = SubFontSize,
-                FontWeight = FontWeight.SemiBold,
-                Foreground = Brushes.White,
-                TextAlignment = TextAlignment.Center,
-                TextWrapping = TextWrapping.Wrap,
-                HorizontalAlignment = HorizontalAlignment.Center,
-                VerticalAlignment = VerticalAlignment.Bottom,
-                Background = new SolidColorBrush(Color.FromArgb(153, 0, 0, 0)),
-                Padding = new Thickness(14, 4),
-                MaxWidth = 1400,
-                IsHitTestVisible = false,
-                IsVisible = false,
+                RecentKind.Series => "series",
+                null or RecentKind.Live => TabLive,
+                _ => "movie",
             };
-            FullscreenOverlay.Children.Insert(0, _subText);
-            _subTimer.Tick += (_, _) => UpdateSubText();
+            AccountSession.OnPlayback(name, kind);
         }
-        _subTimer.Start();
-    }
-
-    private void ClearExternalSub()
-    {
-        _subCues = null;
-        _subTimer.Stop();
-        if (_subText is not null)
+        else if (++_accountIdle >= 2)
         {
-            _subText.IsVisible = false;
+            AccountSession.OnPlayback(null, TabLive);
         }
     }
 
-    private void UpdateSubText()
+    private void OnAccountInterrupted(string message)
     {
-        if (_subText is null)
+        try { _vlc.Player.Stop(); } catch { }
+        SetLoading(false);
+        var owner = TopLevel.GetTopLevel(this) as Window;
+        var ok = new Button
         {
+            Content = "Entendido",
+            HorizontalAlignment = HorizontalAlignment.Center,
+            Padding = new Thickness(28, 10),
+            Background = XtTheme.AccentBrush,
+            Foreground = new SolidColorBrush(Color.Parse("#1A0802"), 1),
+            FontWeight = FontWeight.ExtraBold,
+            FontSize = 16,
+            CornerRadius = XtTheme.RadiusPill,
+        };
+        var dlg = new Window
+        {
+            Title = "LorvoLin",
+            Width = 460,
+            SizeToContent = SizeToContent.Height,
+            CanResize = false,
+            Background = new SolidColorBrush(Color.Parse("#121217"), 1),
+            WindowStartupLocation = WindowStartupLocation.CenterOwner,
+            Content = new StackPanel
+            {
+                Margin = new Thickness(28),
+                Spacing = 16,
+                Children =
+                {
+                    new TextBlock { Text = "Se detuvo la reproducción", FontSize = 22, FontWeight = FontWeight.ExtraBold, Foreground = XtTheme.TextBrush, HorizontalAlignment = HorizontalAlignment.Center },
+                    new TextBlock { Text = message, FontSize = 15, Foreground = XtTheme.TextSecondaryBrush, TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center },
+                    ok,
+                },
+            },
+        };
+        ok.Click += (_, _) => dlg.Close();
+        dlg.Closed += (_, _) => AccountSession.DismissInterruption();
+        if (owner is not null)
+        {
+            dlg.Show(owner);
             return;
         }
-        if (_vodTitle is null || _subCues is null)
-        {
-            ClearExternalSub();
-            return;
-        }
-        var text = Srt.At(_subCues, _vlc.Player.Time);
-        _subText.IsVisible = text.Length > 0;
-        if (text.Length == 0)
-        {
-            return;
-        }
-        _subText.Text = text;
-        // Sube por encima de los controles cuando están a la vista.
-        _subText.Margin = new Thickness(40, 0, 40, FsControls.IsVisible ? 190 : 48);
-    }
-
-    private void UpdateLiveQuality()
-    {
-        var height = (_vlc.Player.Media?.Tracks ?? Array.Empty<MediaTrack>())
-            .FirstOrDefault(static t => t.TrackType == TrackType.Video).Data.Video.Height;
-        if (_vodTitle is null && height > 0)
-        {
-            var view = ActiveChannelView;
-            view.SetQualityText($"{view.QualityLabel} · {height}p");
-        }
-    }
-
-    private void SaveVodPosition()
-    {
-        if (_vodKey is null)
-        {
-            return;
-        }
-        var player = _vlc.Player;
-        var time = player.Time;
-        Console.WriteLine($"[vod] posición {_vodKey}: {time} / {player.Length} ms");
-        if (time > 0)            // antes de arrancar de verdad no había nada que guardar
-        {
-            _config.SavePosition(_vodKey, time, VodLength);
-        }
+        dlg.Show();
     }
 }
